@@ -1,0 +1,6 @@
+namespace G800Cal
+{
+    public class PlatformClass1
+    {
+    }
+}

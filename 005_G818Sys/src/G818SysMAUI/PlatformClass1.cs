@@ -1,0 +1,6 @@
+namespace G818SysMAUI
+{
+	public class PlatformClass1
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace G818Sys;
+
+public enum InputState
+{
+    Ok,
+    Tripped,
+    Disabled,
+    Latched
+}

@@ -1,0 +1,8 @@
+namespace G818Sys;
+
+public enum TemperatureUnits
+{
+    Celcius,
+    Fahrenheit,
+    Kelvin
+}

@@ -1,0 +1,297 @@
+using G818Cal;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace G818Sys;
+
+public class TgpCalibrationFile
+{
+    #region Constructor
+
+    public TgpCalibrationFile(string pathToCalibrationFile)
+    {
+        _lines = File.ReadLines(pathToCalibrationFile).ToList();
+
+        (_, string label, int bank) = GetFirstLine();
+        (_, LevelMode inMode, VolumeUnits units, float inOffset, float vOffset, float length) = GetSecondLine();
+
+        Label = label;
+        Bank = bank;
+        InMode = inMode;
+        Units = units;
+        InOffset = inOffset;
+        VOffset = vOffset;
+        Length = length;
+        VolumePoints = CalibrationPointsFloat;
+        getDecimalPointLocation();
+    }
+
+    public TgpCalibrationFile(string[] lines_c)
+    {
+        _lines = lines_c.ToList();
+        (_, string label, int bank) = GetFirstLine();
+        (_, LevelMode inMode, VolumeUnits units, float inOffset, float vOffset, float length) = GetSecondLine();
+        Label = label;
+        Bank = bank;
+        InMode = inMode;
+        Units = units;
+        InOffset = inOffset;
+        VOffset = vOffset;
+        Length = length;
+        VolumePoints = CalibrationPointsFloat;
+
+        getDecimalPointLocation();
+    }
+
+    #endregion Constructor
+
+    #region Private 
+
+    private readonly List<string> _lines;
+
+    protected List<float> CalibrationPointsFloat =>
+        _lines.Skip(2)
+             .Select((string line) => ParseCalibrationLine(line))
+             .Where((parsedLine) => parsedLine.Volume > 0)
+             .Select((parsedLine) => parsedLine.Volume).ToList();
+    private static readonly string[] UnitsStr = ["Bbls", "US Gal", "m3", "L", "US Pt", "Gal", "Pt","Invalid"];
+
+    protected int getDecimalPointLocation()
+    {
+        var t = VolumePoints.Last();
+
+        if (t > 999f)
+        {
+            DecimalPoint = (0);
+        }
+        else if (t > 99f)
+        {
+            DecimalPoint = (1);
+        }
+        else if (t > 9f)
+        {
+            DecimalPoint = (2);
+        }
+        else
+        {
+            DecimalPoint = (3);
+        }
+        return DecimalPoint;
+    }
+
+    #endregion Private 
+
+    #region Protected 
+
+    public List<float> VolumePoints { get; protected set; } = [];
+
+    #endregion Protected 
+
+    #region Public 
+
+    public List<GridEntry> GridItemSource
+    {
+        get
+        {
+            var t = VolumePoints.Last();
+
+            string format = "0.000";
+            DecimalPoint = 0;
+
+            if (t > 9999)
+            {
+                format = "0000";
+            }
+            else if (t > 999)
+            {
+                format = "0000";
+            }
+            else if (t > 99)
+            {
+                format = "000.0";
+                DecimalPoint = (1);
+            }
+            else if (t > 9)
+            {
+                format = "00.00";
+                DecimalPoint = (2);
+            }
+            else
+            {
+                format = "0.000";
+                DecimalPoint = (3);
+            }
+
+            List<GridEntry> l = [];
+
+
+            CalibrationPoints.Clear();
+            VolumePoints.Insert(0, 0f);
+            for (int i = 0; i < VolumePoints.Count; i++)
+            {
+                l.Add(new GridEntry(i, VolumePoints[i].ToString(format), 0.25m));
+                CalibrationPoints.Add(new CalibrationPoint((l[i].Volume.Replace(".", "")), VolumePoints[i]));
+            }
+            return l;
+        }
+    }
+    public List<CalibrationPoint> CalibrationPoints { get; protected set; } = [];
+
+    public byte DecimalPoint { get; protected set; }
+
+    public (bool isValid, string info) IsValid()
+    {
+        string info = "";
+        bool isValid = true;
+
+        if (_lines.Count < 2)
+        {
+            info += "Too few lines in table ";
+            isValid = false;
+        }
+        if (InMode != LevelMode.mmss)
+        {
+            info += "Invalid Table mode: " + InMode.ToString();
+            isValid = false;
+        }
+        return (isValid, info);
+    }
+
+    #endregion Public 
+
+    public class CalibrationPoint
+    {
+        public CalibrationPoint(String str, float value)
+        {
+            Volume = str;
+            Value = value;
+        }
+
+        public String Volume { get; }
+        public float Value { get;  }
+    }
+
+    public readonly string Label;
+    public readonly int Bank;
+    public readonly LevelMode InMode;
+    public readonly VolumeUnits Units;
+    public readonly float InOffset;
+    public readonly float VOffset;
+    public readonly float Length;
+
+    private (bool success, string label, int bank) GetFirstLine()
+    {
+        var line = _lines.First().Split(",");
+        if (line.Length <= 1)
+        {
+            return (false, string.Empty, 0);
+        }
+
+        if (!int.TryParse(line[1], out var bank))
+        {
+            bank = 1;
+        }
+
+        return (true, line[0], bank);
+    }
+
+    private (bool success, LevelMode inMode, VolumeUnits units, float inOffset , float vOffset, float length) GetSecondLine()
+    {
+        var line = _lines[1].Split(",");
+        if (line.Length > 7)
+        {
+            VolumeUnits units = GetVolumeUnits(line[4]);
+
+            _ = int.TryParse(line[0], out int modeInt);
+            _ = float.TryParse(line[5], out float inOffset);
+            _ = float.TryParse(line[6], out float vOffset);
+            _ = float.TryParse(line[7], out float length);
+
+            var inMode = LevelMode.mmss;
+
+            if (Enum.IsDefined(typeof(LevelMode), modeInt))
+            {
+                inMode = (LevelMode)modeInt;
+            }
+
+            return (true, inMode, units, inOffset, vOffset, length);
+        }
+        return (false, LevelMode.mmss, 0, 0f, 0f, 0f);
+    }
+    private (bool isValid, float Volume, bool[] Flags) ParseCalibrationLine(string line)
+    {
+        var tokens = line.Split(",");
+        if (tokens.Length > 4)
+        {
+            float volume = 0;
+            bool[] flags = new bool[4];
+            if (!float.TryParse(tokens[0], out volume))
+            {
+                if (tokens[0].Contains("FULL") || tokens[0].Contains("F.FFF"))
+                {
+                    volume = -1;
+                }
+                else
+                {
+                    volume = -2;
+                }
+            }
+
+            if (volume > -2)
+            {
+                bool isValid = true;
+                for (int i = 0; i < 4; i++)
+                {
+                    if (tokens[i + 1].Contains("TRUE"))
+                    {
+                        flags[i] = true;
+                    }
+                    else if (tokens[i + 1].Contains("FALSE"))
+                    {
+                        flags[i] = false;
+                    }
+                    else
+                    {
+                        isValid = false;
+                        break;
+                    }
+                }
+                if (isValid)
+                {
+                    return (true, volume, flags);
+                }
+            }
+        }
+        return (true, 0, new bool[] { true, false });
+    }
+
+    public class GridEntry
+    {
+        public GridEntry(int n, string volume, decimal mode)
+        {
+            N = n + 1;
+            Level = ((decimal)n * mode).ToString("0.00");
+            Volume = volume;
+        }
+
+        public int N { get; }
+        public string Level { get; }
+        public string Volume { get; }
+    }
+
+    private VolumeUnits GetVolumeUnits(string line)
+    {
+        var itemCount = 7;
+        var test = line.ToUpper();
+        for (var i = 0; i < itemCount; i++)
+        {
+            if (UnitsStr[i].ToUpper().Replace(" ", "").Contains(test.Replace(" ", "")))
+            {
+                return (VolumeUnits)i;
+            }
+        }
+        return VolumeUnits.Invalid;
+    }
+}
