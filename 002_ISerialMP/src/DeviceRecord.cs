@@ -30,6 +30,7 @@ namespace ISerialMP
                 Address = args.BluetoothAddress;
                 Contents = args.Advertisement;
                 Type = args.AdvertisementType;
+                Update(args);
               }
 
             public event PropertyChangedEventHandler? PropertyChanged;

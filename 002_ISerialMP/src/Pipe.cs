@@ -110,6 +110,12 @@ namespace ISerialMP
             private bool dt; //true server, false client
             public string Name { get; protected set; }
 
+            public DeviceRecord(string name, bool server) : base(server ? IType.PipeServer : IType.PipeClient)
+            {
+                Name = name;
+                dt = server;
+            }
+
             public override ISerial MakePort()
             {
                 if (!dt)

@@ -171,7 +171,7 @@ namespace ISerialMP
                     lock (advLock)
                     {
                         Advertisements.Add(dr);
-                        OnBroadcastEvent(new BroadcastBundle(dr, DevicePresence.Updated));
+                        OnBroadcastEvent(new BroadcastBundle(dr, DevicePresence.New));
                     }
                 }
                 else
@@ -181,7 +181,7 @@ namespace ISerialMP
                     {
                         var d1 = Advertisements[i];
                         d1.Update(args);
-                        OnBroadcastEvent(new BroadcastBundle(d1, DevicePresence.New));
+                        OnBroadcastEvent(new BroadcastBundle(d1, DevicePresence.Updated));
                     }
                 }
             }

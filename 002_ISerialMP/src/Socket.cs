@@ -261,6 +261,15 @@ namespace ISerialMP
             public string Address { get; protected set; }
             public ushort Port { get; protected set; }
 
+            public DeviceRecord(string address, ushort port, bool server, bool ssl)
+                : base(ssl ? (server ? IType.SSLSocketServer : IType.SSLSocketClient) : (server ? IType.SocketServer : IType.SocketClient))
+            {
+                Address = address;
+                Port = port;
+                isServer = server;
+                isSSL = ssl;
+            }
+
             public override ISerial MakePort()
             {
                 if (isSSL)

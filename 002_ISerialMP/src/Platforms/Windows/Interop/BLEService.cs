@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics.Tracing;
 using System.Security.Cryptography.X509Certificates;
-using BLE;
+using static ISerialMP.BLE;
 using ISerialMP.Interop;
 
 namespace ISerialMP.Platforms.Windows.Interop

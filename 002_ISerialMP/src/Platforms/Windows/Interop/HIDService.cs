@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using HIDPort;
+using static ISerialMP.HIDPort;
 using ISerialMP.Interop;
 
 namespace ISerialMP.Platforms.Windows.Interop

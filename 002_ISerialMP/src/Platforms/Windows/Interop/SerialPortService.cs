@@ -1,5 +1,5 @@
 using ISerialMP.Interop;
-using SerialPort;
+using static ISerialMP.SerialPort;
 
 namespace ISerialMP.Platforms.Windows.Interop
 {
