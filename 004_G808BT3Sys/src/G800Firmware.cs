@@ -364,7 +364,7 @@ namespace G808BT3Sys
         {
             // Serial ports query the version again on the same open port after the switch, while
             // HID ports reopen first. Any other port type is refused.
-            if (port.Type == IType.Serial)//BEWARE, new MCU has to be in menu mode above G04.05.01 please also take a look at the AT UPDATE, this is not compat with G812B
+            if (port.Type == IType.UART)//BEWARE, new MCU has to be in menu mode above G04.05.01 please also take a look at the AT UPDATE, this is not compat with G812B
             {
                 ByteBuffer ret = await port.ReadPacket("AT+VERSTR?\r", 500);
                 if (ret.Count > 0)
@@ -416,7 +416,7 @@ namespace G808BT3Sys
                 writeLogLine("Failed to Invoke Bootloader");
                 return false;
             }
-            else if (port.Type == IType.Hid)
+            else if (port.Type == IType.HID)
             {
 
                 ByteBuffer ret = await port.ReadPacket("AT+VERSTR?\r", 500);

@@ -281,7 +281,7 @@ namespace G808BT3Sys
                                                     foreach (var cm in co)
                                                     {
                                                         ByteBuffer z = new ByteBuffer(cm);
-                                                        Point d;
+                                                        Point d = new Point();
                                                         d.Value = z.GetFloat();
                                                         d.Display = d.Value.ToString(DisplayFormat).Replace(".", "").PadLeft(4);
                                                         points_in.Add(d);

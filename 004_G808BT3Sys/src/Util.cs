@@ -30,5 +30,10 @@ namespace G808BT3Sys
         {
             return CRC32(data, 0x4c11db7, firstCRC);
         }
+
+        public static uint CRC32_Ethernet(byte[] data)
+        {
+            return CRC32_Ethernet(data, 0xFFFFFFFF);
+        }
     }
 }

@@ -23,7 +23,7 @@ namespace G818Sys
 		public int TemperatureUnit { get; set; }
 		public string LevelStr { get; set; } = "";
 		public List<InputState> Inputs { get; set; } = new List<InputState>();
-		public VolumeUnits VolumeUnitsx { get; set; } = VolumeUnits.Litres;
+		public VolumeUnits VolumeUnitsx { get; set; } = VolumeUnits.L;
 		public string Serial { get; set; } = string.Empty;
 		public InputState PTO { get; set; } = InputState.Disabled;
 

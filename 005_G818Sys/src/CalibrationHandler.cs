@@ -1,5 +1,5 @@
-using Microsoft.Maui.ApplicationModel.DataTransfer;
-using Microsoft.Maui.Storage;
+using ISerialMP;
+using System.Linq;
 
 namespace G818Sys
 {
@@ -121,6 +121,8 @@ namespace G818Sys
 
     public enum LevelMode
     {
+        NA = -1,
+        mmss = 0,
         Third_inch = 3,
         Quarter_inch = 4,
         Sixth_inch = 6,
@@ -138,5 +140,332 @@ namespace G818Sys
         Gal,
         Pt,
         Custom,
+        Invalid,
     }
+
+	public class CalibrationHandler
+	{
+		public enum Message { Start,End,Tick }
+		public class File
+		{
+			public LevelMode Mode = LevelMode.NA;
+			public byte Units = 0;
+			public byte DecimalPoint = 0;
+			public string Label = "";
+			public ushort BarOffset;
+			public ushort TableOffset;
+			public List<VolumePoint> CalibrationData = new List<VolumePoint>();
+
+		}
+		public class VolumePoint
+		{
+			public VolumePoint(string display_,float value_) { Display = display_;Value = value_;}
+			public string Display { get;}
+			public float Value { get;}
+		}
+		public CalibrationHandler(EmbeddedModel dev, File cal) 
+		{ 
+			dev_ = dev;
+			cal_ = cal;
+			sysSyncContext_ = SynchronizationContext.Current ?? new SynchronizationContext();
+		}
+		public event EventHandler<(Message message,int total)> CalibrationEvent;
+		protected void onCalibrationEvent((Message message,int total) m)
+		{
+			sysSyncContext_?.Post(_ =>
+			{
+				CalibrationEvent?.Invoke(this,m);
+			}, null);
+		}
+
+		EmbeddedModel dev_;
+		File cal_;
+		protected SynchronizationContext? sysSyncContext_;
+		protected async Task<(bool done, uint address)> SetupCalibrationDownload()
+		{
+			ByteBuffer cmd = new ByteBuffer("AT+CALHEADER=");
+
+			ByteBuffer work = new ByteBuffer();
+			work.AddUInt16(dev_.SaveKey);
+			work.AddUInt16((ushort)cal_.Units);
+			work.AddUInt16((ushort)cal_.DecimalPoint);
+			work.AddUInt16((ushort)cal_.CalibrationData.Count);
+			string label;
+			if (cal_.Label.Length > 32) label = cal_.Label.Substring(0, 32);
+			else
+				label = cal_.Label.PadRight(32, '\0');
+			work.AddString(label);
+			work.AddUInt16(cal_.BarOffset);
+			work.AddUInt16(cal_.TableOffset);
+			work.ToBase64();
+			work.Add((byte)'\r');
+			cmd.AddRange(work);
+
+			OperationResult r = await dev_.ReadLine(cmd.ToString(), 1000);
+			if (r.Result)
+			{
+				var parts = r.String.Split(',');
+				if (parts.Length > 1)
+				{
+					if (parts[0].Contains("CALHEAD"))
+					{
+						work = new ByteBuffer(parts[1]);
+						if (work.FromB64())
+						{
+
+							uint address = work.GetUInt32(0);
+							onCalibrationEvent((Message.Start, 0));
+							return (true, address);
+						}
+					}
+					else if (parts[0].Contains("NOLEVEL"))
+					{
+						dev_.writeLogLine("No reference level available, can't calibrate");
+						return (false, 0);
+					}
+					else if (parts[0].Contains("BAD KEY"))
+					{
+						dev_.writeLogLine("Calibration failed, Bad BLE Key");
+						return (false, 0);
+					}
+
+				}
+			}
+			else
+			{
+				dev_.writeLogLine("Calibration header not acknowledged.");
+			}
+			dev_.writeLogLine("Calibration failed, unknown response: "+r.String);
+			return (false, 0);
+
+		}
+		protected async Task<(bool done, uint address,string response)> SetupCalibrationDownloadWithResponse()
+		{
+			ByteBuffer cmd = new ByteBuffer("AT+CALHEADER=");
+
+			ByteBuffer work = new ByteBuffer();
+			work.AddUInt16(dev_.SaveKey);
+			work.AddUInt16((ushort)cal_.Units);
+			work.AddUInt16((ushort)cal_.DecimalPoint);
+			work.AddUInt16((ushort)cal_.CalibrationData.Count);
+			string label;
+			if (cal_.Label.Length > 32) label = cal_.Label.Substring(0, 32);
+			else
+				label = cal_.Label.PadRight(32, '\0');
+			work.AddString(label);
+			work.AddUInt16(cal_.BarOffset);
+			work.AddUInt16(cal_.TableOffset);
+			work.ToBase64();
+			work.Add((byte)'\r');
+			cmd.AddRange(work);
+			dev_.Port.Clear();
+			OperationResult r = await dev_.ReadLine(cmd.ToString(), 1000);
+			if (r.Result)
+			{
+				var parts = r.String.Split(',');
+				if (parts.Length > 1)
+				{
+					if (parts[0].Contains("CALHEAD"))
+					{
+						work = new ByteBuffer(parts[1]);
+						if (work.FromB64())
+						{
+
+							uint address = work.GetUInt32(0);
+							onCalibrationEvent((Message.Start, 0));
+							return (true, address,"All OK");
+						}
+					}
+					else if (parts[0].Contains("NOLEVEL"))
+					{
+						dev_.writeLogLine("No reference level available, can't calibrate");
+						return (false, 0,"No reference level available, can't calibrate");
+					}
+					else if (parts[0].Contains("BAD KEY"))
+					{
+						dev_.writeLogLine("Calibration failed, Bad BLE Key");
+						return (false, 0, "Calibration failed, Bad BLE Key");
+					}
+
+				}
+			}
+			else
+			{
+				dev_.writeLogLine("Calibration header not acknowledged.");
+			}
+			dev_.writeLogLine("Calibration failed, unknown response: " + r.String);
+			return (false, 0, "Calibration failed, unknown response: " + r.String);
+
+		}
+		public static List<List<T>> Split<T>(IList<T> source, int chunk)
+		{
+			return source
+				.Select((x, i) => new { Index = i, Value = x })
+				.GroupBy(x => x.Index / chunk)
+				.Select(x => x.Select(v => v.Value).ToList())
+				.ToList();
+		}
+		public async Task<string> PushCalibrationWithResponse()
+		{
+			string msg = "";
+			var h = await SetupCalibrationDownloadWithResponse();
+			if (h.done)
+			{
+				uint address = h.address;
+				var splits = Split<VolumePoint>(cal_.CalibrationData, 32);
+				onCalibrationEvent((Message.Tick, splits.Count));
+				for (int i = 0; i < splits.Count; ++i)
+				{
+					ByteBuffer cmd = new ByteBuffer("AT+CALPT=");
+					ByteBuffer buff = new ByteBuffer();
+					buff.AddUInt32(address);
+					buff.AddUInt32((uint)splits[i].Count);
+					for (int j = 0; j < splits[i].Count; ++j)
+					{
+						VolumePoint p = splits[i][j];
+						buff.AddString(p.Display);
+						buff.AddFloat(p.Value);
+					}
+					buff.ToBase64();
+					cmd.AddRange(buff);
+					cmd.Add((byte)'\r');
+					OperationResult re = await dev_.ReadLine(cmd.ToString(), 1000);
+					onCalibrationEvent((Message.Tick, splits.Count));
+					if (re.Result)
+					{
+						dev_.writeLogLine(re.String);
+					}
+					address += (uint)(splits[i].Count * 8);
+				}
+				OperationResult re2 = await dev_.ReadLine("AT+CALCOMMIT\r", 1000);
+				dev_.writeLogLine((re2.String ?? "NO RESPONSE\r"));
+			}
+			else
+			{
+				msg = h.response;
+			}
+			onCalibrationEvent((Message.End, 0));
+			return msg;
+		}
+		public async Task PushCalibration()
+		{
+			var h = await SetupCalibrationDownload();
+			if (h.done)
+			{
+				uint address = h.address;
+				var splits = Split<VolumePoint>(cal_.CalibrationData, 32);
+				onCalibrationEvent((Message.Tick,splits.Count));
+				for (int i = 0; i < splits.Count; ++i)
+				{
+					ByteBuffer cmd = new ByteBuffer("AT+CALPT=");
+					ByteBuffer buff = new ByteBuffer();
+					buff.AddUInt32(address);
+					buff.AddUInt32((uint)splits[i].Count);
+					for (int j = 0; j < splits[i].Count; ++j)
+					{
+						VolumePoint p = splits[i][j];
+						buff.AddString(p.Display);
+						buff.AddFloat(p.Value);
+					}
+					buff.ToBase64();
+					cmd.AddRange(buff);
+					cmd.Add((byte)'\r');
+					OperationResult r = await dev_.ReadLine(cmd.ToString(), 1000);
+					onCalibrationEvent((Message.Tick, splits.Count));
+					if (r.Result)
+					{
+						dev_.writeLogLine(r.String);
+					}
+					address += (uint)(splits[i].Count * 8);
+				}
+				OperationResult r2 = await dev_.ReadLine("AT+CALCOMMIT\r", 1000);
+				dev_.writeLogLine((r2.String ?? "NO RESPONSE\r"));
+			}
+			onCalibrationEvent((Message.End, 0));
+		}
+		public async Task<File> PullCalibration()
+		{
+			dev_.Port.Clear();
+			OperationResult r = await dev_.ReadLine("AT+CALHEAD?\r",1000);
+			File f = new File();
+			if (r.Result)
+			{
+				var parts = r.String.Split(',');
+				if (parts.Length > 1 && parts[0].Contains("CALHEAD"))
+				{
+					ByteBuffer work = new ByteBuffer(parts[1]);
+					if (work.FromB64())
+					{
+						f.Units = (byte)work.GetUInt16(4);
+						f.DecimalPoint = (byte)work.GetUInt16(6);
+						int len = (int)work.GetUInt16(8);
+						f.Label = work.GetString(18, 32).Trim();
+						f.BarOffset = work.GetUInt16(50);
+						f.TableOffset = work.GetUInt16(52);
+						onCalibrationEvent((Message.Start, 0));
+						var points = await getCalibration(len);
+						if(points.Count == len)
+						{
+							f.CalibrationData = points;
+						}
+						else
+						{
+							dev_.writeLogLine("Table length was less than number of entries received");
+						}
+
+					}
+				}
+				else
+				{
+					dev_.writeLogLine("Malformed calibration responsw. Label: " + (parts.Length > 0 ? parts[0] : "No Label"));
+				}
+			}
+			onCalibrationEvent((Message.End,0));
+			return f;
+		}
+		protected async Task<List<VolumePoint>> getCalibration(int len)
+		{
+			int totalEntries = len;
+			int packetidx = 0;
+			List<VolumePoint> pts = new List<VolumePoint>();
+			onCalibrationEvent((Message.Tick,totalEntries));
+			while (totalEntries > 0)
+			{
+				int packetsToSend = totalEntries > 32 ? 32 : totalEntries;
+				ByteBuffer cmd = new ByteBuffer("AT+CALPT?");
+				ByteBuffer work = new ByteBuffer();
+				work.AddInt32(packetidx);
+				work.AddInt32(packetsToSend);
+				work.ToBase64();
+				cmd.AddRange(work);
+				cmd.Add((byte)'\r');
+				totalEntries -= packetsToSend;
+				packetidx += packetsToSend;
+				var r = await dev_.ReadLine(cmd.ToString(),1000);
+				onCalibrationEvent((Message.Tick, totalEntries));
+				if (r.Result)
+				{
+					var parts = r.String.Split(',');
+					if (parts.Length > 1)
+					{
+						work = new ByteBuffer(parts[1]);
+						if (work.FromB64())
+						{
+							if (packetsToSend * 8 == work.Count)
+							{
+								for (int i = 0; i < packetsToSend; ++i)
+								{
+									int idx = i * 8;
+									var str_vol = work.GetString(idx, 4);
+									var vol = work.GetFloat(idx + 4);
+									pts.Add(new VolumePoint(str_vol, vol));
+								}
+							}
+						}
+					}
+				}
+			}
+			return pts;
+		}
+	}
 }

@@ -136,7 +136,7 @@ namespace G818Sys
             {
                 // Makes new port to reconnect on
                 Port = deviceRecord.MakePort();
-                Port.Mode = RxMode.Delimited;
+                Port.Mode = RxMode.Synchronous;
                 // This forwards this Model's port's connection changed event to 
                 //  this Model's ConnectionChanged event
                 Port.ConnectionChanged += Port_ConnectionChanged;
