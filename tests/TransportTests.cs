@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Net;
 using ISerialMP;
 using ISerialMP.Interop;
@@ -159,25 +158,14 @@ namespace TransportApp.Tests
         [Fact]
         public async Task Uart_exchanges_lines_over_a_pseudo_terminal()
         {
-            var dir = Directory.CreateTempSubdirectory("pty");
-            var a = Path.Combine(dir.FullName, "a");
-            var b = Path.Combine(dir.FullName, "b");
-            using var socat = Process.Start("socat", $"pty,raw,echo=0,link={a} pty,raw,echo=0,link={b}");
-            try
-            {
-                await Wait.Until(() => File.Exists(a) && File.Exists(b), 5000, "socat's terminals");
-                var portA = new SerialPort(a, BaudRate.b115200);
-                var portB = new SerialPort(b, BaudRate.b115200);
-                Assert.True((await portA.Open()).Result);
-                Assert.True((await portB.Open()).Result);
-                await assertLinesBothWays(portA, portB);
-                portA.Close();
-                portB.Close();
-            }
-            finally
-            {
-                socat.Kill();
-            }
+            using var pty = new Devices.PseudoTerminal();
+            var portA = new SerialPort(pty.AppPath, BaudRate.b115200);
+            var portB = new SerialPort(pty.DevicePath, BaudRate.b115200);
+            Assert.True((await portA.Open()).Result);
+            Assert.True((await portB.Open()).Result);
+            await assertLinesBothWays(portA, portB);
+            portA.Close();
+            portB.Close();
         }
 
         [Fact]
