@@ -14,6 +14,9 @@ namespace TransportApp
         public App ()
         {
             InitializeComponent();
+            // The app is built on the UI thread: port and scanner events are posted back to it.
+            AppX.SetUIContext(SynchronizationContext.Current!);
+            ISerialMP.ISerial.UIContext = AppX.UIContext;
         }
 
         protected override Window CreateWindow ( IActivationState? activationState)

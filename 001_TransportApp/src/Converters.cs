@@ -52,8 +52,8 @@ namespace TransportApp
                 var darkMode = app is not null && app.PlatformAppTheme == AppTheme.Dark;
                 switch (iType)
                 {
-                    case IType.Ble: { val = darkMode ? "ble_logo_w.png" : "ble_logo.png"; break; }
-                    case IType.Usb: { val = darkMode ? "usb_logo_w.png" : "usb_logo.png"; break; }
+                    case IType.BluetoothLE: { val = darkMode ? "ble_logo_w.png" : "ble_logo.png"; break; }
+                    case IType.HID: { val = darkMode ? "usb_logo_w.png" : "usb_logo.png"; break; }
                     default: { break; }
                 }
             }

@@ -27,17 +27,17 @@ public partial class G800CalUi : ContentView
 
     bool animate = !OperatingSystem.IsWindows();
     int tankIdx = -1;
-    G808BT3Sys.SBar.State barState = G808BT3Sys.SBar.State.NA;
-    G808BT3Sys.SBar.State selectedBarType = G808BT3Sys.SBar.State.NA;
+    G808BT3Sys.SBar.State barState = G808BT3Sys.SBar.State.Init;
+    G808BT3Sys.SBar.State selectedBarType = G808BT3Sys.SBar.State.Init;
 
     CalPointDisplayG800? selected = null;
 
     private readonly Dictionary<G808Cal.LevelMode, G808BT3Sys.SBar.State> LevelModeToState = new Dictionary<G808Cal.LevelMode, G808BT3Sys.SBar.State>
     {
-        { G808Cal.LevelMode.ONETENTH   , G808BT3Sys.SBar.State.HX    },
-        { G808Cal.LevelMode.ONETSIXTH  , G808BT3Sys.SBar.State.HX    },
-        { G808Cal.LevelMode.QUARTER    , G808BT3Sys.SBar.State.TX_TE },
-        { G808Cal.LevelMode.ONETTHIRD  , G808BT3Sys.SBar.State.XD    },
+        { G808Cal.LevelMode.Tenth   , G808BT3Sys.SBar.State.HX_XD },
+        { G808Cal.LevelMode.Sixth  , G808BT3Sys.SBar.State.HX_XD },
+        { G808Cal.LevelMode.Quarter    , G808BT3Sys.SBar.State.TX    },
+        { G808Cal.LevelMode.Third  , G808BT3Sys.SBar.State.X     },
     };
 
     public G800CalUi(G808BT3Sys.G800Gauge gauge_)
@@ -403,11 +403,11 @@ public partial class G800CalUi : ContentView
         {
             float max = floats.Last();
             Calibration ret = new Calibration();
-            ret.Header.units = G808Cal.VolumeUnits.CUSTOM;
+            ret.Header.units = G808Cal.VolumeUnits.custom;
             ret.Header.decPoint = 0;
             ret.Header.length = (ushort)floats.Length;
             ret.Header.tableOffset = 0;
-            ret.Header.levelMode = G808Cal.LevelMode.NULL;
+            ret.Header.levelMode = G808Cal.LevelMode.Unknown;
             ret.Header.maxVolume = max;
 
             int decToUse = -1;
@@ -520,19 +520,19 @@ public partial class G800CalUi : ContentView
         int l = 0;
         switch (mode)
         {
-            case G808Cal.LevelMode.ONETSIXTH:
+            case G808Cal.LevelMode.Sixth:
                 l = (level * 16) + (level/2) + (level/6);
                 break;
 
-            case G808Cal.LevelMode.ONETTHIRD:
+            case G808Cal.LevelMode.Third:
                 l = (level * 33) + (level/3);
                 break;
 
-            case G808Cal.LevelMode.QUARTER:
+            case G808Cal.LevelMode.Quarter:
                 l = level * 25;
                 break;
 
-            case G808Cal.LevelMode.ONETENTH:
+            case G808Cal.LevelMode.Tenth:
                 l = level * 10;
                 break;
 
@@ -647,14 +647,14 @@ public partial class G800CalUi : ContentView
         if (Enum.IsDefined(typeof(G808BT3Sys.SBar.State), (int)e))
             barState = (G808BT3Sys.SBar.State)e;
         else
-            barState = G808BT3Sys.SBar.State.NA;
+            barState = G808BT3Sys.SBar.State.Init;
 
         if (tankIdx > -1)
         {
             var cal = calibration[tankIdx];
             if (cal != null && LevelModeToState.ContainsKey(cal.Header.levelMode))
             {
-                barState = (barState == G808BT3Sys.SBar.State.X) ? G808BT3Sys.SBar.State.TX_TE : barState;
+                barState = (barState == G808BT3Sys.SBar.State.TE) ? G808BT3Sys.SBar.State.TX : barState;
                 writeButton.IsEnabled = LevelModeToState[cal.Header.levelMode] == barState;
             }
         }

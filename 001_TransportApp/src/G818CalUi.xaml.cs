@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using CommunityToolkit.Maui.Storage;
-using G818Cal;
 using G818Sys;
-using ISerialMAUI;
-using WinRT;
+using ISerialMP;
 
 namespace TransportApp;
 public partial class G818CalUi : ContentView
@@ -108,7 +106,7 @@ public partial class G818CalUi : ContentView
 				var tgpCalibrationFile = 
 					new TgpCalibrationFile( new StreamReader(await result.OpenReadAsync()).ReadToEnd()
 						.Split(new string[]{Environment.NewLine}, StringSplitOptions.None));
-				if (!tgpCalibrationFile.IsValid().IsValid)
+				if (!tgpCalibrationFile.IsValid().isValid)
 				{
 					await AppX.Page.DisplayAlertAsync("Exception", "Invalid calibration file", "OK");
 					return;
@@ -387,7 +385,7 @@ public partial class G818CalUi : ContentView
 		}
 		cal = c;
 		var l = cal.Label;
-		bool inches = cal.InchesMode;
+		var inches = cal.InchesMode;
 
 		unitsPicker.Items = units;
 		unitsPicker.Selected = (int)cal.Units;
@@ -522,7 +520,7 @@ public partial class G818CalUi : ContentView
 		var obj = sender as CalibrationHandler;
 		switch (data.message)
 		{
-			case CalibrationHandler.Message.StepComplete:
+			case CalibrationHandler.Message.Tick:
 				if (progressx == 0)
 				{
 					progressx = data.frames;
@@ -530,7 +528,7 @@ public partial class G818CalUi : ContentView
 				var working = (progressx - data.frames);
 				progress.Progress = working / (double)progressx;
 				break;
-			case CalibrationHandler.Message.Done:
+			case CalibrationHandler.Message.End:
 				obj!.CalibrationEvent -= Handler_CalibrationEvent;
 				break;
 			case CalibrationHandler.Message.Start:
@@ -547,12 +545,12 @@ public partial class G818CalUi : ContentView
 		double p = 0;
 		switch (data.message)
 		{
-			case CalibrationHandler.Message.StepComplete:
+			case CalibrationHandler.Message.Tick:
 				progressPush++;
 				p = (progressPush /(double)data.frames);
 				progress.Progress = p;
 				break;
-			case CalibrationHandler.Message.Done:
+			case CalibrationHandler.Message.End:
 				progress.Progress = 1;
 				break;
 			case CalibrationHandler.Message.Start:

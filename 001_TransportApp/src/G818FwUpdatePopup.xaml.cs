@@ -23,7 +23,7 @@ namespace TransportApp;
 //===============================================================================================
 [XamlCompilation(XamlCompilationOptions.Compile)]
 
-public partial class G818FwUpdatePopup : Popup
+public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 {
 	private Page							owner;
 
@@ -85,7 +85,7 @@ public partial class G818FwUpdatePopup : Popup
 				port.LogEvent		 += Port_LogEvent;
 
 				port.Timeout		  = 500;
-				port.Mode			  = RxMode.RequestReply;
+				port.Mode			  = RxMode.Synchronous;
 
 				enableControlButtons(false);
 
@@ -181,7 +181,7 @@ public partial class G818FwUpdatePopup : Popup
 
 		var ans2 = await port.ReadLine(cmd_bootloader, 1000);
 
-		if(port.Type == IType.Serial)
+		if(port.Type == IType.UART)
 		{
 			var native = IPlatformApplication.Current.Services.GetService<INative>();
 
@@ -200,7 +200,7 @@ public partial class G818FwUpdatePopup : Popup
 
                 native.HID.NewDeviceDiscovered += (s,e) =>
                 {
-                    if(e.DeviceEvent == DevicePresence.Arrived)
+                    if(e.DeviceEvent == DevicePresence.New)
                     {
                         record 		  	= e.NativeRecord as ISerialMP.GenericDeviceRecord;
                         message 	  	= "Bootloader Mode";
@@ -234,14 +234,14 @@ public partial class G818FwUpdatePopup : Popup
 	//-----------------------------------------------------------------------------------------------
 	protected async Task<(bool,string)> tryToJumpToBootloader(ISerialMP.ISerial port)
 	{
-        if(port.Type == IType.BLE)							// Contains all BTLE and MOLEX connections, which connect over BTLE
+        if(port.Type == IType.BluetoothLE)							// Contains all BTLE and MOLEX connections, which connect over BTLE
         {
             var b = await tryToJumpToBootloaderOverBLE(port);
 
 			return b;
         }
 		else
-		if(port.Type == IType.Serial)							// Contains all local USB Serial connections, which connect over HID
+		if(port.Type == IType.UART)							// Contains all local USB Serial connections, which connect over HID
 		{
             var b = await tryToJumpToBootloaderOverBLE(port);
 
@@ -310,7 +310,7 @@ public partial class G818FwUpdatePopup : Popup
 
 			if(readyToUpdate == true)
 			{
-				port.Mode = RxMode.RequestReply;
+				port.Mode = RxMode.Synchronous;
 
 				progress.Progress	= 0;
 				return true;
@@ -362,7 +362,7 @@ public partial class G818FwUpdatePopup : Popup
 					await s.ReadExactlyAsync(buffer, 0, buffer.Length);
 
 					firmware_818     = new GenericFirmware((uint)0x08010000, buffer, 2048, 256);       // new 818
-					CRC.CRC32_Ethernet(buffer);			
+					CRC.CRC32_Ethernet(buffer, 0xFFFFFFFF);			
 					
 					progress.Progress = 0;
 					currentProgress   =	0;

@@ -39,18 +39,18 @@ namespace TransportApp
             snLabel.Text = "SN: " + p.Serial;
             if (p.Inputs.Count > 0)
             {
-                lv1.state = p.Inputs[7];
-                lv2.state = p.Inputs[6];
-                lv3.state = p.Inputs[5];
-                vv1.state = p.Inputs[4];
-                vv2.state = p.Inputs[3];
-                vv3.state = p.Inputs[2];
-                llp.state = p.Inputs[1];
-                tp.state = p.Inputs[0];
-                pto.state = p.PTO;
-                permit.state = p.Permit ? TriStateLed.State.Enabled : TriStateLed.State.Disabled;
-                horn.state = p.Horn ? TriStateLed.State.Disabled : TriStateLed.State.Enabled;
-                shutdown.state = p.CR232State ? TriStateLed.State.Enabled : TriStateLed.State.Disabled;
+                lv1.state = (TriStateLed.State)p.Inputs[7];
+                lv2.state = (TriStateLed.State)p.Inputs[6];
+                lv3.state = (TriStateLed.State)p.Inputs[5];
+                vv1.state = (TriStateLed.State)p.Inputs[4];
+                vv2.state = (TriStateLed.State)p.Inputs[3];
+                vv3.state = (TriStateLed.State)p.Inputs[2];
+                llp.state = (TriStateLed.State)p.Inputs[1];
+                tp.state = (TriStateLed.State)p.Inputs[0];
+                pto.state = (TriStateLed.State)p.PTO;
+                permit.state = p.Permit ? TriStateLed.State.Ok : TriStateLed.State.Disabled;
+                horn.state = p.Horn ? TriStateLed.State.Disabled : TriStateLed.State.Ok;
+                shutdown.state = p.CR232State ? TriStateLed.State.Ok : TriStateLed.State.Disabled;
             }
             return;
         }
@@ -63,18 +63,18 @@ namespace TransportApp
             snLabel.Text = p.SerialVersionString;
             if (p.Inputs.Count > 0)
             {
-                lv1.state = p.Inputs[7];
-                lv2.state = p.Inputs[6];
-                lv3.state = p.Inputs[5];
-                vv1.state = p.Inputs[4];
-                vv2.state = p.Inputs[3];
-                vv3.state = p.Inputs[2];
-                llp.state = p.Inputs[1];
-                tp.state = p.Inputs[0];
-                pto.state = p.PTO;
-                permit.state = p.Permit ? TriStateLed.State.Enabled : TriStateLed.State.Disabled;
-                horn.state = p.Horn ? TriStateLed.State.Disabled : TriStateLed.State.Enabled;
-                shutdown.state = p.CR232State ? TriStateLed.State.Enabled : TriStateLed.State.Disabled;
+                lv1.state = (TriStateLed.State)p.Inputs[7];
+                lv2.state = (TriStateLed.State)p.Inputs[6];
+                lv3.state = (TriStateLed.State)p.Inputs[5];
+                vv1.state = (TriStateLed.State)p.Inputs[4];
+                vv2.state = (TriStateLed.State)p.Inputs[3];
+                vv3.state = (TriStateLed.State)p.Inputs[2];
+                llp.state = (TriStateLed.State)p.Inputs[1];
+                tp.state = (TriStateLed.State)p.Inputs[0];
+                pto.state = (TriStateLed.State)p.PTO;
+                permit.state = p.Permit ? TriStateLed.State.Ok : TriStateLed.State.Disabled;
+                horn.state = p.Horn ? TriStateLed.State.Disabled : TriStateLed.State.Ok;
+                shutdown.state = p.CR232State ? TriStateLed.State.Ok : TriStateLed.State.Disabled;
             }
             return;
         }

@@ -55,8 +55,8 @@ namespace TransportApp
         public TriStateLed.State PTO {
             get
             {
-                // Any input state other than Off counts as tripped.
-                if (((BLEPacket)Event).PTO != InputState.Off) return TriStateLed.State.Tripped;
+                // Any input state other than Ok counts as tripped.
+                if (((BLEPacket)Event).PTO != InputState.Ok) return TriStateLed.State.Tripped;
                 return TriStateLed.State.Ok;
             }
         }

@@ -32,6 +32,7 @@ public partial class MainPage : ContentPage
     public MainPage()
 	{
 		InitializeComponent();
+		AppX.SetPage(this);
 		familyLabel.Text = "";
 		Loaded += MainPage_Loaded;
 		closeButton.Clicked += CloseButton_Clicked;

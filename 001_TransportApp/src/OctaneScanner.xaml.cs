@@ -89,13 +89,13 @@ public partial class OctaneScanner : ContentView, IScanner
     private void deviceEvent(object? sender, UniversalDeviceRecord e)
     {
         var d = new G808BT3Sys.UIRecord(e);
-        if (e.DeviceEvent == DevicePresence.Add || 
-            e.DeviceEvent == DevicePresence.UpdateAvailable)
+        if (e.DeviceEvent == DevicePresence.New || 
+            e.DeviceEvent == DevicePresence.Updated)
         {
             var idx = devices.IndexOf(d);
             if (idx < 0)
             {
-                if(d.PortType != idUSBDevice)
+                if(d.PortType != HID)
                     devices.Add(d);                
                 else
                     if(d.Description.Contains("G812"))

@@ -38,7 +38,7 @@ public partial class SetpointSlider : ContentView
         minusButton.Clicked += MinusButton_Clicked;
         plusButton.Clicked += PlusButton_Clicked;
 
-        LevelMode = Mode.Continuous;
+        LevelMode = Mode.Invalid;
 
         belowRadio.CheckedChanged += CheckedChanged;
         aboveRadio.CheckedChanged += CheckedChanged;
@@ -96,16 +96,16 @@ public partial class SetpointSlider : ContentView
         int level2 = level;
         switch (SBar.GetDisplayMode(barState, calMode))
         {
-            case SBar.DisplayMode.Feet:
+            case SBar.DisplayMode.TX:
                 level2 = level * 25;
                 break;
-            case SBar.DisplayMode.Foot:
+            case SBar.DisplayMode.XD:
                 level2 = (level * 16) + (level / 2) + (level / 6);
                 break;
-            case SBar.DisplayMode.Inches:
+            case SBar.DisplayMode.X:
                 level2 = (level * 33) + (level / 3);
                 break;
-            case SBar.DisplayMode.Inch:
+            case SBar.DisplayMode.HX:
                 level2 = level * 10;
                 break;
             case SBar.DisplayMode.Invalid:

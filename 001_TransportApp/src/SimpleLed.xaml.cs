@@ -1,4 +1,4 @@
-using static TriStateLed;
+using static TransportApp.TriStateLed;
 
 namespace TransportApp
 {

@@ -12,12 +12,11 @@ using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Maui.Core;
 using Microsoft.Maui.ApplicationModel;
 
-using ISerialMP = ISerialMAUI.PAL;
 using G818Sys;
 
 namespace TransportApp;
 
-public partial class TPlexConnectionPopup : Popup
+public partial class TPlexConnectionPopup : CommunityToolkit.Maui.Views.Popup
 {
     protected bool result = false;
     Page owner;
@@ -108,7 +107,7 @@ public partial class TPlexConnectionPopup : Popup
         });
     }
 
-    private void Device_ConnectionChanged(object? sender, ISerialMAUI.PAL.OperationResult e)
+    private void Device_ConnectionChanged(object? sender, ISerialMP.OperationResult e)
     {
         EmbeddedModel model = sender as EmbeddedModel;
         if (model != null)

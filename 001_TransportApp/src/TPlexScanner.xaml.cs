@@ -135,13 +135,13 @@ public partial class TPlexScanner : ContentView, IScanner
 
 
     private void deviceEvent(object? sender, UniversalDeviceRecord e) {
-        if (e.DeviceEvent == DevicePresence.New || e.DeviceEvent == DevicePresence.Reconnected) {
+        if (e.DeviceEvent == DevicePresence.New || e.DeviceEvent == DevicePresence.Updated) {
             DeviceModel newDevice = new(e);
             int index = devices.IndexOf(newDevice);
 
             if (index < 0) {     // new device
                 // the HID scanner returns all kinds of system devices, assuming they are new
-                if (e.PortType == IType.iHID) {
+                if (e.PortType == IType.HID) {
                     if (e.Description.Contains("G818")) {
                         devices.Add(newDevice);
                     }

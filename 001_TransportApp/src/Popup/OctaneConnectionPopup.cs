@@ -15,7 +15,7 @@ using G808BT3Sys;
 
 namespace TransportApp.Popup;
 
-public partial class OctaneConnectionPopup : Popup
+public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 {
 
 	UniversalDeviceRecord record;
@@ -127,7 +127,7 @@ public partial class OctaneConnectionPopup : Popup
 			port.LogEvent += Port_LogEvent;
             // Replies are read as whole lines ending in a carriage return.
             port.LineTerminator = '\r';
-			port.Mode = RxMode.LINE;
+			port.Mode = RxMode.Synchronous;
             var ans = await port.Open();
 			caption.Text = port.ToString();
 			if (ans.Result)

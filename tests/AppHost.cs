@@ -1,0 +1,56 @@
+using System.Reflection;
+using MauiHost;
+using Microsoft.Maui.Controls;
+
+namespace TransportApp.Tests
+{
+    /// <summary>
+    /// Starts the app through the host stand-in, as a fresh process would: AppX's write-once
+    /// statics are cleared first. Dispose stops what the app left running.
+    /// </summary>
+    public sealed class AppHost : IAsyncDisposable
+    {
+        public Host Host { get; private set; } = null!;
+        public string PreferencesFile { get; }
+
+        public AppHost(string? preferencesFile = null)
+        {
+            PreferencesFile = preferencesFile ?? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        }
+
+        public async Task<AppHost> Start(string platform = "WinUI", string idiom = "Desktop")
+        {
+            foreach (var f in typeof(AppX).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+            AppX.DialogOpen = false;
+            Host = await MauiHost.Host.StartAsync(new HostOptions { Platform = platform, Idiom = idiom, PreferencesFile = PreferencesFile });
+            Host.AnswerAlert = a => Task.FromResult(true);
+            Host.AnswerActionSheet = a => Task.FromResult<string?>(a.Cancel);
+            Host.PickFile = o => Task.FromResult<string?>(null);
+            return this;
+        }
+
+        public MainPage MainPage => (MainPage)Host.MainPage;
+
+        public Task<T> Ui<T>(Func<T> f) => Host.Ui.InvokeAsync(f);
+        public Task Ui(Action a) => Host.Ui.InvokeAsync(a);
+        public Task Ui(Func<Task> f) => Host.Ui.InvokeAsync(f);
+
+        /// <summary>A named element of a XAML view (its x:Name field).</summary>
+        public static T Field<T>(object view, string name) =>
+            (T)view.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(view)!;
+
+        public static void Click(Button button) => ((IButtonController)button).SendClicked();
+
+        public async ValueTask DisposeAsync()
+        {
+            if (Host == null) return;
+            await Ui(async () =>
+            {
+                var panel = Field<Border>(MainPage, "dynamicPanel");
+                if (panel.Content is IScanner scanner) await scanner.Stop();
+                if (panel.Content is IGauge gauge) gauge.Close();
+            });
+        }
+    }
+}
