@@ -42,6 +42,30 @@ namespace TransportApp.Tests
 
         public static void Click(Button button) => ((IButtonController)button).SendClicked();
 
+        /// <summary>Taps a view as a user does: its tap gesture recognizers fire.</summary>
+        public static void Tap(View view)
+        {
+            var send = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            foreach (var g in view.GestureRecognizers.OfType<TapGestureRecognizer>()) send.Invoke(g, new object?[] { view, null });
+        }
+
+        /// <summary>
+        /// The row a CollectionView shows for item (nothing is drawn here, so rows are made on
+        /// demand from the item template, bound to the item, as the platform would make them).
+        /// </summary>
+        public static View Row(ItemsView list, object item)
+        {
+            var template = list.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : list.ItemTemplate;
+            var row = (View)template.CreateContent();
+            row.BindingContext = item;
+            row.Parent = list;
+            return row;
+        }
+
+        /// <summary>The descendants of a view (its logical children, depth first).</summary>
+        public static IEnumerable<Element> All(Element root) =>
+            ((IElementController)root).LogicalChildren.SelectMany(c => new[] { c }.Concat(All(c)));
+
         public async ValueTask DisposeAsync()
         {
             if (Host == null) return;
