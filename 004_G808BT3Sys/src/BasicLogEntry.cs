@@ -263,6 +263,10 @@ namespace G808BT3Sys
             if (Temperature[0] > -6000)
             {
                 float temp = Temperature[0] / 100.0f;
+                if (isCelsius)
+                {
+                    temp = (temp * 1.8f) + 32;
+                }
                 builder.AppendLine(string.Format("{0} {1}", temp.ToString("0.00"), !isCelsius ? "C" : "F"));
             }
             else
@@ -278,6 +282,10 @@ namespace G808BT3Sys
             if (Temperature[1] > -6000)
             {
                 float temp = Temperature[1] / 100.0f;
+                if (isCelsius)
+                {
+                    temp = (temp * 1.8f) + 32;
+                }
                 builder.AppendLine(string.Format("{0} {1}", temp.ToString("0.00"), !isCelsius ? "C" : "F"));
             }
             else

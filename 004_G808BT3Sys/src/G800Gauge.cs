@@ -103,7 +103,7 @@ namespace G808BT3Sys
 
                                 SelectedTankPointer = opts >> 4;
                                 SelectedTankPointer = (SelectedTankPointer < 0)?0:SelectedTankPointer;
-                                SelectedTankPointer = (SelectedTankPointer > Channels)?0:SelectedTankPointer;
+                                SelectedTankPointer = (SelectedTankPointer >= Channels)?0:SelectedTankPointer;
 
                                 SerialNumber = buff.GetInt32();
                                 for (int p = 0; p < Channels; p++)

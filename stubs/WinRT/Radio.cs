@@ -86,6 +86,7 @@ namespace WinRTStub
                 }
                 foreach (var p in ps)
                 {
+                    p.Advertising?.Invoke();
                     var adv = new BluetoothLEAdvertisement { LocalName = p.Name };
                     adv.ManufacturerData.Add(new BluetoothLEManufacturerData(p.CompanyId, CryptographicBuffer.CreateFromByteArray(p.ManufacturerData)));
                     foreach (var w in ws)
@@ -130,6 +131,9 @@ namespace WinRTStub
         public Guid NotifyUuid { get; set; } = UartNotify;
 
         public bool Connected { get { lock (sync) return central != null; } }
+
+        /// <summary>Raised before each advertisement, so a peripheral can change its name or data.</summary>
+        public Action? Advertising { get; set; }
 
         /// <summary>Bytes written by the central, in order, on one delivery task per connection.</summary>
         public event Action<byte[]>? Received;
