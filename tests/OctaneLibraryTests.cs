@@ -88,7 +88,7 @@ namespace TransportApp.Tests
         }
 
         [Fact]
-        public async Task Scanner_rows_decode_every_tank_of_the_alternating_advertisements()
+        public async Task Scanner_rows_decode_every_tank_of_the_alternating_advertisements_and_the_bootloader()
         {
             var device = onRadio("G808", 4);
             device.Tanks[0].Level = 40;
@@ -108,6 +108,12 @@ namespace TransportApp.Tests
             Assert.Equal(-10f, row.BLEPacket.Temperature[2]);
             Assert.Equal("NoL", row.BLEPacket.Tank3String);
             Assert.True(row.BLEPacket.IsNotInBootloader);
+
+            device.InBootloader = true;
+            var boot = new UIRecord(await seen(device));
+            Assert.Equal($"FlairBoot SN: {device.Serial}", boot.Description);
+            Assert.Contains("Bootloader", Enumerable.Range(0, 4).Select(boot.BLEPacket.getTankStatusLine));
+            Assert.False(boot.BLEPacket.IsNotInBootloader);
         }
 
         [Fact]

@@ -44,14 +44,15 @@ namespace Devices
         public byte TemperatureEdge { get; set; }
         /// <summary>When false AT+CFG? gets no answer, so a connect fails.</summary>
         public bool AnswersConfiguration { get; set; } = true;
-        public bool InBootloader { get; private set; }
+        public bool InBootloader { get; set; }
         /// <summary>Reset, warning, overflow and temperature pointers of the last AT+STA.</summary>
         public ushort[] LastPointers { get; private set; } = new ushort[4];
         /// <summary>Every override bit received with AT+STA.</summary>
         public int OverrideBits { get; private set; }
         public List<LogRecord> Log { get; } = new();
         public byte[] FlashImage => flash[..imageSize];
-        public string Name => !InBootloader ? $"{Product} {Serial}" : (Product == "G812" ? "G812Boot" : "B" + Product[1..]) + " " + Serial;
+        /// <summary>"G808 123" / "G806 123" / "G812 123"; in the bootloader "G808Boot", "B806", "G812Boot" (as UIRecord names them).</summary>
+        public string Name => (!InBootloader ? Product : Product == "G806" ? "B806" : Product + "Boot") + " " + Serial;
 
         public sealed class Tank
         {
