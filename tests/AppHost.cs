@@ -12,6 +12,7 @@ namespace TransportApp.Tests
     {
         public Host Host { get; private set; } = null!;
         public string PreferencesFile { get; }
+        public AppTheme Theme { get; init; } = AppTheme.Light;
 
         public AppHost(string? preferencesFile = null)
         {
@@ -23,7 +24,7 @@ namespace TransportApp.Tests
             foreach (var f in typeof(AppX).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
                 f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             AppX.DialogOpen = false;
-            Host = await MauiHost.Host.StartAsync(new HostOptions { Platform = platform, Idiom = idiom, PreferencesFile = PreferencesFile });
+            Host = await MauiHost.Host.StartAsync(new HostOptions { Platform = platform, Idiom = idiom, PreferencesFile = PreferencesFile, Theme = Theme });
             Host.AnswerAlert = a => Task.FromResult(true);
             Host.AnswerActionSheet = a => Task.FromResult<string?>(a.Cancel);
             Host.PickFile = o => Task.FromResult<string?>(null);

@@ -23,6 +23,8 @@ namespace MauiHost
         public string Platform { get; set; } = "WinUI";
         /// <summary>DeviceInfo.Idiom, e.g. Desktop, Phone or Tablet.</summary>
         public string Idiom { get; set; } = "Desktop";
+        /// <summary>The system's theme (AppInfo.RequestedTheme).</summary>
+        public AppTheme Theme { get; set; } = AppTheme.Light;
         public string PreferencesFile { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TransportApp.preferences.json");
     }
 

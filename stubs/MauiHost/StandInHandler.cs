@@ -1,7 +1,7 @@
 /*
  * Part of the MAUI platform stand-in: the handler of the application, the window and each page
  * shown. It renders nothing; it carries the MauiContext, so MAUI treats the element as shown on a
- * platform, and it answers the application's Quit.
+ * platform, and it answers the application's Quit (the "Terminate" command).
  */
 namespace MauiHost
 {
@@ -20,7 +20,7 @@ namespace MauiHost
 
         public void Invoke(string command, object? args = null)
         {
-            if (command == "Quit") quit?.Invoke();
+            if (command == "Terminate") quit?.Invoke();
         }
 
         public void DisconnectHandler() { }
