@@ -7,6 +7,17 @@ using System.Net.Sockets;
 
 namespace TransportApp.Tests
 {
+    static class TestSetup
+    {
+        /// <summary>
+        /// The ports' read loops and stopwatches block pool threads while they wait; with the
+        /// pool's default minimum on a two-core machine a new thread takes about half a second to
+        /// come, longer than the timings the tests check.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Init() => ThreadPool.SetMinThreads(32, 32);
+    }
+
     /// <summary>Runs posted callbacks one after another on one thread, as a UI thread does.</summary>
     public sealed class OrderedContext : SynchronizationContext
     {
