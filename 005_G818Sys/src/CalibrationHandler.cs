@@ -16,7 +16,7 @@ namespace G818Sys
             { 0, "0" },
             { 1, "0.0" },
             { 2, "0.00" },
-            { 3, "0.000 " },
+            { 3, "0.000" },
         };
 
         public List<CalibrationPoint> CalibrationPoints { get; set; }

@@ -315,6 +315,7 @@ namespace G818Sys
                         ISerialMP.ByteBuffer bytes = new ISerialMP.ByteBuffer(Convert.FromBase64String(bits[1]));
                         Settings.TemperatureUnits = (TemperatureUnits)bytes[0];
                         Settings.ActiveCalibrationTable = (int)bytes[1];
+                        Settings.LevelAlarms.Clear();
                         Settings.LevelAlarms.Add((int)bytes.GetUInt16(2));
                         Settings.LevelAlarms.Add((int)bytes.GetUInt16(4));
                         Settings.LevelAlarms.Add((int)bytes.GetUInt16(6));

@@ -128,11 +128,11 @@ public class TgpCalibrationFile
 
 
             CalibrationPoints.Clear();
-            VolumePoints.Insert(0, 0f);
-            for (int i = 0; i < VolumePoints.Count; i++)
+            List<float> points = [0f, .. VolumePoints];
+            for (int i = 0; i < points.Count; i++)
             {
-                l.Add(new GridEntry(i, VolumePoints[i].ToString(format), 0.25m));
-                CalibrationPoints.Add(new CalibrationPoint((l[i].Volume.Replace(".", "")), VolumePoints[i]));
+                l.Add(new GridEntry(i, points[i].ToString(format), 0.25m));
+                CalibrationPoints.Add(new CalibrationPoint((l[i].Volume.Replace(".", "")), points[i]));
             }
             return l;
         }
@@ -287,7 +287,7 @@ public class TgpCalibrationFile
         var test = line.ToUpper();
         for (var i = 0; i < itemCount; i++)
         {
-            if (UnitsStr[i].ToUpper().Replace(" ", "").Contains(test.Replace(" ", "")))
+            if (UnitsStr[i].ToUpper().Replace(" ", "").Equals(test.Replace(" ", "")))
             {
                 return (VolumeUnits)i;
             }
