@@ -115,7 +115,7 @@ namespace Devices
                     "AT+GETLOGS=" => getLogs(arg),
                     "AT+CLEARLOG" => clearLog(),
                     "AT+CALHEAD?" => "CALHEAD," + Convert.ToBase64String(header()),
-                    "AT+CALPT?" => readPoints(BinaryPrimitives.ReadInt32LittleEndian(arg), BinaryPrimitives.ReadInt32LittleEndian(arg.AsSpan(4))),
+                    "AT+CALPT?" => readPoints((int)at32(arg, 0), (int)at32(arg, 4)),
                     "AT+CALHEADER=" => startTable(arg),
                     "AT+CALPT=" => writePoints(arg),
                     "AT+CALCOMMIT" => commitTable(),
@@ -212,7 +212,7 @@ namespace Devices
 
         private string getLogs(byte[] b)
         {
-            int n = BinaryPrimitives.ReadInt32LittleEndian(b);
+            int n = (int)at32(b, 0);
             if (n < 1 || n > 4 || b.Length != 4 + 4 * n) return "GETLOGS ERROR";
             var found = Enumerable.Range(0, n).Select(k => at32(b, 4 + 4 * k) - LogAddress)
                 .Where(offset => offset % 64 == 0 && offset / 64 < Log.Count).Select(offset => Log[(int)(offset / 64)]).ToList();
