@@ -15,6 +15,8 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 
 var octane = new OctaneGauge("G808", 4, 123456, 0x1234);
 octane.PutOnRadio();
+var trailerPlex = new TPlexDevice(4711, 0x1234);
+trailerPlex.PutOnRadio();
 
 var host = await Host.StartAsync(options);
 Console.WriteLine($"{host.Window.Title}: {host.Window.Width}x{host.Window.Height}, showing {host.MainPage.GetType().Name}");
