@@ -40,6 +40,18 @@ namespace TransportApp.Tests
         public static T Field<T>(object view, string name) =>
             (T)view.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(view)!;
 
+        /// <summary>Shows and starts the scanner of the selected family as MainPage does (GetScanner, setScannerOnUI, Scan).</summary>
+        public Task<IScanner> Scan() => Ui(() =>
+        {
+            var scanner = (IScanner)call("GetScanner");
+            call("setScannerOnUI", scanner);
+            scanner.Scan();
+            return scanner;
+        });
+
+        private object? call(string method, params object[] args) =>
+            typeof(MainPage).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(MainPage, args);
+
         public static void Click(Button button) => ((IButtonController)button).SendClicked();
 
         /// <summary>Taps a view as a user does: its tap gesture recognizers fire.</summary>

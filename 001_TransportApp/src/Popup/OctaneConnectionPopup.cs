@@ -46,15 +46,16 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 	}
 
 	/// <summary>
-	/// Only the presence of a key decides support, so on a wide screen only "G812W" passes this
-	/// check.
+	/// Only the presence of a key decides support.
 	/// </summary>
 	private static readonly Dictionary<string,string> productStrings = new Dictionary<string,string>()
 	{
 		{ "G812" , "G812 Octane" },
 		{ "G812W", "G812 Octane" },
 		{ "G808" , "G808BT3 TBA" },
+		{ "G808W", "G808BT3 TBA" },
 		{ "G806" , "G806 Vision" },
+		{ "G806W", "G806 Vision" },
 	};
 
 	/// <summary>
@@ -192,14 +193,15 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 							var gauge = new G800Gauge(port, versionString);
 							gauge.LogMessage += Port_LogEvent;
 							success = await gauge.Open();
+							// The gauge posts its log lines to this thread: yielding lets them reach the log before the handler goes.
+							await Task.Yield();
 							gauge.LogMessage -= Port_LogEvent;
-							var ui = createUI(product, gauge) as IGauge;
+							var ui = success ? createUI(product, gauge) as IGauge : null;
                             if (ui != null)
 							{
 								Gauge = ui;
-								await owner.ClosePopupAsync(new OperationResult(true, "Success"));
 							}
-							else
+							else if (success)
 							{
 								writeLogLine("Error instantiating UI object");
 								Gauge = null;
@@ -222,7 +224,7 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 				// shown and the port is closed.
 				if (success)
 				{
-					await owner.ClosePopupAsync(this);
+					await owner.ClosePopupAsync(new OperationResult(true, "Success"));
 				}
 				else
 				{
