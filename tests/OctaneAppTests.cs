@@ -1,4 +1,3 @@
-using Devices;
 using ISerialMP;
 using ISerialMP.Interop;
 using Microsoft.Maui.Controls;
@@ -30,7 +29,7 @@ namespace TransportApp.Tests
             var keypad = await s.Popup<Keypad>();
             await s.App.Ui(() =>
             {
-                foreach (var d in digits + finish[0]) AppHost.Click(AppHost.All(keypad).OfType<Button>().First(b => b.Text == (d == finish[0] ? finish : d.ToString())));
+                foreach (var key in digits.Select(d => d.ToString()).Append(finish)) AppHost.Click(AppHost.All(keypad).OfType<Button>().Single(b => b.Text == key));
             });
             await s.Until(() => s.App.Host.TopPage == s.App.MainPage, "the keypad to close");
         }
@@ -60,7 +59,7 @@ namespace TransportApp.Tests
             await s.App.Ui(() => AppHost.Tap(row812));
             await s.Until(() => shown(row812).SequenceEqual(new[] { $"Octane SN: {g812.Serial}", "BLE", "Horn", "PTO False",
                 "0.000 us_gal (0.00\") 21.50 °C", "40.000 us_gal (20.00\") 21.50 °C" }), "the G812's tanks");
-            Assert.Equal(new[] { false, true }, await s.App.Ui(() => new[] { s.Record(g808)!.IsSelected, s.Record(g812)!.IsSelected }));
+            Assert.Equal(new[] { $"Flair SN: {g808.Serial}", "BLE", "PTO " }, await s.App.Ui(() => shown(row)));
 
             // USB HID: the HID service reports two devices; only the G812 is listed.
             var hid = (NativeHID)AppX.ISerial.HID;
@@ -84,7 +83,7 @@ namespace TransportApp.Tests
         public async Task Connect_logs_its_steps_and_shows_the_live_tanks_of_the_gauge_and_a_tapped_tank_is_selected(bool wide)
         {
             await using var s = await OctaneSession.Scanning(wide);
-            var device = s.Add("G808", 3, d => { d.Tanks[0].Level = 40; d.Tanks[1].Level = 80; });
+            var device = s.Add("G808", 3, d => { d.Tanks[0].Level = 40; d.Tanks[1].Level = 80; d.WarningEdge = 1; });
             await s.Press(device, "Connect");
             var popup = await s.Popup<OctaneConnectionPopup>();
             var view = await s.Connected();
@@ -95,6 +94,8 @@ namespace TransportApp.Tests
             Assert.Contains("Requesting configuration", log);
             Assert.Contains("Got configuration", log);
             await s.Until(() => captions(s).SequenceEqual(new[] { "20.000 us_gal", "40.000 us_gal", "0.000 us_gal" }), "the tank volumes");
+            Assert.Equal(new bool?[] { false, true, false, false, null },
+                await s.App.Ui(() => new[] { "permitLed", "hornLed", "ssLed", "battLed", "ptoLed" }.Select(l => AppHost.Field<LedIndicator>(s.Ui, l).IsActive).ToArray()));
 
             device.Tanks[1].Level = 20;
             await s.Until(() => captions(s)[1] == "10.000 us_gal", "the new volume", 2000);
