@@ -81,5 +81,33 @@ namespace TransportApp.Tests
                 Assert.False(phone.Host.Quitted.IsCompleted);
             }
         }
+
+        [Fact]
+        public async Task Window_stopped_closes_the_gauge_unless_a_file_dialog_is_open_and_resumed_scans_again()
+        {
+            await using var s = await OctaneSession.Start(wide: false);
+            AppX.DialogOpen = true;
+            await s.App.Host.Stopped();
+            await Task.Delay(300);
+            Assert.DoesNotContain("AT+DISC", s.Device.Commands);
+            Assert.True(await s.App.Ui(() => s.View.Port.IsOpen));
+
+            AppX.DialogOpen = false;
+            await s.App.Host.Stopped();
+            await Wait.Until(() => s.Device.Commands.Contains("AT+DISC"), 3000, "AT+DISC");
+            await s.Until(() => !AppHost.Field<Button>(s.App.MainPage, "closeButton").IsVisible, "the gauge to close");
+            Assert.False(await s.App.Ui(() => s.View.Port.IsOpen));
+
+            await s.App.Host.Resumed();
+            await s.Row(s.Device);
+        }
+
+        [Fact]
+        public async Task Window_destroying_on_WinUI_closes_the_gauge()
+        {
+            await using var s = await OctaneSession.Start(wide: true);
+            await s.App.Host.Destroying();
+            await Wait.Until(() => s.Device.Commands.Contains("AT+DISC"), 3000, "AT+DISC");
+        }
     }
 }
