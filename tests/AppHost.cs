@@ -82,12 +82,24 @@ namespace TransportApp.Tests
         public async ValueTask DisposeAsync()
         {
             if (Host == null) return;
+            var panel = await Ui(() => Field<Border>(MainPage, "dynamicPanel"));
+            if (await Ui(() => panel.Content is IGauge gauge && gauge.Port.IsOpen && Do(gauge.Close)))
+            {
+                // The closed gauge hands the panel back to a new scanner: wait for it, so nothing of
+                // this app runs on into the next test.
+                try { await Wait.Until(() => Ui(() => panel.Content is IScanner).Result, 5000); }
+                catch (TimeoutException) { }
+            }
             await Ui(async () =>
             {
-                var panel = Field<Border>(MainPage, "dynamicPanel");
                 if (panel.Content is IScanner scanner) await scanner.Stop();
-                if (panel.Content is IGauge gauge) gauge.Close();
             });
+        }
+
+        private static bool Do(Action a)
+        {
+            a();
+            return true;
         }
     }
 }
