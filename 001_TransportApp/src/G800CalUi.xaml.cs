@@ -189,11 +189,11 @@ public partial class G800CalUi : ContentView
         {
             if (table.ItemsSource is List<CalPointDisplayG800> points)
             {
+                cal.Header.levelMode = (G808Cal.LevelMode)e;
                 writeButton.IsEnabled = false;
                 if (LevelModeToState.ContainsKey(cal.Header.levelMode) && LevelModeToState[cal.Header.levelMode] == barState)
                     writeButton.IsEnabled = true;
 
-                cal.Header.levelMode = (G808Cal.LevelMode)e;
                 for (int i = 0; i < points.Count; i++)
                     points[i].ChangeLevelValue(getLevel(cal.Header.levelMode, i));
 

@@ -4,7 +4,7 @@
  * pair of tanks, in turn) and answers the command lines of shared/PROTOCOL-G808.md from the state
  * it keeps: settings, tanks, one calibration table per tank, log records and flash image. Volumes
  * are looked up in a tank's table at its level. It refuses a wrong save key, a table longer than
- * its level mode allows ("TALL TANK"), slices and sectors whose CRC does not match, and answers
+ * its level mode or the tank's sender bar allows ("TALL TANK"), slices and sectors whose CRC does not match, and answers
  * "ERROR" to what it cannot decode.
  */
 using System.Text;
@@ -64,6 +64,8 @@ namespace Devices
             public ushort Warning { get; set; }
             public ushort Overflow { get; set; }
             public short TemperatureSetpoint { get; set; }
+            /// <summary>Points the installed sender bar reaches; null: as many as the table's level mode allows.</summary>
+            public int? BarLength { get; set; }
             public Table Table { get; set; } = new();
         }
 
@@ -316,7 +318,7 @@ namespace Devices
             var table = pending;
             pending = null;
             if (table == null || index != pendingIndex || pendingFilled != table.Values.Count) return "CAL ERROR";
-            if (table.Values.Count > maxPoints[table.LevelMode]) return "TALL TANK";
+            if (table.Values.Count > (Tanks[index].BarLength ?? maxPoints[table.LevelMode])) return "TALL TANK";
             Tanks[index].Table = table;
             return "CAL OK";
         }
