@@ -4,8 +4,8 @@
  * pair of tanks, in turn) and answers the command lines of shared/PROTOCOL-G808.md from the state
  * it keeps: settings, tanks, one calibration table per tank, log records and flash image. Volumes
  * are looked up in a tank's table at its level. It refuses a wrong save key, a table longer than
- * its level mode or the tank's sender bar allows ("TALL TANK"), slices and sectors whose CRC does not match, and answers
- * "ERROR" to what it cannot decode.
+ * its level mode or the tank's sender bar allows ("TALL TANK"), slices and sectors whose CRC does
+ * not match, and answers "ERROR" to what it cannot decode.
  */
 using System.Text;
 using WinRTStub;
