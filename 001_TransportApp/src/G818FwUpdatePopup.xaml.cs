@@ -131,10 +131,11 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 			switch(e)
 			{
 				case "[TICK]":
-					progress.Progress = (double) currentProgress++ / totalProgress;
+					progress.Progress = (double) ++currentProgress / totalProgress;
 					break;
 
 				case "[END]":
+					result = updater.UpdateSuccessful;
 					if(updater.UpdateSuccessful)
 						await updater.JumpToApp();
 
@@ -243,7 +244,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 		else
 		if(port.Type == IType.UART)							// Contains all local USB Serial connections, which connect over HID
 		{
-            var b = await tryToJumpToBootloaderOverBLE(port);
+            var b = await tryToJumpToBootloaderOverUSB(port);
 
 			return b;
 		}

@@ -7,6 +7,7 @@
  */
 using System.Buffers.Binary;
 using System.Text;
+using System.Text.RegularExpressions;
 using WinRTStub;
 
 namespace Devices
@@ -312,9 +313,15 @@ namespace Devices
                 case 5:
                     return Convert.ToBase64String(u32(crc32(Flash.AsSpan(0, BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(2))))));
                 case 10:
+                    // The application of the flashed image starts (its version text is the one it
+                    // answers with) and, as the device restarts, the radio link drops.
+                    var version = Regex.Match(Encoding.ASCII.GetString(Flash), @"G818_\w+_[\d.]+");
+                    if (version.Success) Version = version.Value;
                     InBootloader = false;
                     advertise();
-                    return "JUMP";
+                    Send(Encoding.ASCII.GetBytes("JUMP\r"));
+                    Peripheral?.Disconnect();
+                    return null;
                 default:
                     return "ERROR";
             }
