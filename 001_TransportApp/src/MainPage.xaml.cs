@@ -346,6 +346,7 @@ public partial class MainPage : ContentPage
                         {
                             Gauge = new TPlexUIWide(popup.Device);    
                         }
+                        Gauge.SaveKey = saveKey;
                         Gauge.ConnectionClosed += Gauge_ConnectionClosed;
                         dynamicPanel.Content = Gauge as ContentView;
                         setConnected(true);
