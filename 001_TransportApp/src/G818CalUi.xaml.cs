@@ -14,7 +14,7 @@ public partial class G818CalUi : ContentView
 		{0, "0"},
 		{1, "0.0"},
 		{2, "0.00"},
-		{3, "0.000 "},
+		{3, "0.000"},
 	};
 	
 	#region File Picking
