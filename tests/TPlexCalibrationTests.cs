@@ -62,7 +62,7 @@ namespace TransportApp.Tests
         public async Task Read_shows_the_devices_table_with_its_units_label_and_offset()
         {
             var t = deviceTable(Enumerable.Range(0, 41).Select(k => k * 2.5f), "0.0");
-            (t.Units, t.DecimalPoint, t.Label, t.TableOffset, t.BarOffset) = (1, 1, "Diesel", 4, 2);
+            (t.Units, t.DecimalPoint, t.Label, t.TableOffset) = (1, 1, "Diesel", 4);
             await using var s = await start(new TPlexDevice(4721, 1) { Calibration = t }, wide: true);
             await read(s, 41);
 
