@@ -47,14 +47,14 @@ namespace TransportApp.Tests
         public async Task Scanner_lists_gauges_with_their_advertised_tanks_expands_a_tapped_row_keeps_HID_G812_only_and_drops_a_gone_gauge()
         {
             await using var s = await OctaneSession.Scanning(false);
-            var g808 = s.Add("G808", 3, d => { d.Tanks[0].Level = 40; d.Tanks[1].BarState = -4; });
+            var g808 = s.Add("G808", 4, d => { d.Tanks[0].Level = 40; d.Tanks[1].BarState = -4; d.Tanks[3].Level = 10; });
             var g812 = s.Add("G812", 2, d => { d.Tanks[1].Level = 80; d.WarningEdge = 2; });
             var row = await s.Row(g808);
             Assert.Equal(new[] { $"Flair SN: {g808.Serial}", "BLE", "PTO " }, await s.App.Ui(() => shown(row)));
 
             await s.App.Ui(() => AppHost.Tap(row));
             await s.Until(() => shown(row).SequenceEqual(new[] { $"Flair SN: {g808.Serial}", "BLE", "PTO ",
-                "20.000 us_gal (10.00\") 21.50 °C", "NoL", "0.000 us_gal (0.00\") 21.50 °C" }), "the G808's tanks");
+                "20.000 us_gal (10.00\") 21.50 °C", "NoL", "0.000 us_gal (0.00\") 21.50 °C", "5.000 us_gal (2.50\") 21.50 °C" }), "the G808's 4 tanks");
             var row812 = await s.Row(g812);
             await s.App.Ui(() => AppHost.Tap(row812));
             await s.Until(() => shown(row812).SequenceEqual(new[] { $"Octane SN: {g812.Serial}", "BLE", "Horn", "PTO False",
