@@ -151,6 +151,41 @@ namespace TransportApp.Tests
             Assert.Equal("PING", (await localDevice.ReadLine(3000)).String);
             await localDevice.Write("PONG\r");
             Assert.Equal("PONG", (await terminal.ReadLine(3000)).String);
+
+            // Close: the terminal closes its link and the device side closes the local port.
+            terminal.Close();
+            await Wait.Until(() => !terminal.IsOpen, 3000, "the terminal to close");
+            await Wait.Until(() => !localDevice.IsOpen, 3000, "the device side's local port to close");
+            device.Close();
+            localDevice.Close();
+        }
+
+        [Fact]
+        public async Task Remote_port_terminal_without_relay_fails_and_device_OpenX_opens_the_local_port_on_request()
+        {
+            var nowhere = new RemotePort.Terminal(new UniversalDeviceRecord(new Socket.DeviceRecord("127.0.0.1", Wait.FreePort(), false, false)));
+            Assert.False((await nowhere.Open().WaitAsync(TimeSpan.FromSeconds(10))).Result);
+
+            using var relay = new Relay.RelayServer(IPAddress.Loopback, 0);
+            relay.Start();
+            var serverRecord = new Socket.DeviceRecord("127.0.0.1", (ushort)relay.Port, false, false);
+            var pipe = "remote-openx-" + Guid.NewGuid().ToString("N");
+            var localDevice = new Pipe.DeviceRecord(pipe, true).MakePort();
+            var deviceOpen = localDevice.Open();
+            var device = new RemotePort.Device(new UniversalDeviceRecord(serverRecord), new UniversalDeviceRecord(new Pipe.DeviceRecord(pipe, false)));
+            var openX = device.OpenX();
+
+            var terminal = serverRecord.MakePort();
+            Assert.True((await terminal.Open()).Result);
+            terminal.Mode = RxMode.Synchronous;
+            Assert.Equal("#@#,SLAVE_CONNECTED", (await terminal.ReadLine("#@#,SLAVE,bridgex\r", 3000)).String);
+            await terminal.Write("#@#,OPEN_PORT\r");
+            Assert.True((await deviceOpen.WaitAsync(TimeSpan.FromSeconds(5))).Result);
+            Assert.True((await openX.WaitAsync(TimeSpan.FromSeconds(5))).Result);
+            var lines = new List<string>();
+            while (!lines.Contains("OPEN_OK") && (await terminal.ReadLine(3000)) is { Result: true } line) lines.Add(line.String);
+            Assert.Contains("OPEN_OK", lines);
+            terminal.Close();
             device.Close();
             localDevice.Close();
         }

@@ -52,7 +52,7 @@ namespace ISerialMP
 							{
 								string text = ans.String;
 								onLogEvent(text);
-								if (text.Equals("OPEN_PORT"))
+								if (text.Equals("#@#,OPEN_PORT"))
 								{
 									ISerial slave = deviceRecord.MakePort;
 									StringBuilder portOpenLog = new();
@@ -279,6 +279,13 @@ namespace ISerialMP
 				remote.DataReceived += Port_DataReceived;
 				
 				OperationResult connectResult = await remote.Open();
+				if (!connectResult.Result)
+				{
+					remote.LogEvent -= Port_LogEvent;
+					remote.ConnectionChanged -= Port_ConnectionChanged;
+					remote.DataReceived -= Port_DataReceived;
+					return connectResult;
+				}
 				string cmd = "#@#,SLAVE,bridgex\r";
 				await remote.Write(cmd);
 
@@ -290,6 +297,13 @@ namespace ISerialMP
 					readStream(stream);
 				}
 				return result;
+			}
+
+			public override void Close()
+			{
+				remote?.Write("#@#,CLOSE_PORT\r").Wait();
+				remote?.Close();
+				base.Close();
 			}
 
 			private void Port_DataReceived(object? sender, ByteBuffer e)
