@@ -5,8 +5,9 @@ using Microsoft.Maui.Controls;
 namespace TransportApp.Tests
 {
     /// <summary>
-    /// Starts the app through the host stand-in, as a fresh process would: AppX's write-once
-    /// statics are cleared first. Dispose stops what the app left running.
+    /// Starts the app through the host stand-in, as a fresh process would (AppX's write-once
+    /// statics are cleared first), until MainPage shows its scanner. Dispose stops what the app
+    /// left running.
     /// </summary>
     public sealed class AppHost : IAsyncDisposable
     {
@@ -28,6 +29,8 @@ namespace TransportApp.Tests
             Host.AnswerAlert = a => Task.FromResult(true);
             Host.AnswerActionSheet = a => Task.FromResult<string?>(a.Cancel);
             Host.PickFile = o => Task.FromResult<string?>(null);
+            // MainPage's Loaded handler shows the scanner of the default family.
+            await Wait.Until(() => Ui(() => Field<Border>(MainPage, "dynamicPanel").Content is IScanner).Result, 5000, "the scanner");
             return this;
         }
 
@@ -40,18 +43,6 @@ namespace TransportApp.Tests
         /// <summary>A named element of a XAML view (its x:Name field).</summary>
         public static T Field<T>(object view, string name) =>
             (T)view.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(view)!;
-
-        /// <summary>Shows and starts the scanner of the selected family as MainPage does (GetScanner, setScannerOnUI, Scan).</summary>
-        public Task<IScanner> Scan() => Ui(() =>
-        {
-            var scanner = (IScanner)call("GetScanner");
-            call("setScannerOnUI", scanner);
-            scanner.Scan();
-            return scanner;
-        });
-
-        private object? call(string method, params object[] args) =>
-            typeof(MainPage).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(MainPage, args);
 
         public static void Click(Button button) => ((IButtonController)button).SendClicked();
 

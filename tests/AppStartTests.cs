@@ -1,3 +1,5 @@
+using Devices;
+using G808BT3Sys;
 using ISerialMP;
 using Microsoft.Maui.Controls;
 
@@ -9,8 +11,10 @@ namespace TransportApp.Tests
         [InlineData("WinUI", "Desktop", true)]
         [InlineData("Android", "Phone", false)]
         [InlineData("Android", "Tablet", true)]
-        public async Task The_app_starts_with_a_fixed_window_in_the_layout_of_its_platform(string platform, string idiom, bool wide)
+        public async Task The_app_starts_with_a_fixed_window_in_the_layout_of_its_platform_and_the_Octane_scanner_listing_a_gauge(string platform, string idiom, bool wide)
         {
+            using var gauge = new OctaneGauge("G808", 2, Random.Shared.Next(500000, 600000), 0x1234);
+            gauge.PutOnRadio();
             await using var app = await new AppHost().Start(platform, idiom);
             var window = app.Host.Window;
             Assert.Equal("SeeLeveL Command", window.Title);
@@ -22,6 +26,13 @@ namespace TransportApp.Tests
             Assert.Same(AppX.UIContext, ISerial.UIContext);
             Assert.IsType<ISerialMP.Interop.NativeService>(AppX.ISerial);
             Assert.True(await app.Ui(() => AppX.UIContext == SynchronizationContext.Current));
+
+            // MainPage's Loaded handler (past the permission check) shows the Octane scanner, scanning.
+            var scanner = await app.Ui(() => AppHost.Field<Border>(app.MainPage, "dynamicPanel").Content);
+            Assert.IsType<OctaneScanner>(scanner);
+            Assert.True(AppX.ISerial.BLE.ScannerRunning);
+            await Wait.Until(() => app.Ui(() => ((IEnumerable<UIRecord>)AppHost.Field<CollectionView>(scanner, "devicesView").ItemsSource)
+                .Any(r => r.DeviceRecord.Description.StartsWith(gauge.Name + " "))).Result, 5000, "the gauge listed");
         }
 
         [Fact]

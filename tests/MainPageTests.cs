@@ -10,7 +10,6 @@ namespace TransportApp.Tests
         public async Task Help_menu_switches_the_family_and_its_scanner()
         {
             await using var app = await new AppHost().Start("Android", "Phone");
-            await app.Host.Resumed();
             var octane = await app.Ui(() => Panel<OctaneScanner>(app));
             Assert.True(AppX.ISerial.BLE.ScannerRunning);
 

@@ -160,14 +160,14 @@ namespace TransportApp.Tests
         }
 
         [Fact]
-        public async Task Open_shows_a_cal2_file_as_Save_writes_it_and_refuses_a_file_that_is_not_a_calibration()
+        public async Task Open_shows_a_cal2_file_as_Save_writes_it_and_refuses_a_file_that_is_not_a_calibration_and_Save_is_refused_on_this_platform()
         {
             await using var s = await start(d => { });
             var cal = new Calibration { Header = new Calibration.CHeader { units = VolumeUnits.m3, decPoint = 2, length = 5, tableOffset = 2, levelMode = LevelMode.Sixth, maxVolume = 4, label = "From file" } };
             for (int i = 0; i < 5; i++) cal.Points.Add(new Calibration.Point { Value = i, Display = $"{i}00".PadLeft(4) });
             var folder = Directory.CreateTempSubdirectory().FullName;
             string file(string name, string text) { var p = Path.Combine(folder, name); File.WriteAllText(p, text); return p; }
-            // Save's serialisation (Save itself waits on Permissions.CheckStatusAsync, which cannot answer here).
+            // Save's serialisation (Save itself answers that this platform may not save files).
             var saved = file("tank.cal2", JsonSerializer.Serialize(cal, new JsonSerializerOptions { WriteIndented = true }));
 
             s.App.Host.PickFile = o => Task.FromResult<string?>(saved);
@@ -181,6 +181,7 @@ namespace TransportApp.Tests
             s.App.Host.PickFile = o => Task.FromResult<string?>(file("log.cal2", "0,1,2"));
             Assert.Equal("Exception", (await press(s, "openButton")).Item1);
             Assert.Equal(5, (await s.App.Ui(() => rows(s))).Count);
+            Assert.Equal(("Error", "No permission to save files"), await press(s, "saveButton"));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Devices;
 using ISerialMP;
 using ISerialMP.Interop;
@@ -85,8 +84,8 @@ namespace TransportApp.Tests
             var link = Path.Combine(Path.GetDirectoryName(pty.AppPath)!, $"usb-G812_{g812.Serial}-if00");
             File.CreateSymbolicLink(link, pty.AppPath);
             var record = new NativeSerial.DeviceRecord(new SerialPort.DeviceRecord(link), DevicePresence.New);
-            await s.App.Ui(() => typeof(OctaneScanner).GetMethod("OnDeviceSelectedToUpdate", BindingFlags.Instance | BindingFlags.NonPublic)!
-                .Invoke(s.Panel, new object[] { record }));
+            // A branch a user cannot reach here (the scanner lists no serial ports): the popup opened as MainPage opens it.
+            await s.App.Ui(() => { _ = new G808FwUpdatePopup(record).Open(); });
             var popup = await s.Popup<G808FwUpdatePopup>();
             Assert.Equal(record.Description + " : UART", await s.App.Ui(() => field<Label>(popup, "deviceInfo").Text));
 

@@ -82,7 +82,7 @@ namespace TransportApp.Tests
         }
 
         [Fact]
-        public async Task Read_stops_at_what_the_gauge_holds_and_an_empty_log_lists_nothing_and_Save_says_so()
+        public async Task Read_stops_at_what_the_gauge_holds_and_an_empty_log_lists_nothing_and_Save_says_so_then_this_platform_refuses_it()
         {
             await using var s = await OctaneSession.Start(true, "G808", 2);
             var log = await logView(s);
@@ -98,6 +98,8 @@ namespace TransportApp.Tests
             Assert.Equal(s.Device.Log.AsEnumerable().Reverse().Select(r => r.Time), entries.Select(e => e.Timestamp));
             Assert.Equal(5, requests(s.Device).Single().Length);
             Assert.Equal(1.0, await s.App.Ui(() => progress(log)));
+            await s.App.Ui(() => AppHost.Click(AppHost.Field<Button>(log, "saveButton")));
+            await Wait.Until(() => s.App.Host.Alerts.Last().Message == "Platform not supported", 3000, "the platform's refusal");
         }
 
         [Theory]

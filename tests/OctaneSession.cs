@@ -25,12 +25,11 @@ namespace TransportApp.Tests
         /// <summary>The G808Ui with the tanks and settings (in the wide view, its main panel).</summary>
         public G808Ui Ui => View as G808Ui ?? AppHost.Field<G808Ui>(View, "mainUI");
 
-        /// <summary>Starts the app (wide: WinUI desktop, narrow: Android phone) and its Octane scanner.</summary>
+        /// <summary>Starts the app (wide: WinUI desktop, narrow: Android phone), which shows its Octane scanner.</summary>
         public static async Task<OctaneSession> Scanning(bool wide)
         {
             var session = new OctaneSession();
             session.App = await new AppHost().Start(wide ? "WinUI" : "Android", wide ? "Desktop" : "Phone");
-            await session.App.Scan();
             return session;
         }
 

@@ -152,7 +152,7 @@ namespace TransportApp.Tests
         }
 
         [Fact]
-        public async Task Open_shows_an_ncal_and_a_tgp_file_and_an_invalid_file_gives_the_codes_alert()
+        public async Task Open_shows_an_ncal_and_a_tgp_file_and_an_invalid_file_gives_the_codes_alert_and_Save_is_refused_on_this_platform()
         {
             await using var s = await start(new TPlexDevice(4727, 0));
             var folder = Directory.CreateTempSubdirectory().FullName;
@@ -175,7 +175,7 @@ namespace TransportApp.Tests
                 pick(path);
                 return press(s, "openButton");
             }
-            // Save's serialisation (Save itself waits on Permissions.CheckStatusAsync, which cannot answer here).
+            // Save's serialisation (Save itself answers that this platform may not save files).
             var cal = new CalibrationFile(new List<float> { 0, 20, 40, 60, 80 }) { Label = "From file", Units = VolumeUnits.Gal, TableOffset = 3 };
             var ncal = file("tank.ncal", JsonSerializer.Serialize(cal, new JsonSerializerOptions { WriteIndented = true }));
 
@@ -195,6 +195,7 @@ namespace TransportApp.Tests
             Assert.Equal(("Error", "Calibration de-serialization failed"), await refused(file("empty.ncal", JsonSerializer.Serialize(new CalibrationFile()))));
             Assert.Equal(("Error", "Not a calibration file"), await refused(file("tank.csv", "0", "1")));
             Assert.Equal(3, (await table(s)).Rows.Count);
+            Assert.Equal(("Error", "No permission to save files"), await press(s, "saveButton"));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using CommunityToolkit.Maui.Services;
 using Devices;
 using Microsoft.Maui.Controls;
@@ -7,8 +6,7 @@ namespace TransportApp.Tests
 {
     /// <summary>
     /// The app with a simulated TrailerPlex, driven as a user drives it: the TrailerPlex scanner
-    /// (narrow: the window resumes and the ? menu switches the family; wide, where nothing starts a
-    /// scanner, MainPage's own switchFamily), the device's row, its Connect button and the popup.
+    /// (the ? menu switches the family), the device's row, its Connect button and the popup.
     /// <c>await using var s = await TPlexSession.Connected(wide);</c> then s.Ui, s.Device.
     /// </summary>
     public sealed class TPlexSession : IAsyncDisposable
@@ -47,17 +45,8 @@ namespace TransportApp.Tests
         {
             App = await new AppHost().Start(wide ? "WinUI" : "Android", wide ? "Desktop" : "Phone");
             Device.PutOnRadio();
-            if (wide)
-            {
-                var switchFamily = typeof(MainPage).GetMethod("switchFamily", BindingFlags.Instance | BindingFlags.NonPublic)!;
-                await App.Ui(() => switchFamily.Invoke(App.MainPage, new object[] { "TrailerPlex" }));
-            }
-            else
-            {
-                await App.Host.Resumed();
-                App.Host.AnswerActionSheet = a => Task.FromResult<string?>("TrailerPlex");
-                await App.Ui(() => AppHost.Click(AppHost.Field<Button>(App.MainPage, "helpButton")));
-            }
+            App.Host.AnswerActionSheet = a => Task.FromResult<string?>("TrailerPlex");
+            await App.Ui(() => AppHost.Click(AppHost.Field<Button>(App.MainPage, "helpButton")));
             await Wait.Until(() => Panel is TPlexScanner, 5000, "the TrailerPlex scanner");
             return this;
         }
