@@ -134,11 +134,12 @@ namespace TransportApp.Tests
             using var relay = new Relay.RelayServer(IPAddress.Loopback, 0);
             relay.Start();
             var serverRecord = new UniversalDeviceRecord(new Socket.DeviceRecord("127.0.0.1", (ushort)relay.Port, false, false));
-            var pipe = "remote-test-" + Guid.NewGuid().ToString("N");
-            var localDevice = new Pipe.DeviceRecord(pipe, true).MakePort();
+            // The local device is a TCP link: its port logs while it opens, and the log lines reach the terminal.
+            var localPort = Wait.FreePort();
+            var localDevice = new Socket.DeviceRecord("127.0.0.1", localPort, true, false).MakePort();
             var deviceOpen = localDevice.Open();
 
-            var device = new RemotePort.Device(serverRecord, new UniversalDeviceRecord(new Pipe.DeviceRecord(pipe, false)));
+            var device = new RemotePort.Device(serverRecord, new UniversalDeviceRecord(new Socket.DeviceRecord("127.0.0.1", localPort, false, false)));
             Assert.True((await device.Open()).Result);
             var terminal = new RemotePort.Terminal(serverRecord);
             var opened = await terminal.Open().WaitAsync(TimeSpan.FromSeconds(10));
@@ -165,6 +166,15 @@ namespace TransportApp.Tests
         {
             var nowhere = new RemotePort.Terminal(new UniversalDeviceRecord(new Socket.DeviceRecord("127.0.0.1", Wait.FreePort(), false, false)));
             Assert.False((await nowhere.Open().WaitAsync(TimeSpan.FromSeconds(10))).Result);
+            var dropPort = Wait.FreePort();
+            var dropping = new Socket.DeviceRecord("127.0.0.1", dropPort, true, false).MakePort();
+            var droppingOpen = dropping.Open();
+            await Task.Delay(100);
+            var dropped = new RemotePort.Terminal(new UniversalDeviceRecord(new Socket.DeviceRecord("127.0.0.1", dropPort, false, false)));
+            var droppedOpen = dropped.Open();
+            Assert.True((await droppingOpen).Result);
+            dropping.Close();
+            Assert.False((await droppedOpen.WaitAsync(TimeSpan.FromSeconds(10))).Result);
 
             using var relay = new Relay.RelayServer(IPAddress.Loopback, 0);
             relay.Start();
@@ -201,6 +211,14 @@ namespace TransportApp.Tests
             await assertLinesBothWays(portA, portB);
             portA.Close();
             portB.Close();
+
+            // A port config's framing is applied to the port (a pseudo-terminal keeps only the stop bits).
+            var record = new SerialPort.DeviceRecord(pty.AppPath) { SpecialObject = new SerialPortConfig { StopBits = StopBits.Two } };
+            var framed = record.MakePort();
+            Assert.True((await framed.Open()).Result);
+            var stty = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("stty", new[] { "-F", pty.AppPath, "-a" }) { RedirectStandardOutput = true })!;
+            Assert.Contains("cstopb", (await stty.StandardOutput.ReadToEndAsync()).Split(' ', '\n'));
+            framed.Close();
         }
 
         [Fact]
@@ -228,6 +246,7 @@ namespace TransportApp.Tests
                 Assert.Equal(DevicePresence.New, first.DeviceEvent);
                 Assert.Equal(new byte[] { 1, 2, 3 }, first.ManufacturerData);
                 Assert.Equal(DevicePresence.Updated, events.ElementAt(1).DeviceEvent);
+                Assert.Single(events.Take(2).Distinct()); // two records of one device are one key
                 Assert.StartsWith(name, first.Description);
                 Assert.Equal(0, hidEvents); // no HID device on these machines
 

@@ -277,7 +277,7 @@ namespace ISerialMP
                 size = length;
             }
             var src = this.ToArray();
-            temp = new byte[length];
+            temp = new byte[size];
             System.Buffer.BlockCopy(src, start, temp, 0, size);
             return temp;
         }

@@ -22,7 +22,7 @@ namespace ISerialMP
             req.CertificateExtensions.Add(
                 new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, false));
 
-            var cert = req.CreateSelfSigned(
+            using var cert = req.CreateSelfSigned(
                 DateTimeOffset.Now,
                 DateTimeOffset.Now.AddYears(1));
 

@@ -56,12 +56,12 @@ namespace ISerialMP
                 bool locked_running = false;
                 do
                 {
+                    Thread.Sleep(10);
                     lock (sw_lock)
                     {
                         time = sw.ElapsedMilliseconds;
                         locked_running= sw.IsRunning;
                     }
-                    Thread.Sleep(10);
                 } while (time < Timeout & locked_running);
 
                 //we exited because sw was reset or the timeout occurred

@@ -112,16 +112,19 @@ namespace ISerialMP
             }
             public void Stop()
             {
-                Devices.Clear();
+                lock (Devices) Devices.Clear();
                 Scanning = false;
                 return;
             }
+            private object? scanRun;
             protected void scan(int duration)
             {
                 List<DeviceRecord> toDelete = new List<DeviceRecord>();
                 if (!Scanning)
                 {
                     Scanning = true;
+                    // A loop still running from before a Stop ends when it sees a newer run
+                    object run = scanRun = new object();
                     Task.Run(delegate
                     {
                         Stopwatch sw = new Stopwatch();
@@ -129,8 +132,9 @@ namespace ISerialMP
                         {
                             sw.Start();
                         }
-                        while (Scanning && sw.ElapsedMilliseconds <= duration)
+                        while (Scanning && run == scanRun && sw.ElapsedMilliseconds <= duration)
                         {
+							lock (Devices)
 							foreach (VidPidPair pair in Filter)
 							{
 								foreach (DeviceRecord device in HIDPort.GetHidDevices(pair.VID, pair.PID))
@@ -147,6 +151,7 @@ namespace ISerialMP
 								}
 							}
                             toDelete.Clear();
+							lock (Devices)
 							foreach (DeviceRecord device in Devices)
                             {
                                 if (DateTime.UtcNow - device.TimeStamp > new TimeSpan(0,0,0,1,5))
@@ -157,6 +162,7 @@ namespace ISerialMP
                             }
                             if (toDelete.Count > 0)
                             {
+                                lock (Devices)
                                 foreach (DeviceRecord device in toDelete)
                                 {
                                     Devices.Remove(device);                                    
@@ -165,7 +171,7 @@ namespace ISerialMP
 							
 							Thread.Sleep(750);
 						}
-                        Scanning = false;
+                        if (run == scanRun) Scanning = false;
                     });
                 }
             }
@@ -176,6 +182,7 @@ namespace ISerialMP
         protected HidDevice? device { get; set; }
         public override IType Type { get; protected set; } = IType.HID;
         protected ConcurrentQueue<byte[]> txQueue = new ConcurrentQueue<byte[]>();
+        private bool txBusy;
         private readonly int reportSize = 62;
 
         public HIDPort(DeviceRecord devInfo) : base()
@@ -250,8 +257,17 @@ namespace ISerialMP
 
         public override async Task Write(byte[] data)
         {
-			if (txQueue.Count == 0)
+			bool send;
+			lock (txQueue)
 			{
+				// A write already sending takes the data from the queue when it has sent its own
+				send = !txBusy;
+				if (send) txBusy = true; else txQueue.Enqueue(data);
+			}
+			if (send)
+			{
+				try
+				{
 				await Task.Run(async () =>
 				{
                     ByteBuffer bbuf = new ByteBuffer(data);
@@ -261,21 +277,27 @@ namespace ISerialMP
                         bbuf.RemoveRange(0, lbuf.Count);
                         lbuf.InsertRange(0, [1, 0, (byte)lbuf.Count]);
                         await BaseStream.WriteAsync(lbuf.ToArray(), 0, lbuf.Count);
-                        if (bbuf.Count == 0 && txQueue.Count > 0)
+                        if (bbuf.Count == 0)
                         {
                             byte[] next = Array.Empty<byte>();
-                            if (txQueue.TryDequeue(out next))
+                            lock (txQueue)
                             {
-                                bbuf = new ByteBuffer(next);
+                                if (txQueue.TryDequeue(out next))
+                                {
+                                    bbuf = new ByteBuffer(next);
+                                }
+                                else txBusy = false;
                             }
                         }
 					} while (bbuf.Count > 0);
 				});
+				}
+				catch
+				{
+					lock (txQueue) txBusy = false;
+					throw;
+				}
 			}
-            else
-			{
-				txQueue.Enqueue(data);
-			}                
         }
 		protected override string getPortDescription()
 		{

@@ -55,10 +55,9 @@ namespace ISerialMP
             // stopwatch is simply stopped.
             if (Mode == RxMode.Event_Timeout)
             {
-                // The copy is taken before Clear, so the packet handed to listeners is not
-                // affected by later receives.
-                var tempsrc = new ByteBuffer(buffer.ToArray());
-                buffer.Clear();
+                // The bytes are taken out in one step, so the packet handed to listeners is not
+                // affected by later receives and none received meanwhile is lost.
+                var tempsrc = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
                 OnDataReceived(tempsrc);
             }
             else
@@ -303,8 +302,7 @@ namespace ISerialMP
                     }
                 });
                 //at the end we collect what we have
-                var temp = new ByteBuffer(buffer.ToArray());
-                buffer.Clear();
+                var temp = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
                 return temp;
             }
 
@@ -364,8 +362,7 @@ namespace ISerialMP
         public ByteBuffer ReadAll()
         {
             // Returns and clears everything buffered, whatever the mode.
-            var r = new ByteBuffer(buffer.ToArray());
-            buffer.Clear();
+            var r = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
             return r;
         }
     }

@@ -1,8 +1,8 @@
 /*
  * Presents a port as a blocking Stream. The constructor switches the port to Event_Timeout framing
  * with a 50 ms gap, and each resulting packet is appended to a local buffer that Read drains from
- * the front. Write forwards bytes to the port. Close and Flush do nothing, so the port's lifetime
- * stays with its owner.
+ * the front. Write forwards bytes to the port. Close only stops the buffering and Flush does
+ * nothing, so the port's lifetime stays with its owner.
  */
 using System;
 using System.Collections.Generic;
@@ -44,6 +44,7 @@ namespace ISerialMP
 
         public override void Close()
         {
+            port.DataReceived -= Port_DataReceived;
         }
         public override long Position { get => throw new System.NotImplementedException(); set => throw new System.NotImplementedException(); }
 
@@ -89,16 +90,16 @@ namespace ISerialMP
             throw new NotImplementedException();
         }
 
-        public override async void Write(byte[] buffer, int offset, int count)
+        public override void Write(byte[] buffer, int offset, int count)
         {
             if (CanWrite)
             {
                 int len = buffer.Length - offset;
-                // Sends only when offset plus count fits in the array. As an async void method, it
-                // returns before the port write finishes.
+                // Sends only when offset plus count fits in the array, and returns once the port
+                // write has finished.
                 if (len > 0 && len >= count)
                 {
-                    await port.Write(buffer.Skip(offset).Take(count).ToArray());
+                    port.Write(buffer.Skip(offset).Take(count).ToArray()).GetAwaiter().GetResult();
                 }
             }
         }

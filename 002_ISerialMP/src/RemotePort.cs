@@ -26,6 +26,7 @@ namespace ISerialMP
 			public override void Close()
 			{
 				server?.Close();
+				device?.Close();
 			}
 
 			public async Task<OperationResult> OpenX()
@@ -54,7 +55,7 @@ namespace ISerialMP
 								onLogEvent(text);
 								if (text.Equals("#@#,OPEN_PORT"))
 								{
-									ISerial slave = deviceRecord.MakePort;
+									ISerial slave = device = deviceRecord.MakePort;
 									StringBuilder portOpenLog = new();
 									portOpenLog.AppendLine("First PortOpen Log Line");
 									EventHandler<string> slaveLogHandler = delegate (object? sender, string message)
@@ -145,6 +146,12 @@ namespace ISerialMP
 			{
 				if (server != null)
 				{
+					if (device != null)
+					{
+						device.ConnectionChanged -= Device_ConnectionChanged;
+						device.DataReceived -= Device_DataReceived;
+						device.Close();
+					}
 					device = deviceRecord.MakePort;
 					StringBuilder portOpenLog = new StringBuilder();
 					portOpenLog.AppendLine("First PortOpen Log Line");
@@ -246,7 +253,7 @@ namespace ISerialMP
 			private void Device_LogEvent(object? sender, string e)
 			{
 				onLogEvent(e);
-				server?.Write(e);
+				server?.Write(e + "\r");
 			}
 
 			private void Server_LogEvent(object? sender, string e)
@@ -295,6 +302,10 @@ namespace ISerialMP
 					remote.DataReceived -= Port_DataReceived;
 					ISerialStream stream = new ISerialStream(remote);
 					readStream(stream);
+				}
+				else
+				{
+					remote.Close();
 				}
 				return result;
 			}
@@ -345,6 +356,7 @@ namespace ISerialMP
 					onLogEvent(e.String);
 					if (!e.Result)
 					{
+						openTaskCompletionSource.TrySetResult(e);
 						newDevice.LogEvent -= Port_LogEvent;
 						newDevice.ConnectionChanged -= Port_ConnectionChanged;
 						newDevice.DataReceived -= Port_DataReceived;

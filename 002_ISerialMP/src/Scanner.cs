@@ -166,13 +166,11 @@ namespace ISerialMP
                     return;
                 }
 
+                lock (advLock)
                 if (!Advertisements.Contains(dr))
                 {
-                    lock (advLock)
-                    {
-                        Advertisements.Add(dr);
-                        OnBroadcastEvent(new BroadcastBundle(dr, DevicePresence.New));
-                    }
+                    Advertisements.Add(dr);
+                    OnBroadcastEvent(new BroadcastBundle(dr, DevicePresence.New));
                 }
                 else
                 {

@@ -81,7 +81,7 @@ namespace ISerialMP
 			}
 			public void Stop()
 			{
-				Devices.Clear();
+				lock (Devices) Devices.Clear();
 				Scanning = false;
 				return;
 			}
@@ -90,11 +90,14 @@ namespace ISerialMP
 				return GetPortNames;
 			}
 
+			private object? scanRun;
 			protected void scan(int duration)
 			{
 				if (!Scanning)
 				{
 					Scanning = true;
+					// A loop still running from before a Stop ends when it sees a newer run
+					object run = scanRun = new object();
 					Task.Run(delegate
 
 					{
@@ -103,9 +106,10 @@ namespace ISerialMP
 						{
 							sw.Start();
 						}
-						while (Scanning && sw.ElapsedMilliseconds <= duration)
+						while (Scanning && run == scanRun && sw.ElapsedMilliseconds <= duration)
 						{
 							if (IsEnabled)
+							lock (Devices)
 							{
 								foreach (var port in GetSerialPorts())
 								{
@@ -124,14 +128,14 @@ namespace ISerialMP
 								{
 									if (DateTime.UtcNow - device.TimeStamp > new TimeSpan(0, 0, 0, 1, 5))
 									{
-										UIContext.Post(delegate { Devices.Remove(device); OnSerialPortAttached(device, false); }, null);
+										UIContext.Post(delegate { lock (Devices) Devices.Remove(device); OnSerialPortAttached(device, false); }, null);
 									}
 								}
 
 							}
 							Thread.Sleep(750);
 						}
-						Scanning = false;
+						if (run == scanRun) Scanning = false;
 					});
 				}
 			}
@@ -192,6 +196,12 @@ namespace ISerialMP
 					DevInfo.RTSEn = config.RTSEn;                    
 				}
 				System.IO.Ports.SerialPort newDevice = new System.IO.Ports.SerialPort(Name, (int)BaudRate);
+				if (DevInfo.SpecialObject is SerialPortConfig framing)
+				{
+					newDevice.Parity = (System.IO.Ports.Parity)framing.Parity;
+					newDevice.DataBits = framing.DataBits;
+					newDevice.StopBits = (System.IO.Ports.StopBits)framing.StopBits;
+				}
 				await Task.Run(() =>
 				{
 					try

@@ -67,6 +67,7 @@ namespace ISerialMP
                 catch (Exception ex)
                 {
                     onLogEvent(ex.Message);
+                    _socket?.Close();
                     answer = new OperationResult(false, ex.Message);
                 }
                 OnConnectionChanged(answer);
@@ -169,6 +170,7 @@ namespace ISerialMP
                 }
                 catch (Exception ex)
                 {
+                    _socket?.Close();
                     answer = new OperationResult(false, ex.Message);
                 }
 
@@ -235,6 +237,7 @@ namespace ISerialMP
                 catch (Exception ex)
                 {
                     onLogEvent(ex.Message);
+                    _socket?.Close();
                     answer = new OperationResult(false, ex.Message);
                 }
                 OnConnectionChanged(answer);

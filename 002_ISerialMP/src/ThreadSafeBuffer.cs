@@ -118,7 +118,7 @@ namespace ISerialMP
             {
                 r = list[index];
             }
-            catch (Exception ex) { }
+            catch (Exception ex) when (ex is not ArgumentOutOfRangeException) { }
             finally { lockBuffer.Release(); }
             return r;
         }
@@ -136,7 +136,7 @@ namespace ISerialMP
                 {
                     list[index] = value;
                 }
-                catch (Exception ex) { }
+                catch (Exception ex) when (ex is not ArgumentOutOfRangeException) { }
                 finally { lockBuffer.Release(); }
             }
         }

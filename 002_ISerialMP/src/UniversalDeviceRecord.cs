@@ -51,7 +51,7 @@ namespace ISerialMP
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return NativeRecord.GetHashCode();
         }
     }
 }

@@ -27,8 +27,10 @@ namespace ISerialMP.Platforms.Windows.Interop
                 //Not running
                 scanner.BroadcastEvent += Scanner_BroadcastEvent;
                 scanner.ScanFinished += Scanner_ScanFinished;
-                scanner.Scan();
-                return true;
+                if (scanner.Scan()) return true;
+                scanner.BroadcastEvent -= Scanner_BroadcastEvent;
+                scanner.ScanFinished -= Scanner_ScanFinished;
+                return false;
             } //Else already running
             return false;
         }
