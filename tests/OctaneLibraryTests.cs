@@ -213,6 +213,25 @@ namespace TransportApp.Tests
         }
 
         [Fact]
+        public async Task Calibration_read_and_write_end_in_an_error_when_the_gauge_goes_quiet_and_a_late_status_is_no_answer()
+        {
+            var device = onRadio("G808", 2);
+            var gauge = await open(device);
+            gauge.SaveKey = 0x1234;
+            device.SilentTo = "AT+CALPT?";
+            var read = gauge.ReadCalibrationTable(1, report);
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(15000)));
+            Assert.Equal("Incomplete table, expected 101 entries, received 0", messages.Single());
+
+            await Wait.Until(() => device.Commands.Any(c => c.StartsWith("AT+STA")), 3000, "the status poll");
+            (device.SilentTo, device.LateStatus) = ("AT+CALPT=", 1500);
+            await gauge.WriteCalibration(1, table(120, LevelMode.Quarter, 0.25f), report);
+            Assert.Equal("No CALPT Ack, Aborted", messages.Last());
+            Assert.DoesNotContain(device.Commands, c => c.StartsWith("AT+CALWR"));
+            await gauge.Close();
+        }
+
+        [Fact]
         public async Task Calibration_longer_than_its_level_mode_is_trimmed_or_refused_as_tall_tank()
         {
             var device = onRadio("G808", 1);

@@ -318,6 +318,7 @@ namespace G808BT3Sys
                                     else
                                     {
                                         s = "No response";
+                                        break;
                                     }
 
                                 }
@@ -589,7 +590,14 @@ namespace G808BT3Sys
                     if (ans.Result == false)
                     {
                         OperationResult ans2;
-                        ans = ans2 = await port.ReadLine(timeout);
+                        try
+                        {
+                            ans2 = await port.ReadLine(timeout);
+                        }
+                        catch
+                        {
+                            ans2 = new(false, "catch");
+                        }
                         if (ans2.Result)
                         {
                             // We have received a repsonse of data that was NOT expected
@@ -605,6 +613,11 @@ namespace G808BT3Sys
                                         onRTUpdateReceived(new RTPacketV1(b, Channels));
                                     }
                                 }
+                            }
+                            else
+                            {
+                                // a late reply to this command; a status line is no answer to it
+                                ans = ans2;
                             }
                         }
                     }

@@ -45,6 +45,11 @@ namespace Devices
         /// <summary>When false AT+CFG? gets no answer, so a connect fails.</summary>
         public bool AnswersConfiguration { get; set; } = true;
         public bool InBootloader { get; set; }
+        /// <summary>Commands starting with this get no answer (a gauge gone quiet).</summary>
+        public string? SilentTo { get; set; }
+        /// <summary>When set, each command left unanswered is followed this many ms later by the last status line (a late reply to the status poll).</summary>
+        public int? LateStatus { get; set; }
+        private string? lastStatus;
         /// <summary>Reset, warning, overflow and temperature pointers of the last AT+STA.</summary>
         public ushort[] LastPointers { get; private set; } = new ushort[4];
         /// <summary>Every override bit received with AT+STA.</summary>
@@ -184,6 +189,11 @@ namespace Devices
             {
                 if (line == "AT+VERSTR?") return "VERSTR," + (InBootloader ? (Product == "G812" ? "G812" : "G808") + "Boot_1.0" : Product + "_1.0.0");
                 if (line == "AT+DISC") return "DISC OK";
+                if (SilentTo != null && line.StartsWith(SilentTo))
+                {
+                    if (LateStatus is int ms && lastStatus is string late) _ = Task.Delay(ms).ContinueWith(_ => Send(Encoding.ASCII.GetBytes(late + "\r")));
+                    return null;
+                }
                 return InBootloader ? boot(line) : app(line);
             }
             catch (Exception e) when (e is FormatException or EndOfStreamException or ArgumentException or IndexOutOfRangeException)
@@ -196,7 +206,7 @@ namespace Devices
         {
             if (line.StartsWith("AT+CFG?")) return configuration(line[7..]);
             if (line.StartsWith("AT+CFG,")) return saveSettings(decode(line[7..]));
-            if (line.StartsWith("AT+STA")) return status(decode(line[6..]));
+            if (line.StartsWith("AT+STA")) return lastStatus = status(decode(line[6..]));
             if (line.StartsWith("AT+CALHEAD?,")) return header(int.Parse(line[12..]));
             if (line.StartsWith("AT+CALPT?,")) return points(decode(line[10..]));
             if (line.StartsWith("AT+CALHEAD=")) return writeHeader(decode(line[11..]));
