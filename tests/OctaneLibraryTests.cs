@@ -326,5 +326,29 @@ namespace TransportApp.Tests
             Assert.Contains(log, m => m.StartsWith("Firmware update is not supported on port type: BluetoothLE"));
             Assert.Equal(before, device.Commands.Count);
         }
+        [Fact]
+        public async Task Firmware_closes_its_port_when_prepare_gets_no_answer_and_the_same_image_flashes_again()
+        {
+            var device = onRadio("G808", 2);
+            using var pty = new PseudoTerminal();
+            device.ServeSerial(pty.DevicePath);
+            var image = new byte[5000];
+            Random.Shared.NextBytes(image);
+            var fw = await G800Firmware.Make(new MemoryStream(image));
+            var log = new ConcurrentQueue<string>();
+            fw.UpdateEvent += (s, m) => log.Enqueue(m.Message);
+            var port = new UniversalDeviceRecord(new SerialPort.DeviceRecord(pty.AppPath)).MakePort;
+
+            device.SilentTo = "BOOT+PREPARE";
+            await fw.Flash(port);
+            await Wait.Until(() => !port.IsOpen, 3000, "the port closed");
+            device.SilentTo = null;
+            for (int i = 1; i <= 2; i++)
+            {
+                await fw.Flash(port);
+                Assert.Equal(i, log.Count(m => m.StartsWith("Firmware update successful")));
+            }
+            Assert.Equal(image, device.FlashImage);
+        }
     }
 }

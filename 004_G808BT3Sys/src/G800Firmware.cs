@@ -59,7 +59,7 @@ namespace G808BT3Sys
         public int Size { get; protected set; }
         /// <summary>
         /// Sectors are in ascending address order after construction. Flash reverses this list in
-        /// place.
+        /// place while it sends the sectors, then restores it.
         /// </summary>
         public List<Sector> Sectors { get; protected set; }
 
@@ -220,8 +220,8 @@ namespace G808BT3Sys
                                 // Afterwards, index 0 holds the highest sector, and verify needs
                                 // the lowest.
                                 UInt32 baseAddress = Sectors[0].Address;
-                                // Sectors are sent from the highest address down to the lowest. A
-                                // second Flash on the same instance would reverse the list back.
+                                // Sectors are sent from the highest address down to the lowest. The
+                                // list is reversed back after the loop, ready for another Flash.
                                 Sectors.Reverse();
                                 // The label counts down, so the first sector sent is labelled with
                                 // the sector count.
@@ -295,6 +295,7 @@ namespace G808BT3Sys
                                         }
                                     }
                                 }
+                                Sectors.Reverse();
 
                                 // Verify runs only if every sector flashed. It sends the lowest
                                 // address, the whole-image CRC and the total Size, e.g. 0x08010000
@@ -345,9 +346,9 @@ namespace G808BT3Sys
                                 writeLog("Firmware update failed, doesn't have a valid application image, try updating again\r");
                                 await port.ReadLine("AT+DISC\r", 250);
                             }
-                            // This close is reached only when the prepare command got a reply.
-                            port.Close();
                         }
+                        // Closed whether or not the prepare command got a reply.
+                        port.Close();
                     }
                 } //port opened
             });
