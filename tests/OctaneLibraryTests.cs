@@ -109,6 +109,14 @@ namespace TransportApp.Tests
             Assert.Equal("NoL", row.BLEPacket.Tank3String);
             Assert.True(row.BLEPacket.IsNotInBootloader);
 
+            // As the scanner's rows take a newer advertisement of their device.
+            device.Tanks[0].Level = 60;
+            await Wait.Until(() =>
+            {
+                foreach (var r in records.OfType<NativeBLE.DeviceRecord>().Where(r => r.Description.StartsWith(device.Name + " "))) row.Update(r);
+                return row.BLEPacket.Volume[0] == 30f;
+            }, 5000, "the new volume");
+
             device.InBootloader = true;
             var boot = new UIRecord(await seen(device));
             Assert.Equal($"FlairBoot SN: {device.Serial}", boot.Description);
@@ -326,6 +334,7 @@ namespace TransportApp.Tests
             Assert.Contains(log, m => m.StartsWith("Firmware update is not supported on port type: BluetoothLE"));
             Assert.Equal(before, device.Commands.Count);
         }
+
         [Fact]
         public async Task Firmware_closes_its_port_when_prepare_gets_no_answer_and_the_same_image_flashes_again()
         {

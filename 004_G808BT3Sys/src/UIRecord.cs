@@ -90,6 +90,7 @@ namespace G808BT3Sys
         {
             
             DeviceRecord = r;
+            BLEPacket.Update(new BLEPacket(r.ManufacturerData.ToArray(), r.Description.Contains("G812")));
             OnPropertyChanged("BLEPacket");
             OnPropertyChanged("Description"); 
            
