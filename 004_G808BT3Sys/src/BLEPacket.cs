@@ -55,7 +55,8 @@ namespace G808BT3Sys
         public bool TemperatureAlarm { get; protected set; }
         
         /// <summary>
-        /// true if the temperature should be interpreted in celcius, otherwise fahrenheit.  The firmware keeps track too.
+        /// true if the temperature should be shown in fahrenheit, otherwise celcius (the flag the settings write for °F);
+        /// Temperature itself stays in celcius.  The firmware keeps track too.
         /// </summary>
         public bool Celsius_nFahrenheit { get; protected set; }
 
