@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text.Json;
 using Devices;
 using G818Sys;
@@ -229,6 +230,26 @@ namespace TransportApp.Tests
             var reopened = JsonSerializer.Deserialize<CalibrationFile>(JsonSerializer.Serialize(cal, new JsonSerializerOptions { WriteIndented = true }))!;
             Assert.Equal(("Tank 3", VolumeUnits.L, (byte)1), (reopened.Label, reopened.Units, reopened.DecimalPointLocation));
             Assert.Equal(cal.CalibrationPoints.Select(p => (p.Level, p.Volume, p.VolumeGauge, p.VolumeValue)), reopened.CalibrationPoints.Select(p => (p.Level, p.Volume, p.VolumeGauge, p.VolumeValue)));
+        }
+
+        [Fact]
+        public void Gauge_strings_are_four_digits_and_tgp_numbers_read_the_same_under_a_comma_culture()
+        {
+            var volumes = new List<float> { 0, 4.5f, 8 };
+            Assert.Equal(("8.000", "8000"), (new G818Cal.CalibrationFile(volumes).CalibrationPoints[2].Volume, new G818Cal.CalibrationFile(volumes).CalibrationPoints[2].VolumeGauge));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(new[] { "0000", "4500", "8000" }, new G818Cal.CalibrationFile(volumes).CalibrationPoints.Select(p => p.VolumeGauge));
+                Assert.Equal(new[] { "0000", "4500", "8000" }, new CalibrationFile(volumes).CalibrationPoints.Select(p => p.VolumeGauge));
+                var tgp = new TgpCalibrationFile(["Tank 3,2", "0,a,b,c,L,0.5,1.0,48", "12.5,FALSE,FALSE,FALSE,FALSE", "137.5,FALSE,FALSE,FALSE,FALSE"]);
+                Assert.Equal((0.5f, 1.0f), (tgp.InOffset, tgp.VOffset));
+                Assert.Equal(new[] { 12.5f, 137.5f }, tgp.VolumePoints);
+                tgp.GridItemSource.ToList();
+                Assert.Equal(new[] { "0000", "0125", "1375" }, tgp.CalibrationPoints.Select(p => p.Volume));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
     }
 }

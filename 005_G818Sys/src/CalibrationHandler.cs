@@ -1,4 +1,5 @@
 using ISerialMP;
+using System.Globalization;
 using System.Linq;
 
 namespace G818Sys
@@ -106,7 +107,7 @@ namespace G818Sys
                 Level = (index * level).ToString("0.00");
                 string volumeStr = volume.ToString(volumeFormat);
                 Volume = volumeStr;
-                VolumeGauge = volumeStr.Replace(".", "").PadLeft(4, ' ');
+                VolumeGauge = volume.ToString(volumeFormat, CultureInfo.InvariantCulture).Replace(".", "").PadLeft(4, ' ');
                 VolumeValue = volume;
             }
 

@@ -1,6 +1,7 @@
 using G818Cal;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -131,7 +132,7 @@ public class TgpCalibrationFile
             List<float> points = [0f, .. VolumePoints];
             for (int i = 0; i < points.Count; i++)
             {
-                l.Add(new GridEntry(i, points[i].ToString(format), 0.25m));
+                l.Add(new GridEntry(i, points[i].ToString(format, CultureInfo.InvariantCulture), 0.25m));
                 CalibrationPoints.Add(new CalibrationPoint((l[i].Volume.Replace(".", "")), points[i]));
             }
             return l;
@@ -205,9 +206,9 @@ public class TgpCalibrationFile
             VolumeUnits units = GetVolumeUnits(line[4]);
 
             _ = int.TryParse(line[0], out int modeInt);
-            _ = float.TryParse(line[5], out float inOffset);
-            _ = float.TryParse(line[6], out float vOffset);
-            _ = float.TryParse(line[7], out float length);
+            _ = float.TryParse(line[5], NumberStyles.Float, CultureInfo.InvariantCulture, out float inOffset);
+            _ = float.TryParse(line[6], NumberStyles.Float, CultureInfo.InvariantCulture, out float vOffset);
+            _ = float.TryParse(line[7], NumberStyles.Float, CultureInfo.InvariantCulture, out float length);
 
             var inMode = LevelMode.mmss;
 
@@ -227,7 +228,7 @@ public class TgpCalibrationFile
         {
             float volume = 0;
             bool[] flags = new bool[4];
-            if (!float.TryParse(tokens[0], out volume))
+            if (!float.TryParse(tokens[0], NumberStyles.Float, CultureInfo.InvariantCulture, out volume))
             {
                 if (tokens[0].Contains("FULL") || tokens[0].Contains("F.FFF"))
                 {

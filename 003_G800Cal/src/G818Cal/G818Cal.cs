@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace G818Cal
@@ -38,7 +39,7 @@ namespace G818Cal
             {0, "0" },
             {1, "0.0" },
             {2, "0.00" },
-            {3, "0.000 " }
+            {3, "0.000" }
         };
 
         public CalibrationFile()
@@ -90,7 +91,7 @@ namespace G818Cal
                 this.Level = (index * level).ToString("0.00");
                 var vol = volume.ToString(volumeFormat);
                 this.Volume = vol;
-                this.VolumeGauge = vol.Replace(".", "").PadLeft(4, ' ');
+                this.VolumeGauge = volume.ToString(volumeFormat, CultureInfo.InvariantCulture).Replace(".", "").PadLeft(4, ' ');
                 this.VolumeValue = volume;
             }
 
