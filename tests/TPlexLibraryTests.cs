@@ -232,6 +232,21 @@ namespace TransportApp.Tests
             Assert.Equal(cal.CalibrationPoints.Select(p => (p.Level, p.Volume, p.VolumeGauge, p.VolumeValue)), reopened.CalibrationPoints.Select(p => (p.Level, p.Volume, p.VolumeGauge, p.VolumeValue)));
         }
 
+        [Theory]
+        [InlineData(LevelMode.Third_inch, "0.00 0.33 0.67 1.00")]
+        [InlineData(LevelMode.Sixth_inch, "0.00 0.17 0.33 0.50")]
+        [InlineData(LevelMode.Tenth_inch, "0.00 0.10 0.20 0.30")]
+        [InlineData(LevelMode.Quarter_inch, "0.00 0.25 0.50 0.75")]
+        public void Table_levels_step_by_the_files_level_mode(LevelMode mode, string levels)
+        {
+            var file = new CalibrationHandler.File { Mode = mode };
+            file.CalibrationData.AddRange(Enumerable.Range(0, 4).Select(k => new CalibrationHandler.VolumePoint(" 000", k * 10f)));
+            Assert.Equal(levels, string.Join(" ", new CalibrationFile(file).CalibrationPoints.Select(p => p.Level)));
+            var tgp = new TgpCalibrationFile(["Tank", $"{(int)mode},a,b,c,L,0,0,48", "10,FALSE,FALSE,FALSE,FALSE", "20,FALSE,FALSE,FALSE,FALSE", "30,FALSE,FALSE,FALSE,FALSE"]);
+            Assert.Equal(levels, string.Join(" ", new CalibrationFile(tgp).CalibrationPoints.Select(p => p.Level)));
+            Assert.Equal(levels, string.Join(" ", tgp.GridItemSource.Select(g => g.Level)));
+        }
+
         [Fact]
         public void Gauge_strings_are_four_digits_and_tgp_numbers_read_the_same_under_a_comma_culture()
         {

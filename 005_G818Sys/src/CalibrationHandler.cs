@@ -46,7 +46,7 @@ namespace G818Sys
             DecimalPointLocation = f.DecimalPoint;
             BarOffset = f.BarOffset;
             TableOffset = f.TableOffset;
-            decimal unit = (decimal)0.25;
+            decimal unit = InchesMode is LevelMode.Third_inch or LevelMode.Sixth_inch or LevelMode.Tenth_inch ? 1m / (int)InchesMode : (decimal)0.25;
             CalibrationPoints = new List<CalibrationPoint>();
             for (int i = 0; i < f.CalibrationData.Count; i++)
             {
@@ -63,7 +63,7 @@ namespace G818Sys
             DecimalPointLocation = tgpCalibrationFile.DecimalPoint;
             BarOffset = 0;
             TableOffset = 0;
-            decimal unit = (decimal)0.25;
+            decimal unit = InchesMode is LevelMode.Third_inch or LevelMode.Sixth_inch or LevelMode.Tenth_inch ? 1m / (int)InchesMode : (decimal)0.25;
 
             string volumeFormat = _volumeFormats[DecimalPointLocation];
             CalibrationPoints = tgpCalibrationFile.VolumePoints.Select((volume, i) => new CalibrationPoint(i + 1, volume, volumeFormat, unit)).ToList();
