@@ -180,6 +180,19 @@ namespace TransportApp.Tests
             device.Level = -1;
             Assert.Equal("No reference level available, can't calibrate", await new CalibrationHandler(model, file).PushCalibrationWithResponse());
             Assert.Same(stored, device.Calibration);
+
+            // A points packet or the commit that the device does not acknowledge fails the write.
+            device.Level = 120;
+            int commits() => device.Commands.Count(c => c == "AT+CALCOMMIT");
+            int sent = commits();
+            device.Unanswered.Add("AT+CALPT=");
+            Assert.Equal("Calibration points not acknowledged", await new CalibrationHandler(model, file).PushCalibrationWithResponse());
+            await new CalibrationHandler(model, file).PushCalibration();
+            Assert.Equal(sent, commits());
+            device.Unanswered.Clear();
+            device.Unanswered.Add("AT+CALCOMMIT");
+            Assert.Equal("Calibration commit not acknowledged", await new CalibrationHandler(model, file).PushCalibrationWithResponse());
+            Assert.Same(stored, device.Calibration);
             await disconnect(model, device);
         }
 

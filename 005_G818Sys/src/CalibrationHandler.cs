@@ -336,10 +336,20 @@ namespace G818Sys
 					{
 						dev_.writeLogLine(re.String);
 					}
+					else
+					{
+						msg = "Calibration points not acknowledged";
+						dev_.writeLogLine(msg);
+						break;
+					}
 					address += (uint)(splits[i].Count * 8);
 				}
-				OperationResult re2 = await dev_.ReadLine("AT+CALCOMMIT\r", 1000);
-				dev_.writeLogLine((re2.String ?? "NO RESPONSE\r"));
+				if (msg.Length == 0)
+				{
+					OperationResult re2 = await dev_.ReadLine("AT+CALCOMMIT\r", 1000);
+					dev_.writeLogLine((re2.String ?? "NO RESPONSE\r"));
+					if (!re2.Result) msg = "Calibration commit not acknowledged";
+				}
 			}
 			else
 			{
@@ -354,6 +364,7 @@ namespace G818Sys
 			if (h.done)
 			{
 				uint address = h.address;
+				bool acknowledged = true;
 				var splits = Split<VolumePoint>(cal_.CalibrationData, 32);
 				onCalibrationEvent((Message.Tick,splits.Count));
 				for (int i = 0; i < splits.Count; ++i)
@@ -377,10 +388,19 @@ namespace G818Sys
 					{
 						dev_.writeLogLine(r.String);
 					}
+					else
+					{
+						dev_.writeLogLine("Calibration points not acknowledged");
+						acknowledged = false;
+						break;
+					}
 					address += (uint)(splits[i].Count * 8);
 				}
-				OperationResult r2 = await dev_.ReadLine("AT+CALCOMMIT\r", 1000);
-				dev_.writeLogLine((r2.String ?? "NO RESPONSE\r"));
+				if (acknowledged)
+				{
+					OperationResult r2 = await dev_.ReadLine("AT+CALCOMMIT\r", 1000);
+					dev_.writeLogLine((r2.String ?? "NO RESPONSE\r"));
+				}
 			}
 			onCalibrationEvent((Message.End, 0));
 		}

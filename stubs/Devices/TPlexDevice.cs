@@ -69,6 +69,8 @@ namespace Devices
 
         /// <summary>When false the settings request goes unanswered, so a connect fails.</summary>
         public bool AnswersSettings { get; set; } = true;
+        /// <summary>Commands (as "AT+CALPT=") that the device takes but neither carries out nor answers.</summary>
+        public HashSet<string> Unanswered { get; } = new();
         /// <summary>When true AT+BOOTL is acknowledged but the device stays in its application.</summary>
         public bool NeverBoots { get; set; }
 
@@ -104,6 +106,7 @@ namespace Devices
                 if (InBootloader) return bootloader(Convert.FromBase64String(line));
                 int i = line.IndexOfAny(['?', '=']);
                 string command = i < 0 ? line : line[..(i + 1)];
+                if (Unanswered.Contains(command)) return null;
                 byte[] arg = i < 0 || command == "AT+RTC=" ? [] : Convert.FromBase64String(line[(i + 1)..]);
                 return command switch
                 {
