@@ -46,7 +46,7 @@ namespace TransportApp.Tests
             new() { Units = units, Points = Enumerable.Range(0, points).Select(k => ((string?)"", k * 2.5f)).ToArray() };
 
         [Fact]
-        public async Task Connect_fills_version_settings_and_serial_a_reconnect_reads_current_alarms_and_no_settings_fails()
+        public async Task Connect_fills_version_settings_and_serial_a_reconnect_reads_current_alarms_and_no_settings_or_version_fails()
         {
             using var device = new TPlexDevice(4711, 7) { PeriodExpiration = 600000, Threshold4to20 = 1500, ForceDisable = 0x05, Latches = 0x02, TemperatureUnits = 1 };
             device.PutOnRadio();
@@ -73,6 +73,27 @@ namespace TransportApp.Tests
             device.AnswersSettings = false;
             Assert.False(await model.ConnectAsync());
             await Wait.Until(() => !model.IsConnected, 3000, "the port to close");
+
+            device.Responsive = false; // the link opens but the first version query goes unanswered
+            Assert.False(await model.ConnectAsync());
+            await Wait.Until(() => !model.IsConnected, 3000, "the port to close");
+        }
+
+        [Fact]
+        public async Task A_connect_right_after_Disconnect_keeps_its_port_and_one_status_poll()
+        {
+            using var device = new TPlexDevice(4717, 7);
+            var model = await connect(device);
+            await Wait.Until(() => device.Commands.Count(c => c.StartsWith("AT+STA?")) > 1, 5000, "the status poll");
+            model.Disconnect();
+            Assert.True(await model.ConnectAsync());
+            int reconnect = device.Commands.Count;
+            await Task.Delay(2500);
+            var after = device.Commands.Skip(reconnect).ToList();
+            Assert.True(model.IsConnected);
+            Assert.DoesNotContain("AT+DISC", after);
+            Assert.InRange(after.Count(c => c.StartsWith("AT+STA?")), 1, 3);
+            await disconnect(model, device);
         }
 
         [Fact]

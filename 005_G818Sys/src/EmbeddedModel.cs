@@ -36,6 +36,7 @@ namespace G818Sys
         private volatile int skipUpdate;
         private int missedUpdates;
         private volatile bool rxEnabled;
+        private Task rtUpdate = Task.CompletedTask; // the status polling loop, ends with the port closed after rxEnabled goes false
         protected SemaphoreSlim portLock;
 
         public EmbeddedModel(ISerialMP.GenericDeviceRecord record)
@@ -101,6 +102,8 @@ namespace G818Sys
         }
         public async Task<bool> ConnectAsync()
         {
+            // a polling loop told to stop sends AT+DISC and closes the port before it opens again
+            if (!rxEnabled) await Task.WhenAny(rtUpdate);
             // you should connect logEvent before trying to connect
             Port.LogEvent += logEvent;
             if ((await Port.Open()).Result)
@@ -127,6 +130,10 @@ namespace G818Sys
                         Port.Close();   //This is here because if version is not available, this is a bad connect.
                     }
                 }
+                else
+                {
+                    Port.Close();   //This is here because if the device does not answer, this is a bad connect.
+                }
             }
             return false;
         }
@@ -134,6 +141,8 @@ namespace G818Sys
         {
             if (deviceRecord != null)
             {
+                // a polling loop told to stop closes its port before a new one replaces it
+                if (!rxEnabled) await Task.WhenAny(rtUpdate);
                 // Makes new port to reconnect on
                 Port = deviceRecord.MakePort();
                 Port.Mode = RxMode.Synchronous;
@@ -522,7 +531,7 @@ namespace G818Sys
             {
                 var sw = new Stopwatch();
                 rxEnabled = true;
-                _ = Task.Run(async () =>// fire and forget (so it doesn't block the main thread)
+                rtUpdate = Task.Run(async () =>// not awaited (so it doesn't block the main thread)
                 {
                     sw.Start();
                     missedUpdates = 0;
@@ -563,6 +572,10 @@ namespace G818Sys
                     await GetStatus();
                     await this.Port.Write("AT+DISC\r");
                     Port.Close();
+                    while (Port.IsOpen)
+                    {
+                        Thread.Sleep(5); // its reading ends before a reconnect opens the port again
+                    }
                 });
             }
         }
