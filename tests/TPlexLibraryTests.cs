@@ -97,6 +97,14 @@ namespace TransportApp.Tests
         }
 
         [Fact]
+        public void Settings_Clone_copies_every_setting()
+        {
+            var s = new Settings { TemperatureUnits = TemperatureUnits.Kelvin, EnableDisplaySleep = true, ActiveCalibrationTable = 1, BarOffset = 3, ForceDisable = 4,
+                ThisLatches = 5, PeriodExpiration = 60000, a4to20Threshold = 1500, LevelAlarms = { 200, 240, 320, 0 }, SerialNumber = "818-Plex-004718" };
+            Assert.Equal(JsonSerializer.Serialize(s), JsonSerializer.Serialize(s.Clone()));
+        }
+
+        [Fact]
         public async Task Status_updates_carry_the_device_values_and_the_volumes_at_the_levels_sent()
         {
             using var device = new TPlexDevice(4712, 7) { Calibration = table(201, 3) };

@@ -24,7 +24,9 @@ namespace G818Sys
         {
             Settings retVal = new Settings();
             retVal.TemperatureUnits = this.TemperatureUnits;
+            retVal.EnableDisplaySleep = EnableDisplaySleep;
             retVal.ActiveCalibrationTable = ActiveCalibrationTable;
+            retVal.BarOffset = BarOffset;
             foreach (int i in this.LevelAlarms)
             {
                 retVal.LevelAlarms.Add(i);
@@ -33,6 +35,7 @@ namespace G818Sys
             retVal.ThisLatches = ThisLatches;
             retVal.PeriodExpiration = PeriodExpiration;
             retVal.a4to20Threshold = a4to20Threshold;
+            retVal.SerialNumber = SerialNumber;
             return retVal;
         }
 
