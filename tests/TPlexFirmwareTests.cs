@@ -119,7 +119,7 @@ namespace TransportApp.Tests
 
             await click(s, popup, "updateButton");
             await until(s, () => log(popup).Contains("Firmware update failed") && AppHost.Field<Button>(popup, "updateButton").IsEnabled, "the failure", 15000);
-            Assert.Contains("No response to CRC32 request.", await s.App.Ui(() => log(popup)));
+            Assert.Contains("No response to sector setup command", await s.App.Ui(() => log(popup)));
             Assert.DoesNotContain(bootCommands(s.Device), c => c[0] == 10);
             Assert.True(s.Device.InBootloader);
         }

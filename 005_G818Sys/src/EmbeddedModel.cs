@@ -423,7 +423,9 @@ namespace G818Sys
         {
             int count = -1;
             UInt32 latestAddress = 0;
+            await semaphoreWait();
             Port.Clear();
+            semaphoreRelease();
             OperationResult ret = await ReadLine("AT+LOGHEAD?\r", 1000);
             if (ret.Result)
             {

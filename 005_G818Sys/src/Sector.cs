@@ -185,10 +185,11 @@ namespace G818Sys
         protected async Task<bool> sendSector(Sector sector)
         {
             bool keepGoing = false;
+            bool match = false;
             for (int i=0; i<sector.Slices.Count;i++)
             {
                 keepGoing = await sendSectorSlice(sector.Slices[i], i);
-                if(!keepGoing) { break; }
+                if(!keepGoing) { return false; }
             }
             ISerialMP.ByteBuffer bb = new ISerialMP.ByteBuffer();
             bb.AddInt16(0x03);
@@ -207,6 +208,7 @@ namespace G818Sys
                     if (sector.CRC32E == crc)
                     {
                         onMessage("MATCH\r");
+                        match = true;
                     }
                     else
                     {
@@ -218,7 +220,7 @@ namespace G818Sys
             {
                 onMessage("No response to CRC32 request.");
             }
-            return keepGoing;
+            return match;
         }
         public async Task Update()
         {

@@ -61,7 +61,7 @@ public class TgpCalibrationFile
 
     protected int getDecimalPointLocation()
     {
-        var t = VolumePoints.Last();
+        var t = VolumePoints.LastOrDefault();
 
         if (t > 999f)
         {
@@ -96,7 +96,7 @@ public class TgpCalibrationFile
     {
         get
         {
-            var t = VolumePoints.Last();
+            var t = VolumePoints.LastOrDefault();
 
             string format = "0.000";
             DecimalPoint = 0;
@@ -200,7 +200,7 @@ public class TgpCalibrationFile
 
     private (bool success, LevelMode inMode, VolumeUnits units, float inOffset , float vOffset, float length) GetSecondLine()
     {
-        var line = _lines[1].Split(",");
+        var line = _lines.ElementAtOrDefault(1)?.Split(",") ?? [];
         if (line.Length > 7)
         {
             VolumeUnits units = GetVolumeUnits(line[4]);
