@@ -50,6 +50,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 	//-----------------------------------------------------------------------------------------------
 	volatile bool waitingForBootLoader;
 	ISerialMP.GenericDeviceRecord record;
+	ISerialMP.ISerial updatePort;
 
 	public			G818FwUpdatePopup(ISerialMP.UniversalDeviceRecord r)
 	{
@@ -80,7 +81,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 		{
 			if(firmware_818 != null)
 			{
-				ISerialMP.ISerial port = device.MakePort();
+				ISerialMP.ISerial port = updatePort = device.MakePort();
 
 				port.LogEvent		 += Port_LogEvent;
 
@@ -94,6 +95,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 				if(portOpen.Result == true)
 				{
 					bool result = await InvokeBootloader(port);
+					port = updatePort;					// the bootloader's port when it came up as a new device
 
 					if(result == true)
 					{
@@ -166,7 +168,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 			// Sometimes the jump invocation also returns the correct result
 			writeLogLine(ans2.String);
 
-			Thread.Sleep(1000);
+			await Task.Delay(1000);
 			return (true, ans2.String);
 		}
 		else
@@ -199,7 +201,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 
                 waitingForBootLoader    =  true;
 
-                native.HID.NewDeviceDiscovered += (s,e) =>
+                EventHandler<UniversalDeviceRecord> discovered = (s,e) =>
                 {
                     if(e.DeviceEvent == DevicePresence.New)
                     {
@@ -209,6 +211,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
                         waitingForBootLoader = false;
                     }
                 };
+                native.HID.NewDeviceDiscovered += discovered;
 
                 native.HID.ScanFilters.Clear();
                 native.HID.ScanFilters.Add(VidPidPair.STM_HID_CubeMX);
@@ -217,11 +220,14 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
                 await Task.Run(() =>
                 {
 
-                    while(waitingForBootLoader)
+                    for(int wait = 0; waitingForBootLoader && wait < 100; wait++)		// 10 s
                     {
                         Thread.Sleep(100);
                     }
                 });
+                waitingForBootLoader = false;
+                native.HID.NewDeviceDiscovered -= discovered;
+                native.HID.StopScanner();
                 
             
 				return (bootloader,message);
@@ -272,7 +278,8 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 				{
 					if(record != null)
 					{
-						port			= record.MakePort();
+						port.Close();
+						port			= updatePort = record.MakePort();
 	
 						port.LogEvent	+= Port_LogEvent;
 
@@ -288,7 +295,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 							writeLogLine(whoAns.String);
 
 							readyToUpdate = true;
-							Thread.Sleep(500);							// Give the bootloader time to start
+							await Task.Delay(500);						// Give the bootloader time to start
 						}
 						else
 						{
@@ -353,7 +360,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 
 			if (result != null)
 			{
-				var s 		= await result.OpenReadAsync();
+				using var s = await result.OpenReadAsync();
 				var parts 	= result.FileName.Split('.');
 
 				if(parts.Last().ToUpper().Equals("G818"))
@@ -387,9 +394,9 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 				}
 			}
 		}
-		catch
+		catch (Exception ex)
 		{
-
+			writeLogLine(ex.Message);
 		}
 	}
 	//-----------------------------------------------------------------------------------------------

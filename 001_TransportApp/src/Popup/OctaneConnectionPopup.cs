@@ -118,13 +118,14 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 
 		// This is queued before ShowPopupAsync below, and the 50 ms delay runs before any popup
 		// control is touched.
-		MainThread.InvokeOnMainThreadAsync(async () =>
+		ISerial? port = null;
+		_ = MainThread.InvokeOnMainThreadAsync(async () =>
 		{
 			await Task.Delay(50);
             string product = null;
             string versionString = "";
 
-			ISerial port = record.MakePort;
+			port = record.MakePort;
 			port.LogEvent += Port_LogEvent;
             // Replies are read as whole lines ending in a carriage return.
             port.LineTerminator = '\r';
@@ -239,7 +240,14 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 				closeButton.IsVisible = true;
 				port.Close();
 			}
-		});
+		}).ContinueWith(t => MainThread.BeginInvokeOnMainThread(() =>
+		{
+			// A throw on the way ends like any other failure: its message in the log, Dismiss shown.
+			writeLogLine(t.Exception!.InnerException!.Message);
+			indicator.IsVisible = false;
+			closeButton.IsVisible = true;
+			port?.Close();
+		}), TaskContinuationOptions.OnlyOnFaulted);
 
 		// This waits until one of the ClosePopupAsync calls, and a null Result is reported as a
 		// failure.
