@@ -82,6 +82,20 @@ namespace TransportApp.Tests
         }
 
         [Fact]
+        public async Task Read_goes_on_from_the_bottom_of_the_log_area_to_the_top_of_its_last_sector()
+        {
+            var device = new TPlexDevice(4721, 1);
+            device.FillLog(6);
+            device.LogFirst = (0x433000 - TPlexDevice.LogAddress) / 64 - 3;
+            await using var s = await TPlexSession.Connected(false, device);
+            var log = await logView(s);
+
+            var entries = await read(s, log, "6");
+            Assert.Equal(new[] { TPlexDevice.LogAddress + 128, TPlexDevice.LogAddress + 64, TPlexDevice.LogAddress, 0x433000u - 64 }, requests(device)[0]);
+            Assert.Equal(Enumerable.Range(0, 6).Select(stamp), entries.Select(e => e.TimeStamp));
+        }
+
+        [Fact]
         public async Task Tapping_an_entry_expands_it_with_its_input_states_and_collapses_the_one_expanded_before()
         {
             var device = new TPlexDevice(4722, 1);

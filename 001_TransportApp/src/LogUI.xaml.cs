@@ -1,10 +1,10 @@
 /*
  * Reads stored event records from the device and lists them, and can erase the device's log. A
  * read asks the device for a start address and a record count, caps the user's request at that
- * count, then walks downward from the start address one record at a time. It sends up to four
- * addresses per request and appends each batch's results on the main thread while advancing the
- * progress bar. Only after the whole background loop ends are the records wrapped as LogEntry
- * items and shown.
+ * count, then walks downward from the start address one record at a time (from the bottom of the
+ * log area on to the top of its last sector). It sends up to four addresses per request and
+ * appends each batch's results on the main thread while advancing the progress bar. Only after
+ * the whole background loop ends are the records wrapped as LogEntry items and shown.
  */
 using G818Sys;
 using ISerialMP;
@@ -21,7 +21,7 @@ public partial class LogUI : ContentView
     protected EmbeddedModel dev;
 
     public static readonly long log_flash_sector_size     = 4096;
-    public static readonly long log_start                 = 200 * log_flash_sector_size;
+    public static readonly long log_start                 = EmbeddedModel.log_start;
     public static readonly long log_last_sector           = log_start + 1024 * log_flash_sector_size;
     public static readonly long log_end                   = log_last_sector + log_flash_sector_size;
     /// <summary>
@@ -114,6 +114,8 @@ public partial class LogUI : ContentView
                         {
                             addresses.Add((uint)startAddress);
                             startAddress -= (uint)log_entry_size;
+                            if (startAddress < log_start)
+                                startAddress = log_end - log_entry_size;     // the log wraps to the top of its last sector
                             if (logsToGet-- == 0)
                                 break;
                         }
