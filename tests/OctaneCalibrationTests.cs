@@ -116,9 +116,11 @@ namespace TransportApp.Tests
         }
 
         [Fact]
-        public async Task Paste_refuses_a_column_that_decreases_or_does_not_parse()
+        public async Task Paste_refuses_a_column_that_decreases_or_does_not_parse_and_a_blank_clipboard()
         {
             await using var s = await start(d => { });
+            await clipboard(s, "");
+            Assert.Equal(("Error", "Clipboard is empty"), await press(s, "pasteButton"));
             await clipboard(s, string.Join(Environment.NewLine, "1", "3", "2"));
             Assert.Equal(("Error", "Row values do not increase progressively"), await press(s, "pasteButton"));
             await clipboard(s, string.Join(Environment.NewLine, "1", "2", "abc"));

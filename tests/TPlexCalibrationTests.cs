@@ -135,6 +135,8 @@ namespace TransportApp.Tests
         {
             await using var s = await start(new TPlexDevice(4725, 0));
             Assert.Equal(("Error", "Clipboard is empty"), await press(s, "pasteButton"));
+            await s.App.Ui(() => Clipboard.SetTextAsync(" "));
+            Assert.Equal(("Error", "Clipboard is empty"), await press(s, "pasteButton"));
             await s.App.Ui(() => Clipboard.SetTextAsync(string.Join(Environment.NewLine, "1", "3", "2")));
             Assert.Equal(("Error", "Row values do not increase progressively"), await press(s, "pasteButton"));
             await s.App.Ui(() => Clipboard.SetTextAsync(string.Join(Environment.NewLine, "1", "2", "abc")));

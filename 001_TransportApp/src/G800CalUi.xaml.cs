@@ -100,7 +100,7 @@ public partial class G800CalUi : ContentView
         {
             try
             {
-                StreamReader reader = new StreamReader(await result.OpenReadAsync());
+                using StreamReader reader = new StreamReader(await result.OpenReadAsync());
                 var text = reader.ReadToEnd();
 
                 var cal_ = JsonSerializer.Deserialize<Calibration>(text);
@@ -131,7 +131,8 @@ public partial class G800CalUi : ContentView
             cal.Header.tableOffset = (ushort)offsetSlider.Value;
             cal.Header.label = tableLabelEntry.Text;
 
-            if (await Permissions.CheckStatusAsync<Permissions.StorageWrite>() == PermissionStatus.Granted)
+            if (await Permissions.CheckStatusAsync<Permissions.StorageWrite>() == PermissionStatus.Granted ||
+                await Permissions.RequestAsync<Permissions.StorageWrite>() == PermissionStatus.Granted)
             {
                 if (OperatingSystem.IsWindows() || 
                     OperatingSystem.IsAndroid() ||
@@ -147,9 +148,10 @@ public partial class G800CalUi : ContentView
                         await CommunityToolkit.Maui.Storage.FileSaver.Default.SaveAsync(".cal2", stream);
                         AppX.DialogOpen = false;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        AppX.DialogOpen = false;
+                        await AppX.Page.DisplayAlert("Exception", ex.Message, "OK");
                     }
                 }
                 else
@@ -230,7 +232,7 @@ public partial class G800CalUi : ContentView
         lines = text?.Split( Environment.NewLine )?? new string[0];
 
         float last = -1;
-        if (lines.Length > 0)
+        if (!string.IsNullOrWhiteSpace(text))
         {
             bool success = true;
             List<float> numbers = new List<float>();
@@ -570,6 +572,8 @@ public partial class G800CalUi : ContentView
                 CalPointDisplayG800 cal_display = new CalPointDisplayG800(level, volume);
                 d[i] = cal_display;
             }
+            offsetSlider.ValueChanged -= OffsetSlider_ValueChanged;
+            offsetSlider.DragCompleted -= OffsetSlider_DragCompleted;
             offsetSlider.ValueChanged += OffsetSlider_ValueChanged;
             offsetSlider.DragCompleted += OffsetSlider_DragCompleted;
 

@@ -64,6 +64,8 @@ public partial class G800LogUi : ContentView
         if (gridEvents.Count > 0)
         {
             var status = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
+            if (status != PermissionStatus.Granted)
+                status = await Permissions.RequestAsync<Permissions.StorageWrite>();
 
             if (status == PermissionStatus.Granted)
             {
@@ -85,9 +87,9 @@ public partial class G800LogUi : ContentView
                         String fileName = $"Log_{gauge.SerialNumber}.csv";
                         await FileSaver.Default.SaveAsync(fileName, stream);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // Problems saving files
+                        await AppX.Page.DisplayAlert("Exception", ex.Message, "OK");
                     }
                     finally
                     {
@@ -182,9 +184,9 @@ public partial class G800LogUi : ContentView
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Do Nothing
+            await AppX.Page.DisplayAlert("Exception", ex.Message, "OK");
         }
 
         readButton.IsEnabled = true;

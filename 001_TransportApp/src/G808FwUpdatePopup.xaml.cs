@@ -119,7 +119,7 @@ public partial class G808FwUpdatePopup : ContentView
 
             if (fpresult is not null)
             {
-                var stream = await fpresult.OpenReadAsync();
+                using var stream = await fpresult.OpenReadAsync();
 
                 var parts = fpresult.FileName.Split('.');
                 var ext = parts.Last().ToUpper();
@@ -145,7 +145,10 @@ public partial class G808FwUpdatePopup : ContentView
                 return;
 
         }
-        catch { }
+        catch (Exception ex)
+        {
+            writeLog(ex.Message + Environment.NewLine);
+        }
     }
 
     protected async Task FlashFirmware()

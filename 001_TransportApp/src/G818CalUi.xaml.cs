@@ -81,8 +81,8 @@ public partial class G818CalUi : ContentView
 		{
 			try
 			{
-				await result.OpenReadAsync();
-				var calText = new StreamReader(await result.OpenReadAsync()).ReadToEnd();
+				using var reader = new StreamReader(await result.OpenReadAsync());
+				var calText = reader.ReadToEnd();
 				var c = System.Text.Json.JsonSerializer.Deserialize<CalibrationFile>(calText);
 				if (c != null && c.CalibrationPoints.Count > 0)
 				{
@@ -102,9 +102,9 @@ public partial class G818CalUi : ContentView
 		{
 			try
 			{
-				await result.OpenReadAsync();
+				using var reader = new StreamReader(await result.OpenReadAsync());
 				var tgpCalibrationFile = 
-					new TgpCalibrationFile( new StreamReader(await result.OpenReadAsync()).ReadToEnd()
+					new TgpCalibrationFile( reader.ReadToEnd()
 						.Split(new string[]{Environment.NewLine}, StringSplitOptions.None));
 				if (!tgpCalibrationFile.IsValid().isValid)
 				{
@@ -193,7 +193,7 @@ public partial class G818CalUi : ContentView
 		string[] lines = clipBoard?.Split(Environment.NewLine) ?? new string[]{};
 		float compare = -1;
 		
-		if (lines.Length > 0)
+		if (!string.IsNullOrWhiteSpace(clipBoard))
 		{
 			bool valid = true;
 			var values = new List<float>();
@@ -446,6 +446,8 @@ public partial class G818CalUi : ContentView
 			cal.TableOffset = (ushort)offsetSlider.Value;
 			cal.Label = tableLabelEntry.Text;
 			var permission = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
+			if (permission != PermissionStatus.Granted)
+				permission = await Permissions.RequestAsync<Permissions.StorageWrite>();
 			if (permission == PermissionStatus.Granted)
 			{
 				if (OperatingSystem.IsWindows() || OperatingSystem.IsAndroid() || OperatingSystem.IsIOSVersionAtLeast(14))
@@ -458,8 +460,9 @@ public partial class G818CalUi : ContentView
 						{
 							await FileSaver.Default.SaveAsync(".ncal", stream);
 						}
-						catch (Exception)
+						catch (Exception ex)
 						{
+							await AppX.Page.DisplayAlertAsync("Exception", ex.Message, "OK");
 						}
 					}
 					

@@ -86,7 +86,7 @@ public partial class LogUI : ContentView
         await Task.Run(
         async () =>         
         {
-            // Any exception ends the loop early; records already collected are still shown.
+            // Any exception ends the loop early and is shown; records already collected are still shown.
             try
             {
                 int logsToGet = parseRequestedLogs();
@@ -136,8 +136,9 @@ public partial class LogUI : ContentView
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await MainThread.InvokeOnMainThreadAsync(() => AppX.Page.DisplayAlertAsync("Exception", ex.Message, "OK"));
             }
         });
         // Items are built only here, after every batch has finished.
