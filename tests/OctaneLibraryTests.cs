@@ -308,17 +308,25 @@ namespace TransportApp.Tests
             Assert.Equal(count, device.Commands.Count);
         }
 
-        [Fact]
-        public async Task Firmware_flashes_over_uart_into_a_verified_image_and_is_refused_over_ble()
+        /// <summary>A gauge that serves a pseudo-terminal, a random image made into firmware, and the firmware's update messages.</summary>
+        private async Task<(OctaneGauge, PseudoTerminal, byte[], G800Firmware, ConcurrentQueue<string>)> serialFlash()
         {
             var device = onRadio("G808", 2);
-            using var pty = new PseudoTerminal();
+            var pty = new PseudoTerminal();
             device.ServeSerial(pty.DevicePath);
             var image = new byte[5000];
             Random.Shared.NextBytes(image);
             var fw = await G800Firmware.Make(new MemoryStream(image));
             var log = new ConcurrentQueue<string>();
             fw.UpdateEvent += (s, m) => log.Enqueue(m.Message);
+            return (device, pty, image, fw, log);
+        }
+
+        [Fact]
+        public async Task Firmware_flashes_over_uart_into_a_verified_image_and_is_refused_over_ble()
+        {
+            var (device, pty, image, fw, log) = await serialFlash();
+            using var _ = pty;
 
             await fw.Flash(new UniversalDeviceRecord(new SerialPort.DeviceRecord(pty.AppPath)).MakePort);
             Assert.Equal(image, device.FlashImage);
@@ -338,14 +346,8 @@ namespace TransportApp.Tests
         [Fact]
         public async Task Firmware_closes_its_port_when_prepare_gets_no_answer_and_the_same_image_flashes_again()
         {
-            var device = onRadio("G808", 2);
-            using var pty = new PseudoTerminal();
-            device.ServeSerial(pty.DevicePath);
-            var image = new byte[5000];
-            Random.Shared.NextBytes(image);
-            var fw = await G800Firmware.Make(new MemoryStream(image));
-            var log = new ConcurrentQueue<string>();
-            fw.UpdateEvent += (s, m) => log.Enqueue(m.Message);
+            var (device, pty, image, fw, log) = await serialFlash();
+            using var _ = pty;
             var port = new UniversalDeviceRecord(new SerialPort.DeviceRecord(pty.AppPath)).MakePort;
 
             device.SilentTo = "BOOT+PREPARE";
