@@ -86,7 +86,7 @@ namespace TransportApp.Tests
         {
             var device = new TPlexDevice(4721, 1);
             device.FillLog(6);
-            device.LogFirst = (0x433000 - TPlexDevice.LogAddress) / 64 - 3;
+            device.LogFirst = TPlexDevice.LogSlots - 3;
             await using var s = await TPlexSession.Connected(false, device);
             var log = await logView(s);
 

@@ -62,7 +62,7 @@ namespace Devices
         public List<byte[]> Log { get; } = new();
         /// <summary>The slot of Log[0]; the log goes on from the area's last slot (the end of 0x432000's sector) to its first.</summary>
         public uint LogFirst { get; set; }
-        private const uint logSlots = (0x433000 - LogAddress) / 64;
+        public const uint LogSlots = (0x433000 - LogAddress) / 64;
         /// <summary>The W, R and S levels and the mock level of the last status request.</summary>
         public int[] LastLevels { get; } = new int[3];
         public int MockLevel { get; private set; } = -1;
@@ -118,7 +118,7 @@ namespace Devices
                     "AT+CFG=" => saveSettings(arg),
                     "AT+RTC=" => setClock(line[(i + 1)..].Split(',').Select(int.Parse).ToArray()),
                     "AT+STA?" => readStatus(arg),
-                    "AT+LOGHEAD?" => "LOGHEAD," + Convert.ToBase64String([.. u32(LogAddress + 64 * ((LogFirst + (uint)Math.Max(Log.Count - 1, 0)) % logSlots)), .. u32((uint)Log.Count)]),
+                    "AT+LOGHEAD?" => "LOGHEAD," + Convert.ToBase64String([.. u32(LogAddress + 64 * ((LogFirst + (uint)Math.Max(Log.Count - 1, 0)) % LogSlots)), .. u32((uint)Log.Count)]),
                     "AT+GETLOGS=" => getLogs(arg),
                     "AT+CLEARLOG" => clearLog(),
                     "AT+CALHEAD?" => "CALHEAD," + Convert.ToBase64String(header()),
@@ -222,7 +222,7 @@ namespace Devices
             int n = (int)at32(b, 0);
             if (n < 1 || n > 4 || b.Length != 4 + 4 * n) return "GETLOGS ERROR";
             var found = Enumerable.Range(0, n).Select(k => at32(b, 4 + 4 * k) - LogAddress)
-                .Where(offset => offset % 64 == 0 && offset / 64 < logSlots).Select(offset => (offset / 64 + logSlots - LogFirst) % logSlots)
+                .Where(offset => offset % 64 == 0 && offset / 64 < LogSlots).Select(offset => (offset / 64 + LogSlots - LogFirst) % LogSlots)
                 .Where(slot => slot < Log.Count).Select(slot => Log[(int)slot]).ToList();
             return "GETLOGS," + Convert.ToBase64String([(byte)found.Count, 0, .. found.SelectMany(r => r)]);
         }
