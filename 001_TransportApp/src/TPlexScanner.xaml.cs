@@ -88,8 +88,8 @@ public partial class TPlexScanner : ContentView, IScanner
 
     private void B_SizeChanged(object sender, EventArgs e)
     {
-        if (sender as Border is Border hostingBorder) {
-            WidthRequest = hostingBorder.Width - 5; 
+        if (sender is Grid hostingGrid) {
+            WidthRequest = hostingGrid.Width - 5; 
         }
     }
 

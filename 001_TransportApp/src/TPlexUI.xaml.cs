@@ -60,6 +60,9 @@ namespace TransportApp
             dev = m;
             m.ConnectionChanged += M_ConnectionChanged;
             m.NewUpdateAvailable += M_NewUpdateAvailable;
+            settingsTab.Clicked += Tab_Clicked;
+            calibrationTab.Clicked += Tab_Clicked;
+            logTab.Clicked += Tab_Clicked;
 
             settingsTab.IsVisible = false;
             calibrationTab.IsVisible = false;
