@@ -22,6 +22,10 @@ namespace G818Sys
 
         public List<CalibrationPoint> CalibrationPoints { get; set; }
 
+        /// <summary>The level between two table points: a third, sixth or tenth of an inch, else a quarter.</summary>
+        public static decimal LevelStep(LevelMode mode) =>
+            mode is LevelMode.Third_inch or LevelMode.Sixth_inch or LevelMode.Tenth_inch ? 1m / (int)mode : 0.25m;
+
         public CalibrationFile()
         {
             CalibrationPoints = new List<CalibrationPoint>();
@@ -46,7 +50,7 @@ namespace G818Sys
             DecimalPointLocation = f.DecimalPoint;
             BarOffset = f.BarOffset;
             TableOffset = f.TableOffset;
-            decimal unit = InchesMode is LevelMode.Third_inch or LevelMode.Sixth_inch or LevelMode.Tenth_inch ? 1m / (int)InchesMode : (decimal)0.25;
+            decimal unit = LevelStep(InchesMode);
             CalibrationPoints = new List<CalibrationPoint>();
             for (int i = 0; i < f.CalibrationData.Count; i++)
             {
@@ -63,7 +67,7 @@ namespace G818Sys
             DecimalPointLocation = tgpCalibrationFile.DecimalPoint;
             BarOffset = 0;
             TableOffset = 0;
-            decimal unit = InchesMode is LevelMode.Third_inch or LevelMode.Sixth_inch or LevelMode.Tenth_inch ? 1m / (int)InchesMode : (decimal)0.25;
+            decimal unit = LevelStep(InchesMode);
 
             string volumeFormat = _volumeFormats[DecimalPointLocation];
             CalibrationPoints = tgpCalibrationFile.VolumePoints.Select((volume, i) => new CalibrationPoint(i + 1, volume, volumeFormat, unit)).ToList();

@@ -132,7 +132,7 @@ public class TgpCalibrationFile
             List<float> points = [0f, .. VolumePoints];
             for (int i = 0; i < points.Count; i++)
             {
-                l.Add(new GridEntry(i, points[i].ToString(format, CultureInfo.InvariantCulture), InMode is LevelMode.Third_inch or LevelMode.Sixth_inch or LevelMode.Tenth_inch ? 1m / (int)InMode : 0.25m));
+                l.Add(new GridEntry(i, points[i].ToString(format, CultureInfo.InvariantCulture), CalibrationFile.LevelStep(InMode)));
                 CalibrationPoints.Add(new CalibrationPoint((l[i].Volume.Replace(".", "")), points[i]));
             }
             return l;
