@@ -1,6 +1,6 @@
 /*
  * Stands in for a TrailerPlex gauge (G818) and its bootloader: a simulated device that answers the
- * command lines of 005 (G818Sys) in the formats of shared/PROTOCOL-G818.md, from state it keeps
+ * command lines of G818Sys in the formats of shared/PROTOCOL-G818.md, from state it keeps
  * (settings, save key, clock, inputs, level, calibration table, log records, flash image). On the
  * simulated radio it advertises "G818 <serial>" ("G818_Boot" in its bootloader) with the 16-byte
  * status data computed from that state.
