@@ -49,14 +49,14 @@ namespace G818Cal
         public CalibrationFile(List<float> floats)
         {
 
-            decimal GetInch = 0.25M;
+            decimal levelStep = 0.25M;
             CalibrationPoints = new List<CalibrationPoint>();
             //Find the decimal point location from the size of the last value
             DecimalPointLocation = (byte)getDecimalPointLocation(floats);
             for (int point = 0; point < floats.Count; point++)
             {
                 CalibrationPoints.Add(
-                    new CalibrationPoint(point, floats[point], _volumeFormats[DecimalPointLocation], GetInch)
+                    new CalibrationPoint(point, floats[point], _volumeFormats[DecimalPointLocation], levelStep)
                 );
             }
         }
@@ -85,12 +85,11 @@ namespace G818Cal
 
         public class CalibrationPoint
         {
-            public CalibrationPoint(int index, float volume, string volumeFormat, decimal level)
+            public CalibrationPoint(int index, float volume, string volumeFormat, decimal levelStep)
             {
                 this.N = index + 1;
-                this.Level = (index * level).ToString("0.00");
-                var vol = volume.ToString(volumeFormat);
-                this.Volume = vol;
+                this.Level = (index * levelStep).ToString("0.00");
+                this.Volume = volume.ToString(volumeFormat);
                 this.VolumeGauge = volume.ToString(volumeFormat, CultureInfo.InvariantCulture).Replace(".", "").PadLeft(4, ' ');
                 this.VolumeValue = volume;
             }
