@@ -137,7 +137,7 @@ namespace TransportApp.Tests
             Assert.Equal((3, device.Serial, 2, "G812 1.0.0", true), (gauge.Channels, gauge.SerialNumber, gauge.SelectedTankPointer, gauge.Version, gauge.HasPto));
             Assert.Equal((300, -500), (gauge.Settings.Alarms[2].Warning, gauge.Settings.Alarms[2].Temperature));
             Assert.Equal(new[] { false, false, true }, gauge.Settings.WarningEdgeAbove);
-            Assert.True(gauge.Settings.Celcius_nFahrenheit);
+            Assert.True(gauge.Settings.Fahrenheit);
             await gauge.Close();
 
             device.SelectedTank = 3;
@@ -186,7 +186,7 @@ namespace TransportApp.Tests
             gauge.Settings.Alarms[1].Warning = 300;
             gauge.Settings.Alarms[1].Temperature = 4000;
             gauge.Settings.WarningEdgeAbove[1] = true;
-            gauge.Settings.Celcius_nFahrenheit = true;
+            gauge.Settings.Fahrenheit = true;
             Assert.Equal("SETTINGS SAVED", await gauge.SaveSettings());
             Assert.Equal(((ushort)300, (short)4000, (byte)2, true), (device.Tanks[1].Warning, device.Tanks[1].TemperatureSetpoint, device.WarningEdge, device.Fahrenheit));
 
@@ -284,13 +284,13 @@ namespace TransportApp.Tests
             device.Fahrenheit = true;
             device.FillLog(1);
             var gauge = await open(device);
-            BasicLogEntry.isCelsius = gauge.Settings.Celcius_nFahrenheit;
+            BasicLogEntry.isFahrenheit = gauge.Settings.Fahrenheit;
             var entry = (await readLogs(gauge, 1)).Single();
             Assert.EndsWith("70.70 °F", entry.Tank1String);
             Assert.Equal("70.70 F", entry.GetCSV().Split(',')[4]);
-            BasicLogEntry.isCelsius = false;
+            BasicLogEntry.isFahrenheit = false;
             Assert.Equal("21.50 C", entry.GetCSV().Split(',')[4]);
-            BasicLogEntry.isCelsius = true;
+            BasicLogEntry.isFahrenheit = true;
             await gauge.Close();
         }
 

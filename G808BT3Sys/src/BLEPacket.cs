@@ -58,7 +58,7 @@ namespace G808BT3Sys
         /// true if the temperature should be shown in fahrenheit, otherwise celcius (the flag the settings write for °F);
         /// Temperature itself stays in celcius.  The firmware keeps track too.
         /// </summary>
-        public bool Celsius_nFahrenheit { get; protected set; }
+        public bool Fahrenheit { get; protected set; }
 
         /// <summary>
         /// false if packet was from SSM.  Once a device is connected over BLE it never sends an invalid packet.
@@ -208,14 +208,14 @@ namespace G808BT3Sys
             tempUint32 |= (uint)(Convert.ToBoolean(tempUint32 & 0x04000) ? -32768 : 0);
             packed_temps[1] = (int)tempUint32;
             // The field counts hundredths of a degree. Example: 2150 becomes 21.5.
-            Temperature[tankOffset] = (float)packed_temps[0] / 100.0f;
-            Temperature[tankOffset+1] = (float)packed_temps[1] / 100.0f;
+            Temperature[tankOffset] = packed_temps[0] / 100.0f;
+            Temperature[tankOffset+1] = packed_temps[1] / 100.0f;
 
             // the case status bits are little-endian as well
             int caseStatus = data.GetInt32(16);
 
             // ok, the serial number is only 19 bits - must be what you get when you chronically overload a microcontroller
-            Serial = (caseStatus & (int)0x07FFFF).ToString();
+            Serial = (caseStatus & 0x07FFFF).ToString();
 
             // Bit 19 holds the PTO state. It is read only when the caller says the device has a
             // PTO; otherwise the state is null.
@@ -228,7 +228,7 @@ namespace G808BT3Sys
             warningAlarm_SS = Convert.ToBoolean(caseStatus & 0x00400000);
             BLEFlag = Convert.ToBoolean(caseStatus & 0x00800000);
             TemperatureAlarm = Convert.ToBoolean(caseStatus & 0x01000000);
-            Celsius_nFahrenheit = Convert.ToBoolean(caseStatus & 0x02000000);
+            Fahrenheit = Convert.ToBoolean(caseStatus & 0x02000000);
             // Each tank's volume unit is 3 bits, 0 to 7: bits 26 to 28 for the first tank of the
             // pair and bits 29 to 31 for the second. The shift binds tighter than the mask.
             byte[] VolUnitsArray = {   (byte)(caseStatus >> 26 & 0x07), 
@@ -280,7 +280,7 @@ namespace G808BT3Sys
                 BLEFlag = p.BLEFlag;
                 PtoState = p.PtoState;
                 TemperatureAlarm = p.TemperatureAlarm;
-                Celsius_nFahrenheit = p.Celsius_nFahrenheit;
+                Fahrenheit = p.Fahrenheit;
                 // These two flags can only switch on here, never off. Once any merged packet had
                 // ID 1 or 2, the flag stays set until getTankStatusLine clears it.
                 IsExtended = IsExtended == false ? p.IsExtended : IsExtended;
@@ -310,13 +310,13 @@ namespace G808BT3Sys
         {
             // A bar state of -6 in any slot marks the whole device as in its bootloader. The scan
             // runs on every call, so the flags follow the current BarState values.
-            bool breaker = false;
+            bool inBootloader = false;
                 for (int t = 0; t < BarState.Length; t++)
                 {
-                    breaker |= BarState[t] == -6;
+                    inBootloader |= BarState[t] == (int)SBar.State.Bootloader;
                 }
 
-                IsNotInBootloader = !breaker;
+                IsNotInBootloader = !inBootloader;
                 IsExtended = IsExtended && IsNotInBootloader;
                 IsMedium = IsMedium && IsNotInBootloader;
 
@@ -339,7 +339,7 @@ namespace G808BT3Sys
                 if (BarState[tank] == 0 || BarState[tank] == 3)
                 {
                     float tempInDisplayedSystem = Temperature[tank];
-                    if (Celsius_nFahrenheit)
+                    if (Fahrenheit)
                     {
                         // When the flag is set, the stored Celsius value is converted and labelled
                         // °F. Example: 21.5 becomes 70.70 °F. When the flag is clear, the value is
@@ -348,7 +348,7 @@ namespace G808BT3Sys
                     }
                     res.Append(" ");
                     res.Append(tempInDisplayedSystem.ToString("0.00"));
-                    res.Append(Celsius_nFahrenheit == true ? " °F" : " °C");
+                    res.Append(Fahrenheit == true ? " °F" : " °C");
                 }
                 return res.ToString();
             }

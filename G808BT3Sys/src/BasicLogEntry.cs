@@ -27,7 +27,7 @@ namespace G808BT3Sys
         public static readonly string Header = "Date,Event,TankID,Volume,Temperature,Rise,Warning,Overflow,TemperatureAlarm,TankID,Volume,Temperature,Rise,Warning,Overflow,TemperatureAlarm";
         public static bool hasPto = false;
         public bool HasPto { get { return hasPto; } }
-        public static bool isCelsius = true;
+        public static bool isFahrenheit = true;
 
         private bool isSelected;
 
@@ -102,8 +102,7 @@ namespace G808BT3Sys
         {
             get
             {
-                string lbl = string.Format("Tank {0}", TankIds[0] + 1);
-                return lbl;
+                return string.Format("Tank {0}", TankIds[0] + 1);
             }
         }
 
@@ -111,8 +110,7 @@ namespace G808BT3Sys
         {
             get
             {
-                string lbl = string.Format("Tank {0}", TankIds[1] + 1);
-                return lbl;
+                return string.Format("Tank {0}", TankIds[1] + 1);
             }
         }
 
@@ -128,12 +126,12 @@ namespace G808BT3Sys
                 {
                     builder.Append(" / ");
                     float temp = Temperature[idx] / 100.0f;
-                    if (isCelsius)
+                    if (isFahrenheit)
                     {
                         temp = (temp * 1.8f) + 32;
                     }
                     builder.Append(temp.ToString("0.00 "));
-                    builder.Append(!isCelsius ? "°C" : "°F");
+                    builder.Append(!isFahrenheit ? "°C" : "°F");
                 }
             }
             else
@@ -238,9 +236,7 @@ namespace G808BT3Sys
         protected string getStampString()
         {
             DateTime stampTime = Epoch.AddSeconds(Timestamp).ToLocalTime();
-            string rtnStr = stampTime.ToString("dd-MM-yyyy HH:mm");
-
-            return rtnStr;
+            return stampTime.ToString("dd-MM-yyyy HH:mm");
         }
 
         protected string getEventString()
@@ -263,11 +259,11 @@ namespace G808BT3Sys
             if (Temperature[0] > -6000)
             {
                 float temp = Temperature[0] / 100.0f;
-                if (isCelsius)
+                if (isFahrenheit)
                 {
                     temp = (temp * 1.8f) + 32;
                 }
-                builder.AppendLine(string.Format("{0} {1}", temp.ToString("0.00"), !isCelsius ? "C" : "F"));
+                builder.AppendLine(string.Format("{0} {1}", temp.ToString("0.00"), !isFahrenheit ? "C" : "F"));
             }
             else
             {
@@ -282,11 +278,11 @@ namespace G808BT3Sys
             if (Temperature[1] > -6000)
             {
                 float temp = Temperature[1] / 100.0f;
-                if (isCelsius)
+                if (isFahrenheit)
                 {
                     temp = (temp * 1.8f) + 32;
                 }
-                builder.AppendLine(string.Format("{0} {1}", temp.ToString("0.00"), !isCelsius ? "C" : "F"));
+                builder.AppendLine(string.Format("{0} {1}", temp.ToString("0.00"), !isFahrenheit ? "C" : "F"));
             }
             else
             {

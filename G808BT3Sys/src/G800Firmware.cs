@@ -128,26 +128,25 @@ namespace G808BT3Sys
         {
             UInt32 sectorAddress = main_firmware_location;
             Size = 0;
-            var sectors = payload.Chunk((int)sector_size);
-            List<Sector> sectors_ = new List<Sector>();                
-            foreach(byte[] sector_bytes in sectors)
+            List<Sector> sectors = new List<Sector>();                
+            foreach(byte[] sector_bytes in payload.Chunk((int)sector_size))
             {                
-                sectors_.Add(new Sector(sectorAddress, sector_bytes));
+                sectors.Add(new Sector(sectorAddress, sector_bytes));
                 sectorAddress += sector_size;
                 Size += sector_bytes.Length;
             }
-            Sectors = sectors_;
+            Sectors = sectors;
 
             int wpCount = 0;
             UInt32 localCRC = 0xffffffff;
             // Starts at 0xffffffff and passes each result into the next call. The final CRC
             // therefore covers every slice in address order, across sector boundaries.
-            for (int i = 0; i < sectors_.Count; i++)
+            for (int i = 0; i < sectors.Count; i++)
             {                
-                    for (int j = 0; j < sectors_[i].Slices.Count; j++)
+                    for (int j = 0; j < sectors[i].Slices.Count; j++)
                     {
-                        wpCount += sectors_[i].Slices[j].Length;
-                        localCRC = Util.CRC32_Ethernet(sectors_[i].Slices[j], localCRC);
+                        wpCount += sectors[i].Slices[j].Length;
+                        localCRC = Util.CRC32_Ethernet(sectors[i].Slices[j], localCRC);
                         // One progress step per slice and one per sector. For the 5000-byte
                         // example this gives 20 + 3, plus 3 below, so wholeProgress is 26.
                         wholeProgress++;
@@ -175,7 +174,7 @@ namespace G808BT3Sys
         protected void writeLog(string text)
         {
             // Example: 13 steps done out of 26 reports 0.5. Before Flash runs, the fraction is 0.
-            float prog = (float)progress / (float)wholeProgress;
+            float prog = (float)progress / wholeProgress;
             UpdateEvent?.Invoke(this, new UpdateMessage(text, prog));
         }
 
@@ -232,19 +231,18 @@ namespace G808BT3Sys
                                     writeLogLine($"{Environment.NewLine} Sector {sectorN} : {sector.Address.ToString("X8")}");
                                     for (int i = 0; i < sector.Slices.Count & ok; i++)
                                     {
-                                        byte[] encSlice = sector.Slices[i];
+                                        byte[] slice = sector.Slices[i];
                                         messageToSend = new ByteBuffer();
                                         // Each slice message is the slice's CRC (4 bytes), its
                                         // index (2), its length (2) and then the slice bytes. The
                                         // whole buffer goes through ToBase64, and a carriage
                                         // return is added after encoding.
-                                        UInt32 serviceCRC = Util.CRC32_Ethernet(encSlice);
-                                        messageToSend.AddUInt32(serviceCRC);
+                                        messageToSend.AddUInt32(Util.CRC32_Ethernet(slice));
                                         // The index restarts at 0 for each sector, so it locates a
                                         // slice only within the current sector.
                                         messageToSend.AddUInt16((UInt16)i);
-                                        messageToSend.AddUInt16((UInt16)encSlice.Length);
-                                        messageToSend.AddRange(encSlice);
+                                        messageToSend.AddUInt16((UInt16)slice.Length);
+                                        messageToSend.AddRange(slice);
                                         messageToSend.ToBase64();
                                         messageToSend.Add(0x0d);
                                         writeLog("Sending Slice..." + i.ToString()+" ");

@@ -22,12 +22,12 @@ namespace G808BT3Sys
         public bool[] Overrides { get; set; } = [false, false, false, false, false, false, false, false];
         public ISerialMP.ISerial port { get; protected set; }
 
-        protected SynchronizationContext oc = SynchronizationContext.Current ?? new();
+        protected SynchronizationContext syncContext = SynchronizationContext.Current ?? new();
 
         public event EventHandler<string> LogMessage;
         protected void onLogMessage(string message)
         {
-            oc?.Post(_ =>
+            syncContext?.Post(_ =>
             {
                 LogMessage?.Invoke(this, message);
             }, null);
@@ -39,7 +39,7 @@ namespace G808BT3Sys
             for(int p=0;p<count; p++)
                 barStates[p] = (SBar.Mode)packet.BarState[p];
 
-            oc?.Post(_ =>
+            syncContext?.Post(_ =>
             {
                 RTUpdateReceived?.Invoke(this, packet);
             }, null);
@@ -99,7 +99,7 @@ namespace G808BT3Sys
                                 int opts = buff.GetUInt8();
 
                                 Settings = new(Channels);
-                                Settings.Celcius_nFahrenheit = Convert.ToBoolean(opts&0xF);
+                                Settings.Fahrenheit = Convert.ToBoolean(opts&0xF);
 
                                 SelectedTankPointer = opts >> 4;
                                 SelectedTankPointer = (SelectedTankPointer < 0)?0:SelectedTankPointer;
@@ -119,7 +119,7 @@ namespace G808BT3Sys
                                 Settings.TemperatureEdge = buff.GetUInt8();
 
                                 SettingsBackup = Settings.Clone();
-                                onlineMethod();
+                                goOnline();
                                 return true;
                             }
                             catch (Exception e)
@@ -168,7 +168,7 @@ namespace G808BT3Sys
             buff = new ByteBuffer();
 
             buff.AddUInt16(SaveKey);
-            buff.Add((byte)((Settings.Celcius_nFahrenheit)?1:0));
+            buff.Add((byte)((Settings.Fahrenheit)?1:0));
             buff.Add((byte)Channels);
 
             for (int p = 0; p < Channels; p++)
@@ -218,7 +218,7 @@ namespace G808BT3Sys
         public async Task<Calibration?> ReadCalibrationTable(int index, Action<double, string> callback)
         {
             Calibration ?cal = null;
-            string? s = "No exception";
+            string? error = "No exception";
             OperationResult ans = await ReadLine(string.Format("AT+CALHEAD?,{0}\r", index), 1000);
             if (ans.Result)
             {
@@ -250,14 +250,14 @@ namespace G808BT3Sys
                                 callback(updates++ / update_count, "");
 
                                 int left = cal.Header.length;
-                                for (int add = 0; left > 0;)
+                                for (int start = 0; left > 0;)
                                 {
                                     int points = (left < 80) ? left : 80;
 
                                     ByteBuffer cmd = new ByteBuffer("AT+CALPT?,");
                                     buff = new ByteBuffer();
                                     buff.AddUInt16((ushort)index);
-                                    buff.AddUInt16((ushort)add);
+                                    buff.AddUInt16((ushort)start);
                                     buff.AddUInt16((ushort)points);
                                     buff.ToBase64();
                                     buff.Add((byte)'\r');
@@ -290,34 +290,34 @@ namespace G808BT3Sys
                                                 }
                                                 else
                                                 {
-                                                    s = "CalPt BadB64: " + ans.String;
+                                                    error = "CalPt BadB64: " + ans.String;
                                                 }
                                             }
                                             else
                                             {
-                                                s = "Race condition, update received instead of cal point";
+                                                error = "Race condition, update received instead of cal point";
                                             }
                                         }
                                         else
                                         {
-                                            s = "CalPt malformed ans";
+                                            error = "CalPt malformed ans";
                                         }
 
                                     }
                                     else
                                     {
-                                        s = "CalPt no response";
+                                        error = "CalPt no response";
                                     }
                                     if (ans.Result)
                                     {
                                         left -= points;
-                                        add += points;
+                                        start += points;
                                         callback(updates++ / update_count, "");
-                                        s = add + " " + ans.String;
+                                        error = start + " " + ans.String;
                                     }
                                     else
                                     {
-                                        s = "No response";
+                                        error = "No response";
                                         break;
                                     }
 
@@ -328,32 +328,32 @@ namespace G808BT3Sys
                             }
                             else
                             {
-                                s = "Invalid table requested " + index;
+                                error = "Invalid table requested " + index;
                             }
                         }
                         else
                         {
-                            s = "Bad base64 header" + ans.String;
+                            error = "Bad base64 header" + ans.String;
                         }
                     }
                     else
                     {
-                        s = "Race condition, update received instead of header";
+                        error = "Race condition, update received instead of header";
                     }
                 }
                 else
                 {
-                    s = "Malformed header response, expected 2 parts";
+                    error = "Malformed header response, expected 2 parts";
                 }
             }
             else
             {
-                s = "No response to table request";
+                error = "No response to table request";
             }
 
             if (cal == null)
             {
-                callback(-1.0, s);
+                callback(-1.0, error);
             }
             else if (cal.Header.length != cal.Points.Count)
             {
@@ -366,7 +366,7 @@ namespace G808BT3Sys
         {
             string? answer = "Sequence (not) OK";
             bool go = false;
-            Int32 newTime = -1;
+            Int32 address = -1;
 
             if (cal != null)
             {
@@ -380,14 +380,12 @@ namespace G808BT3Sys
                 header.AddUInt16((ushort)cal.Header.units);
                 header.AddUInt16((ushort)cal.Header.levelMode);
 
-                if ((int)cal.Header.levelMode < 4)
+                if (cal.Header.levelMode < LevelMode.Unknown)
                 {
-                    int c = (int)cal.Header.levelMode;
-                    int l = TableLengths[c];
-                    if (cal.Points.Count > l)
+                    int maxLength = TableLengths[(int)cal.Header.levelMode];
+                    if (cal.Points.Count > maxLength)
                     {
-                        int r = cal.Points.Count - l;
-                        cal.Points.RemoveRange(l, r);
+                        cal.Points.RemoveRange(maxLength, cal.Points.Count - maxLength);
                         cal.Header.length = (ushort)cal.Points.Count;
                         cal.Header.maxVolume = cal.Points.Last().Value;
                     }
@@ -413,10 +411,10 @@ namespace G808BT3Sys
                             header = new ByteBuffer(k[1]);
                             if (header.FromB64())
                             {
-                                newTime = header.GetInt32();
-                                answer = newTime.ToString("X8");
+                                address = header.GetInt32();
+                                answer = address.ToString("X8");
                                 updates++;
-                                callback((double)updates / (double)updateCount, "");
+                                callback((double)updates / updateCount, "");
                                 go = true;
                             }
                             else
@@ -446,14 +444,14 @@ namespace G808BT3Sys
 
                 if (go)
                 {
-                    var P = cal.Points.ToArray().Chunk(40).ToArray();
-                    for (int p = 0; (p < P.Length) && go; p++)
+                    var chunks = cal.Points.ToArray().Chunk(40).ToArray();
+                    for (int p = 0; (p < chunks.Length) && go; p++)
                     {
                         cmd = new ByteBuffer("AT+CALPT=");
                         header.Clear();
-                        header.AddInt32(newTime);
-                        header.AddUInt16((ushort)P[p].Length);
-                        foreach (var r in P[p])
+                        header.AddInt32(address);
+                        header.AddUInt16((ushort)chunks[p].Length);
+                        foreach (var r in chunks[p])
                         {
                             header.AddFloat(r.Value);
                             header.AddString(r.Display);
@@ -466,22 +464,21 @@ namespace G808BT3Sys
                         if (ans.Result)
                         {
                             updates++;
-                            callback((double)updates / (double)updateCount, "");
+                            callback((double)updates / updateCount, "");
                         }
                         else
                         {
                             go = false;
                             answer = "No CALPT Ack, Aborted";
                         }
-                        newTime += P[p].Length * 8;
+                        address += chunks[p].Length * 8;
                     }
-                    P = null;
+                    chunks = null;
                 }
 
                 if (go)
                 {
-                    var cmdt = String.Format("AT+CALWR={0}\r", index.ToString());
-                    ans = await ReadLine(cmdt, 1000);
+                    ans = await ReadLine(String.Format("AT+CALWR={0}\r", index), 1000);
                     callback(1.0, "");
                     if (ans.Result)
                     {
@@ -535,11 +532,11 @@ namespace G808BT3Sys
 
             try
             {
-                OperationResult isMyTurn = await ReadLine(cmd.ToString(), 1000);
+                OperationResult ans = await ReadLine(cmd.ToString(), 1000);
                 
-                if (isMyTurn.Result)
+                if (ans.Result)
                 {
-                    string[] temp = isMyTurn.String.Split(",");
+                    string[] temp = ans.String.Split(",");
                     if ((temp.Length > 1) && (temp[0].Contains("GETLOGS")))
                     {
                         bits = new ByteBuffer(temp[1]);
@@ -551,8 +548,7 @@ namespace G808BT3Sys
 
                             for (int re = 0; re < records; re++)
                             {
-                                var temporary = bits.GetRange(re * 16, 16).ToArray();
-                                events.Add(BasicLogEntry.Deserialize(temporary));
+                                events.Add(BasicLogEntry.Deserialize(bits.GetRange(re * 16, 16).ToArray()));
                             }
                         }
                     }
@@ -664,8 +660,7 @@ namespace G808BT3Sys
                         if ((Channels * rtPacketSize + 20) >= b.Count)
                         {
 
-                            var packet = new RTPacketV1(b, Channels);
-                            onRTUpdateReceived(packet);
+                            onRTUpdateReceived(new RTPacketV1(b, Channels));
                         }
                     }
                 }
@@ -676,7 +671,7 @@ namespace G808BT3Sys
             }
         }
 
-        protected void onlineMethod()
+        protected void goOnline()
         {
             if (!online)
             {

@@ -24,7 +24,7 @@ namespace G808BT3Sys
         public int BarState_Selected { get; protected set; }
         public int LevelMode_Selected { get; protected set; }
         public int[] VolumeUnits { get; protected set; }
-        public bool Celsius_nFahrenheit { get; protected set; }
+        public bool Fahrenheit { get; protected set; }
         public bool RiseAlarm_SS { get; protected set; }
         public bool WarningAlarm_Horn { get; protected set; }
         public bool OverflowAlarm_SS { get; protected set; }
@@ -46,7 +46,7 @@ namespace G808BT3Sys
             OverflowVolume = b.GetFloat();
 
             byte dataByte1 = b.GetUInt8();
-            Celsius_nFahrenheit = Convert.ToBoolean((dataByte1 & 128));
+            Fahrenheit = Convert.ToBoolean((dataByte1 & 128));
             PtoState = Convert.ToBoolean((dataByte1 & 64));
             SelectedTankRemote = dataByte1 & 63;
 
@@ -94,8 +94,7 @@ namespace G808BT3Sys
 
             try
             {
-                ushort level = b.GetUInt16();
-                RawLevel_Selected = level;
+                RawLevel_Selected = b.GetUInt16();
 
 
             }catch (ArgumentException)
@@ -120,7 +119,7 @@ namespace G808BT3Sys
                     StringBuilder builder = new StringBuilder();
                     builder.Append(volume.ToString("0.000"));
                     builder.Append(" ");
-                    builder.Append((SBar.VolumeUnits)(VolumeUnits[channel])).ToString();
+                    builder.Append((SBar.VolumeUnits)VolumeUnits[channel]);
                     return builder.ToString();
                 }
                 else
@@ -141,7 +140,7 @@ namespace G808BT3Sys
                     StringBuilder builder = new StringBuilder();
                     builder.Append(volume.ToString("0.000"));
                     builder.Append(" ");
-                    builder.Append((SBar.VolumeUnits)(VolumeUnits[channel])).ToString();
+                    builder.Append((SBar.VolumeUnits)VolumeUnits[channel]);
                     return builder.ToString();
                 }
                 else
@@ -186,7 +185,7 @@ namespace G808BT3Sys
                         builder.Append(string.Format("[Tank {0}] ", channel+1));
                         builder.Append(Volume[channel].ToString("0.00"));
                         builder.Append(" ");
-                        builder.Append((SBar.VolumeUnits)(VolumeUnits[channel])).ToString();
+                        builder.Append((SBar.VolumeUnits)VolumeUnits[channel]);
                         builder.Append(" (");
                         builder.Append(SBar.GetLevelString(Level_Selected, LevelMode_Selected, BarState_Selected));
 
@@ -201,13 +200,13 @@ namespace G808BT3Sys
                         if (state == SBar.State.TX || state == SBar.State.TE)
                         {
                             float t = (Temperature_Selected / 100.0f);
-                            if (Celsius_nFahrenheit)
+                            if (Fahrenheit)
                             {
                                 t = (t * 1.8f) + 32;
                             }
                             builder.Append(" ");
                             builder.Append(t.ToString("0.00"));
-                            builder.Append(Celsius_nFahrenheit ? " °F" : " °C");
+                            builder.Append(Fahrenheit ? " °F" : " °C");
                         }
                     }
                     else
@@ -261,7 +260,7 @@ namespace G808BT3Sys
                     builder.Append(string.Format("[Tank {0}] ", channel + 1));
                     builder.Append(Volume[channel].ToString("0.00"));
                     builder.Append(" ");
-                    builder.Append((SBar.VolumeUnits)(VolumeUnits[channel])).ToString();
+                    builder.Append((SBar.VolumeUnits)VolumeUnits[channel]);
                     builder.Append(" (");
                     
                     builder.Append(SBar.GetLevelString(Level_Selected, LevelMode_Selected, BarState_Selected));
@@ -278,13 +277,13 @@ namespace G808BT3Sys
                     if (state == SBar.State.TX || state == SBar.State.TE)
                     {
                         float t = (Temperature_Selected / 100.0f);
-                        if (Celsius_nFahrenheit)
+                        if (Fahrenheit)
                         {
                             t = (t * 1.8f) + 32;
                         }
                         builder.Append(" ");
                         builder.Append(t.ToString("0.00"));
-                        builder.Append(Celsius_nFahrenheit ? " °F" : " °C");
+                        builder.Append(Fahrenheit ? " °F" : " °C");
                     }
 
 

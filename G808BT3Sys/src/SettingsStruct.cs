@@ -31,7 +31,7 @@ namespace G808BT3Sys
 
     public class SettingsStruct
     {
-        public bool Celcius_nFahrenheit { get; set; }
+        public bool Fahrenheit { get; set; }
         public AlarmsStruct[] Alarms { get; set; }
         public bool[] ResetEdgeAbove { get; set; }
         public bool[] WarningEdgeAbove { get; set; }
@@ -125,7 +125,7 @@ namespace G808BT3Sys
 
         public SettingsStruct()
         {
-            Celcius_nFahrenheit = false;
+            Fahrenheit = false;
             Alarms = new AlarmsStruct[0];
             ResetEdgeAbove = new bool[0];
             WarningEdgeAbove = new bool[0];
@@ -135,7 +135,7 @@ namespace G808BT3Sys
 
         public SettingsStruct(int channels)
         {
-            Celcius_nFahrenheit = false;
+            Fahrenheit = false;
             Alarms = new AlarmsStruct[channels];
             for (int i = 0; i < channels; i++)
             {
@@ -150,7 +150,7 @@ namespace G808BT3Sys
         public SettingsStruct Clone()
         {
             SettingsStruct n = new(Alarms.Length);
-            n.Celcius_nFahrenheit = Celcius_nFahrenheit;
+            n.Fahrenheit = Fahrenheit;
             for (int i = 0; i < Alarms.Length; i++)
             {
                 n.Alarms[i].Reset = Alarms[i].Reset;
@@ -170,7 +170,7 @@ namespace G808BT3Sys
 
         public void Import(SettingsStruct s)
         {
-            Celcius_nFahrenheit = s.Celcius_nFahrenheit;
+            Fahrenheit = s.Fahrenheit;
             Alarms = new AlarmsStruct[s.Alarms.Length];
             ResetEdgeAbove = new bool[s.Alarms.Length];
             WarningEdgeAbove = new bool[s.Alarms.Length];

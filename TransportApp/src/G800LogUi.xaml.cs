@@ -134,7 +134,7 @@ public partial class G800LogUi : ContentView
     {
         pBar.Progress = 0;
         eventsView.ItemsSource = gridEvents;
-        BasicLogEntry.isCelsius = gauge.Settings.Celcius_nFahrenheit;
+        BasicLogEntry.isFahrenheit = gauge.Settings.Fahrenheit;
         gridEvents.Clear();
         readButton.IsEnabled = false;
 

@@ -44,7 +44,7 @@ public partial class G800SettingsUI : ContentView
 
     private void UnitsSelector_SelectionChanged(object sender, int e)
     {
-        Settings.Celcius_nFahrenheit = e == 1;
+        Settings.Fahrenheit = e == 1;
     }
 
     private void WarningButton_Clicked(object sender, EventArgs e)
@@ -187,7 +187,7 @@ public partial class G800SettingsUI : ContentView
         warningSlider.ValueChanged += WarningSlider_ValueChanged;
         shutdownSlider.ValueChanged += ShutdownSlider_ValueChanged;
         temperatureSlider.ValueChanged += TemperatureSlider_ValueChanged;
-        unitsSelector.Value = (Settings.Celcius_nFahrenheit==true)? 1 : 0;
+        unitsSelector.Value = (Settings.Fahrenheit==true)? 1 : 0;
 
     }
 }
