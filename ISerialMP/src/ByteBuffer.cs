@@ -71,13 +71,13 @@ namespace ISerialMP
             // Reads len characters from the cursor without moving it, cut short at the end. With
             // Count 10, cursor 8 and len 5, the test 13 < 10 fails, so 2 characters are returned.
             // A cursor at or past the end yields an empty string.
-            int end = ptr;
+            int start = ptr;
             string s = "";
-            if (end < Count)
+            if (start < Count)
             {
                 s = Encoding.ASCII.GetString(this.ToArray());
-                int sizeToTake = end + len < Count ? len : Count - end;
-                s = s.Substring(end, sizeToTake);
+                int sizeToTake = start + len < Count ? len : Count - start;
+                s = s.Substring(start, sizeToTake);
             }
 
             return s;
@@ -169,11 +169,11 @@ namespace ISerialMP
         /// </summary>
         public bool FromB64()
         {
-            var p = this.ToString();
+            var text = this.ToString();
             try
             {
 
-                var data = Convert.FromBase64String(p);
+                var data = Convert.FromBase64String(text);
                 this.Clear();
                 AddRange(data);
                 return true;
@@ -181,7 +181,7 @@ namespace ISerialMP
             }
             catch (Exception)
             {
-                Console.WriteLine(p);
+                Console.WriteLine(text);
                 return false;
             }
 
@@ -204,10 +204,9 @@ namespace ISerialMP
 
         public void AddRange(byte[] src, int srcOffset, int count)
         {
-            var temp = new List<byte>(src);
             // GetRange throws when srcOffset plus count exceeds the source length, and in that
             // case nothing is appended.
-            base.AddRange(temp.GetRange(srcOffset, count));
+            base.AddRange(new List<byte>(src).GetRange(srcOffset, count));
         }
         public void AddUInt16(UInt16 value)
         {
@@ -401,52 +400,44 @@ namespace ISerialMP
         {
             // Decodes at a fixed index and never moves the cursor, so it can be mixed freely with
             // the sequential reads.
-            var temp = BitConverter.ToInt16(this.ToArray(), location);
-            return temp;
+            return BitConverter.ToInt16(this.ToArray(), location);
 
         }
 
         public UInt16 GetUInt16(int location)
         {
-            var temp = BitConverter.ToUInt16(this.ToArray(), location);
-            return temp;
+            return BitConverter.ToUInt16(this.ToArray(), location);
         }
 
         public Int32 GetInt32(int location)
         {
-            var temp = BitConverter.ToInt32(this.ToArray(), location);
-            return temp;
+            return BitConverter.ToInt32(this.ToArray(), location);
         }
 
         public UInt32 GetUInt32(int location)
         {
-            var temp = BitConverter.ToUInt32(this.ToArray(), location);
-            return temp;
+            return BitConverter.ToUInt32(this.ToArray(), location);
 
         }
         public Int64 GetInt64(int location)
         {
-            var temp = BitConverter.ToInt64(this.ToArray(), location);
-            return temp;
+            return BitConverter.ToInt64(this.ToArray(), location);
 
         }
 
         public UInt64 GetUInt64(int location)
         {
-            var temp = BitConverter.ToUInt64(this.ToArray(), location);
-            return temp;
+            return BitConverter.ToUInt64(this.ToArray(), location);
         }
 
         public float GetFloat(int location)
         {
-            var temp = BitConverter.ToSingle(this.ToArray(), location);
-            return temp;
+            return BitConverter.ToSingle(this.ToArray(), location);
         }
 
         public double GetDouble(int location)
         {
-            var temp = BitConverter.ToDouble(this.ToArray(), location);
-            return temp;
+            return BitConverter.ToDouble(this.ToArray(), location);
         }
 
         public bool GetBool(int location)
@@ -455,8 +446,7 @@ namespace ISerialMP
             {
                 // A nonzero byte gives true, and an index outside the buffer gives false instead
                 // of throwing.
-                var temp = Convert.ToBoolean(this[location]);
-                return temp;
+                return Convert.ToBoolean(this[location]);
             }
             catch (Exception)
             {

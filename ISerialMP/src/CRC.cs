@@ -9,7 +9,6 @@ namespace ISerialMP
         /// </summary>
         public static UInt32 CRC32(byte[] data, uint poly, uint firstCRC)
         {
-            uint crc_poly = poly;
             uint crc = firstCRC;
             foreach (byte b in data)
             {
@@ -17,7 +16,7 @@ namespace ISerialMP
                 for (int i = 0; i < 8; i++)
                 {
                     if ((crc & 0x80000000) != 0)
-                        crc = (crc << 1) ^ crc_poly;
+                        crc = (crc << 1) ^ poly;
                     else
                         crc = crc << 1;
                 }
@@ -39,7 +38,6 @@ namespace ISerialMP
         public static UInt16 CRC16(byte[] data, ushort poly, ushort firstCRC)
         {
             UInt16 crc = firstCRC;
-            UInt16 crc_poly = poly;
 
             for (int j = 0; j < data.Length; j++)
             {
@@ -47,7 +45,7 @@ namespace ISerialMP
                 for (int i = 0; i < 8; i++)
                 {
                     if ((crc & 0x8000) > 0)
-                        crc = (ushort)((crc << 1) ^ crc_poly);
+                        crc = (ushort)((crc << 1) ^ poly);
                     else
                         crc <<= 1;
                 }

@@ -49,13 +49,13 @@ namespace ISerialMP
 
             public override string ToString()
             {
-                string n = Contents.LocalName;
-                if (n.Equals(string.Empty))
+                string name = Contents.LocalName;
+                if (name.Equals(string.Empty))
                 {
-                    n = "Unknown";
+                    name = "Unknown";
                 }
         
-                return n + DescriptionDivider + "[" + Address.ToString("X6") + "]" + Cursor;
+                return name + DescriptionDivider + "[" + Address.ToString("X6") + "]" + Cursor;
             }
 
             public void Update(BluetoothLEAdvertisementReceivedEventArgs adv)
@@ -93,17 +93,15 @@ namespace ISerialMP
 
             public override bool Equals(object? obj)
             {
-                if (obj is DeviceRecord)
+                if (obj is DeviceRecord other)
                 {
-                    var other = (DeviceRecord)obj;
                     return Address.Equals(other.Address);
                 }
 
-                var s = obj?.GetType().GetProperty("Address")?.GetValue(obj);
-                if (s is ulong)
+                var address = obj?.GetType().GetProperty("Address")?.GetValue(obj);
+                if (address is ulong otherAddress)
                 {
-                    var other = (ulong)s;
-                    return Address.Equals(other);
+                    return Address.Equals(otherAddress);
                 }
                 return false;
             }

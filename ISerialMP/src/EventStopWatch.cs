@@ -52,7 +52,7 @@ namespace ISerialMP
             sw.Restart();
             await Task.Run(() =>
             {
-                var time = (long)0;
+                long time = 0;
                 bool locked_running = false;
                 do
                 {

@@ -50,9 +50,8 @@ namespace ISerialMP
             }
             public override bool Equals(object? obj)
             {
-                if (obj is DeviceRecord) 
+                if (obj is DeviceRecord other) 
                 {
-                    DeviceRecord other = (DeviceRecord)obj;
                     return Serial.Equals(other.Serial);                        
                 }
                 else
@@ -83,11 +82,11 @@ namespace ISerialMP
             public delegate void AttachmentEvent(object sender, DeviceRecord hidRecord, bool attached);
             public event AttachmentEvent? HidAttachmentEvent;
 
-            protected void OnHidAttachmentEvent(DeviceRecord adv, bool attached)
+            protected void OnHidAttachmentEvent(DeviceRecord record, bool attached)
             {
                 UIContext.Post(delegate
                 {
-                    HidAttachmentEvent?.Invoke(this, adv, attached);
+                    HidAttachmentEvent?.Invoke(this, record, attached);
                 }, null);
             }
             public bool Scanning { get; protected set; }
@@ -202,7 +201,7 @@ namespace ISerialMP
             if (!IsOpen)
             {
                 var devicesList = DeviceList.Local.GetHidDevices(DevInfo?.VendorID, DevInfo?.ProductID);
-                HidDevice? d = null;
+                HidDevice? match = null;
 
                 try
                 {
@@ -214,11 +213,11 @@ namespace ISerialMP
                             {
                                 if (dev.DevicePath.Equals(DevInfo?.DevicePath))
                                 {
-                                    d = dev;
+                                    match = dev;
                                     break;
                                 }
                             }
-                            device = d;
+                            device = match;
                         }
                         else
                         {

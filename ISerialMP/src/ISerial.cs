@@ -23,7 +23,7 @@ namespace ISerialMP
         /// <summary>
         /// A one-slot semaphore, so concurrent Write calls reach the stream one after another.
         /// </summary>
-        private readonly SemaphoreSlim pLock = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
         protected ThreadSafeBuffer buffer = new ThreadSafeBuffer();
         public Stream? BaseStream { get; protected set; }
         public char LineTerminator { get; set; } = '\r';
@@ -57,8 +57,7 @@ namespace ISerialMP
             {
                 // The bytes are taken out in one step, so the packet handed to listeners is not
                 // affected by later receives and none received meanwhile is lost.
-                var tempsrc = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
-                OnDataReceived(tempsrc);
+                OnDataReceived(new ByteBuffer(buffer.TakeRange(0, buffer.Count)));
             }
             else
             {
@@ -130,13 +129,7 @@ namespace ISerialMP
         /// </summary>
         public virtual async Task<OperationResult> Open()
         {
-            return await Task.Run(new Func<OperationResult>(() =>
-            {
-                var result = false;
-                var message = "Open method not implemented on ISerial";
-
-                return new OperationResult(result, message);
-            }));
+            return await Task.Run(() => new OperationResult(false, "Open method not implemented on ISerial"));
         }
         public virtual void Close()
         {
@@ -177,13 +170,13 @@ namespace ISerialMP
                 while (true)
                 {
                     var temp = new byte[128];
-                    var Bytes = await BaseStream.ReadAsync(temp, 0, temp.Length);
+                    var bytesRead = await BaseStream.ReadAsync(temp, 0, temp.Length);
                     // A read that returns zero bytes means the remote end closed the stream.
-                    if (Bytes <= 0) break;
+                    if (bytesRead <= 0) break;
 
                     //process received data
                     int i = 0;
-                    processData(temp, Bytes);
+                    processData(temp, bytesRead);
                     switch (Mode)
                     {
                         //now in general serial more are not processed immediatly. we wait to 
@@ -256,7 +249,7 @@ namespace ISerialMP
             {
                 try
                 {
-                    await pLock.WaitAsync();
+                    await writeLock.WaitAsync();
                     // A null array is written as nothing, and with no stream the call completes
                     // without writing.
                     data ??= Array.Empty<byte>();
@@ -264,7 +257,7 @@ namespace ISerialMP
                 }
                 finally
                 {
-                    pLock.Release();
+                    writeLock.Release();
                 }
 
             });
@@ -302,8 +295,7 @@ namespace ISerialMP
                     }
                 });
                 //at the end we collect what we have
-                var temp = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
-                return temp;
+                return new ByteBuffer(buffer.TakeRange(0, buffer.Count));
             }
 
             throw new InvalidOperationException("Readpacket can be used only when port is configured as Synchronous");
@@ -362,8 +354,7 @@ namespace ISerialMP
         public ByteBuffer ReadAll()
         {
             // Returns and clears everything buffered, whatever the mode.
-            var r = new ByteBuffer(buffer.TakeRange(0, buffer.Count));
-            return r;
+            return new ByteBuffer(buffer.TakeRange(0, buffer.Count));
         }
     }
 }

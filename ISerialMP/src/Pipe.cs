@@ -72,7 +72,7 @@ namespace ISerialMP
                     // The task is built but not started; Stop starts it, which cancels a pending
                     // wait and closes the pipe if no client was accepted. A cancelled wait throws
                     // and is reported as a failed Open.
-                    stopTask = new Task(new Action(() =>
+                    stopTask = new Task(() =>
                     {
                         cts.Cancel();
                         if (!IsOpen)
@@ -80,7 +80,7 @@ namespace ISerialMP
                             server.Close();
                         }
                         stopTask = null;
-                    }));
+                    });
                     await server.WaitForConnectionAsync(cts.Token);
                     readStream(server);
                     p = new OperationResult(true, "Server Connected");
@@ -107,18 +107,18 @@ namespace ISerialMP
             /// <summary>
             /// Chooses the port type: true builds a Server and false builds a Client.
             /// </summary>
-            private bool dt; //true server, false client
+            private bool isServer; //true server, false client
             public string Name { get; protected set; }
 
             public DeviceRecord(string name, bool server) : base(server ? IType.PipeServer : IType.PipeClient)
             {
                 Name = name;
-                dt = server;
+                isServer = server;
             }
 
             public override ISerial MakePort()
             {
-                if (!dt)
+                if (!isServer)
                 {
                     return new Client(this.Name);
                 }
@@ -127,7 +127,7 @@ namespace ISerialMP
 
             public override string ToString()
             {
-                return string.Format("{0} {1}", dt ? "PServer" : "PClient", Name);
+                return string.Format("{0} {1}", isServer ? "PServer" : "PClient", Name);
             }
 
         }

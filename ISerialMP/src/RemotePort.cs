@@ -11,7 +11,7 @@ namespace ISerialMP
 		{
 			protected UniversalDeviceRecord deviceRecord;
 			protected UniversalDeviceRecord serverRecord;
-			protected SynchronizationContext oc;
+			protected SynchronizationContext syncContext;
 			protected ISerial server;
 			protected ISerial device;
 
@@ -19,7 +19,7 @@ namespace ISerialMP
 			{
 				deviceRecord = deviceRecord_;
 				serverRecord = serverRecord_;
-				oc = SynchronizationContext.Current ?? new SynchronizationContext();
+				syncContext = SynchronizationContext.Current ?? new SynchronizationContext();
 				
 			}
 
@@ -32,7 +32,7 @@ namespace ISerialMP
 			public async Task<OperationResult> OpenX()
 			{
 				OperationResult ans = new();
-				await Task.Delay((int)50);
+				await Task.Delay(50);
 				try
 				{
 					server = serverRecord.MakePort;
@@ -41,7 +41,7 @@ namespace ISerialMP
 					if (ans.Result)
 					{
 						onLogEvent("Connected to server, trying to create bridge");
-						await Task.Delay((int)50);
+						await Task.Delay(50);
 						server.Mode = RxMode.Synchronous;
 						ans = await server.ReadLine("#@#,MASTER,bridgex\r", 500);
 						if (ans.Result)
@@ -69,7 +69,7 @@ namespace ISerialMP
 									onLogEvent(ans.String);
 									slave.LogEvent -= slaveLogHandler;
 									await server.Write(ans.String + "\r");
-									await Task.Delay((int)100);
+									await Task.Delay(100);
 									if (ans.Result)
 									{
 										await server.Write("OPEN_OK\r");
@@ -77,7 +77,7 @@ namespace ISerialMP
 									else
 									{
 										await server.Write("OPEN_FAILED\r");
-										await Task.Delay((int)50);
+										await Task.Delay(50);
 										await server.Write(portOpenLog.ToString());
 									}
 								}
@@ -104,7 +104,7 @@ namespace ISerialMP
 			public override async Task<OperationResult> Open()
 			{
 				OperationResult ans = new();
-				await Task.Delay((int)50);
+				await Task.Delay(50);
 				try
 				{
 					server = serverRecord.MakePort;
@@ -113,7 +113,7 @@ namespace ISerialMP
 					if (ans.Result)
 					{
 						onLogEvent("Connected to server, trying to create bridge");
-						await Task.Delay((int)50);
+						await Task.Delay(50);
 						server.Mode = RxMode.Synchronous;
 						ans = await server.ReadLine("#@#,MASTER,bridgex\r", 500);
 						if (ans.Result)
@@ -293,8 +293,7 @@ namespace ISerialMP
 					remote.DataReceived -= Port_DataReceived;
 					return connectResult;
 				}
-				string cmd = "#@#,SLAVE,bridgex\r";
-				await remote.Write(cmd);
+				await remote.Write("#@#,SLAVE,bridgex\r");
 
 				OperationResult result = await openTaskCompletionSource.Task;
 				if (result.Result)
@@ -320,9 +319,9 @@ namespace ISerialMP
 			private void Port_DataReceived(object? sender, ByteBuffer e)
 			{
 				string response = e.ToString().Trim('\n');
-				string checker = response.Length >= 4 ? response.Substring(0, 4) : response;
+				string prefix = response.Length >= 4 ? response.Substring(0, 4) : response;
 				onLogEvent(response);
-				if (checker.Equals("#@#,"))
+				if (prefix.Equals("#@#,"))
 				{
 					response = response.Substring(4, response.Length - 4);
 					switch (response)
@@ -350,16 +349,16 @@ namespace ISerialMP
 
 			private void Port_ConnectionChanged(object? sender, OperationResult e)
 			{
-				ISerial? newDevice = sender as ISerial;
-				if (newDevice != null)
+				ISerial? port = sender as ISerial;
+				if (port != null)
 				{
 					onLogEvent(e.String);
 					if (!e.Result)
 					{
 						openTaskCompletionSource.TrySetResult(e);
-						newDevice.LogEvent -= Port_LogEvent;
-						newDevice.ConnectionChanged -= Port_ConnectionChanged;
-						newDevice.DataReceived -= Port_DataReceived;
+						port.LogEvent -= Port_LogEvent;
+						port.ConnectionChanged -= Port_ConnectionChanged;
+						port.DataReceived -= Port_DataReceived;
 					}
 				}
 			}

@@ -139,7 +139,6 @@ namespace ISerialMP
 
             private void Watcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
             {
-                _ = args.Advertisement;
                 var dr = new DeviceRecord(args);
 
                 if (ShowConnectableOnly && !args.IsConnectable)
@@ -177,9 +176,9 @@ namespace ISerialMP
                     int i = Advertisements.IndexOf(dr);
                     if (i > -1)
                     {
-                        var d1 = Advertisements[i];
-                        d1.Update(args);
-                        OnBroadcastEvent(new BroadcastBundle(d1, DevicePresence.Updated));
+                        var existing = Advertisements[i];
+                        existing.Update(args);
+                        OnBroadcastEvent(new BroadcastBundle(existing, DevicePresence.Updated));
                     }
                 }
             }

@@ -49,14 +49,14 @@ namespace ISerialMP
 
 		public class Scanner
 		{
-			public delegate void AttachmentEvent(object sender, DeviceRecord hidRecord, bool attached);
+			public delegate void AttachmentEvent(object sender, DeviceRecord portRecord, bool attached);
 			public event AttachmentEvent? SerialPortAttached;
 
-			protected void OnSerialPortAttached(DeviceRecord adv, bool attached)
+			protected void OnSerialPortAttached(DeviceRecord record, bool attached)
 			{
 				UIContext.Post(delegate
 				{
-					SerialPortAttached?.Invoke(this, adv, attached);
+					SerialPortAttached?.Invoke(this, record, attached);
 				}, null);
 			}
 			public bool Scanning { get; protected set; }
@@ -188,9 +188,8 @@ namespace ISerialMP
 			try
 			{
 				string exMessage = "Generic Error";
-				if (DevInfo.SpecialObject is SerialPortConfig)
+				if (DevInfo.SpecialObject is SerialPortConfig config)
 				{
-					SerialPortConfig config = (SerialPortConfig)DevInfo.SpecialObject;
 					DevInfo.BaudRate = config.BaudRate;
 					DevInfo.DTREn = config.DTREn;
 					DevInfo.RTSEn = config.RTSEn;                    

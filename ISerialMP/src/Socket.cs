@@ -45,12 +45,12 @@ namespace ISerialMP
                 OperationResult answer = new OperationResult(false, "Default State");
                 try
                 {
-                    var ipHostInfo = Dns.GetHostAddresses(Address);
-                    if (ipHostInfo != null)
+                    var addresses = Dns.GetHostAddresses(Address);
+                    if (addresses != null)
                     {
                         onLogEvent("Connecting");
                         _socket = new System.Net.Sockets.Socket(SocketType.Stream, ProtocolType.Tcp);
-                        await _socket.ConnectAsync(ipHostInfo[0], Port);
+                        await _socket.ConnectAsync(addresses[0], Port);
                         if (_socket.Connected)
                         {
                             readStream(new NetworkStream(_socket));
@@ -96,12 +96,12 @@ namespace ISerialMP
                 OperationResult answer = new OperationResult(false, "Default response");
                 try
                 {
-                    var ipHostInfo = Dns.GetHostAddresses(Address);
-                    if (ipHostInfo != null)
+                    var addresses = Dns.GetHostAddresses(Address);
+                    if (addresses != null)
                     {
                         onLogEvent("TCP/IP Server is listening.");
                         onLogEvent("Waiting for a connection");
-                        var server = new TcpListener(ipHostInfo[0], Port);
+                        var server = new TcpListener(addresses[0], Port);
                         stopTask = new Task(() => { server.Stop(); stopTask = null; });
                         server.Start();
                         _socket = await server.AcceptSocketAsync();
@@ -142,12 +142,12 @@ namespace ISerialMP
                 OperationResult answer = new OperationResult(false, "Default State");
                 try
                 {
-                    var ipHostInfo = Dns.GetHostAddresses(Address);
-                    if (ipHostInfo is null || ipHostInfo.Length == 0)
+                    var addresses = Dns.GetHostAddresses(Address);
+                    if (addresses is null || addresses.Length == 0)
                         throw new InvalidOperationException("No valid address resolved.");
 
                     _socket = new System.Net.Sockets.Socket(SocketType.Stream, ProtocolType.Tcp);
-                    await _socket.ConnectAsync(ipHostInfo[0], Port);
+                    await _socket.ConnectAsync(addresses[0], Port);
 
                     if (!_socket.Connected)
                         throw new Exception("Connection failed.");
@@ -211,14 +211,14 @@ namespace ISerialMP
                 OperationResult answer = new OperationResult(false, "Default response");
                 try
                 {
-                    var ipHostInfo = Dns.GetHostAddresses(Address);
-                    if (ipHostInfo is null || ipHostInfo.Length == 0)
+                    var addresses = Dns.GetHostAddresses(Address);
+                    if (addresses is null || addresses.Length == 0)
                         throw new InvalidOperationException("No valid address resolved.");
 
                     onLogEvent("SSL Server is listening.");
                     onLogEvent("Waiting for a connection");
 
-                    var server = new TcpListener(ipHostInfo[0], Port);
+                    var server = new TcpListener(addresses[0], Port);
                     stopTask = new Task(() => { server.Stop(); stopTask = null; });
                     server.Start();
 

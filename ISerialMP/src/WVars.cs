@@ -15,9 +15,9 @@ namespace ISerialMP
 
         public string Name { get; protected set; }
  
-        public WBLEDevRecord(string name, Guid deviceId, Guid writeId, Guid readId)
+        public WBLEDevRecord(string name, Guid serviceId, Guid writeId, Guid readId)
         {
-            Service = deviceId;
+            Service = serviceId;
             Write = writeId;
             Read = readId;
             Name = name;

@@ -60,11 +60,11 @@ namespace ISerialMP.Interop
                 ManufacturerData = manufacturerData ?? new List<byte>();
             }
 
-            public DeviceRecord(GenericDeviceRecord nativeRecord, List<byte> manufacturerData, DevicePresence devent) : base(nativeRecord)
+            public DeviceRecord(GenericDeviceRecord nativeRecord, List<byte> manufacturerData, DevicePresence presence) : base(nativeRecord)
             {
                 Description = NativeRecord.ToString() ?? "Impossible description";
                 ManufacturerData = manufacturerData ?? new List<byte>();
-                DeviceEvent = devent;
+                DeviceEvent = presence;
             }
 
             public void Update(DeviceRecord r)
@@ -100,10 +100,10 @@ namespace ISerialMP.Interop
 
         public class DeviceRecord : UniversalDeviceRecord
         {
-            public DeviceRecord(GenericDeviceRecord nativeRecord, DevicePresence devent) : base(nativeRecord)
+            public DeviceRecord(GenericDeviceRecord nativeRecord, DevicePresence presence) : base(nativeRecord)
             {
                 Description = NativeRecord.ToString() ?? "Impossible description";
-                DeviceEvent = devent;
+                DeviceEvent = presence;
             }
         }
     }
@@ -132,10 +132,10 @@ namespace ISerialMP.Interop
         {
             public virtual BaudRate BaudRate { get; set; } = BaudRate.b115200;
 
-            public DeviceRecord(GenericDeviceRecord nativeRecord, DevicePresence devent) : base(nativeRecord)
+            public DeviceRecord(GenericDeviceRecord nativeRecord, DevicePresence presence) : base(nativeRecord)
             {
                 Description = NativeRecord.ToString() ?? "Impossible description";
-                DeviceEvent = devent;
+                DeviceEvent = presence;
             }
         }
     }

@@ -26,9 +26,9 @@ namespace ISerialMP.Platforms.Windows.Interop
             set => scanner.IsEnabled = value;
         }
 
-        private void Scanner_SerialPortAttached(object? sender, SerialPort.DeviceRecord hidRecord, bool attached)
+        private void Scanner_SerialPortAttached(object? sender, SerialPort.DeviceRecord portRecord, bool attached)
         {
-            NativeSerial.DeviceRecord record = new DeviceRecord(hidRecord, attached ? DevicePresence.New : DevicePresence.Gone);
+            NativeSerial.DeviceRecord record = new DeviceRecord(portRecord, attached ? DevicePresence.New : DevicePresence.Gone);
             onNewDeviceDiscovered(record);
         }
 
