@@ -8,7 +8,7 @@ namespace G818Sys
 	{
 		protected static readonly string[] v_strings = { " Bbls", " US Gal", " m3", " L", " US Pints", " Gal", " Pints", " Custom" };
 		private static readonly string[] TUnits = { " °C", " °F", " °K" };
-		private static readonly float ffactor = 1.8f;
+		private static readonly float fahrenheitFactor = 1.8f;
 
 		public int Level { get; set; }
 		public float Volume { get; set; }
@@ -30,7 +30,7 @@ namespace G818Sys
 		public string GetVolumeUnitsString()
 		{
 			int unit = (int)VolumeUnitsx;
-			if (unit >= 8) unit = 0;
+			if (unit >= v_strings.Length) unit = 0;
 			return v_strings[unit];
 		}
 
@@ -72,9 +72,9 @@ namespace G818Sys
 			int unit = TemperatureUnit;
 			if (unit >= TUnits.Length) unit = 0;
 			float value = Temperature;
-			if (unit == 1)
-				value = value * ffactor + 32f;
-			else if (unit == 2)
+			if (unit == (int)TemperatureUnits.Fahrenheit)
+				value = value * fahrenheitFactor + 32f;
+			else if (unit == (int)TemperatureUnits.Kelvin)
 				value += 273.15f;
 			return value.ToString("0.00") + TUnits[unit];
 		}

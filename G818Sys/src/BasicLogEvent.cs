@@ -51,7 +51,7 @@ namespace G818Sys
 			int year = fromBCD(clock & 0x1FF);
 			RTC = new DateTime(year + 2000, month, day, hours, minutes, seconds, DateTimeKind.Utc).ToLocalTime();
 			clock >>= 14;
-			EventDescriptor = (EventDescriptor)(int)(clock & 0x3F);
+			EventDescriptor = (EventDescriptor)(clock & 0x3F);
 
 			for (int k = 0; k < 4; ++k)
 			{

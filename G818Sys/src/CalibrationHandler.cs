@@ -33,12 +33,12 @@ namespace G818Sys
 
         public CalibrationFile(List<float> floats)
         {
-            decimal level = (decimal)0.25;
+            decimal levelStep = 0.25m;
             CalibrationPoints = new List<CalibrationPoint>();
             DecimalPointLocation = (byte)getDecimalPointLocation(floats);
             for (int i = 0; i < floats.Count; i++)
             {
-                CalibrationPoints.Add(new CalibrationPoint(i, floats[i], _volumeFormats[DecimalPointLocation], level));
+                CalibrationPoints.Add(new CalibrationPoint(i, floats[i], _volumeFormats[DecimalPointLocation], levelStep));
             }
         }
 
@@ -105,12 +105,11 @@ namespace G818Sys
             public string VolumeGauge { get; set; }
             public float VolumeValue { get; set; }
 
-            public CalibrationPoint(int index, float volume, string volumeFormat, decimal level)
+            public CalibrationPoint(int index, float volume, string volumeFormat, decimal levelStep)
             {
                 N = index + 1;
-                Level = (index * level).ToString("0.00");
-                string volumeStr = volume.ToString(volumeFormat);
-                Volume = volumeStr;
+                Level = (index * levelStep).ToString("0.00");
+                Volume = volume.ToString(volumeFormat);
                 VolumeGauge = volume.ToString(volumeFormat, CultureInfo.InvariantCulture).Replace(".", "").PadLeft(4, ' ');
                 VolumeValue = volume;
             }
@@ -192,8 +191,8 @@ namespace G818Sys
 
 			ByteBuffer work = new ByteBuffer();
 			work.AddUInt16(dev_.SaveKey);
-			work.AddUInt16((ushort)cal_.Units);
-			work.AddUInt16((ushort)cal_.DecimalPoint);
+			work.AddUInt16(cal_.Units);
+			work.AddUInt16(cal_.DecimalPoint);
 			work.AddUInt16((ushort)cal_.CalibrationData.Count);
 			string label;
 			if (cal_.Label.Length > 32) label = cal_.Label.Substring(0, 32);
@@ -225,12 +224,12 @@ namespace G818Sys
 					}
 					else if (parts[0].Contains("NOLEVEL"))
 					{
-						dev_.writeLogLine("No reference level available, can't calibrate");
+						dev_.writeLog("No reference level available, can't calibrate");
 						return (false, 0);
 					}
 					else if (parts[0].Contains("BAD KEY"))
 					{
-						dev_.writeLogLine("Calibration failed, Bad BLE Key");
+						dev_.writeLog("Calibration failed, Bad BLE Key");
 						return (false, 0);
 					}
 
@@ -238,9 +237,9 @@ namespace G818Sys
 			}
 			else
 			{
-				dev_.writeLogLine("Calibration header not acknowledged.");
+				dev_.writeLog("Calibration header not acknowledged.");
 			}
-			dev_.writeLogLine("Calibration failed, unknown response: "+r.String);
+			dev_.writeLog("Calibration failed, unknown response: "+r.String);
 			return (false, 0);
 
 		}
@@ -250,8 +249,8 @@ namespace G818Sys
 
 			ByteBuffer work = new ByteBuffer();
 			work.AddUInt16(dev_.SaveKey);
-			work.AddUInt16((ushort)cal_.Units);
-			work.AddUInt16((ushort)cal_.DecimalPoint);
+			work.AddUInt16(cal_.Units);
+			work.AddUInt16(cal_.DecimalPoint);
 			work.AddUInt16((ushort)cal_.CalibrationData.Count);
 			string label;
 			if (cal_.Label.Length > 32) label = cal_.Label.Substring(0, 32);
@@ -283,12 +282,12 @@ namespace G818Sys
 					}
 					else if (parts[0].Contains("NOLEVEL"))
 					{
-						dev_.writeLogLine("No reference level available, can't calibrate");
+						dev_.writeLog("No reference level available, can't calibrate");
 						return (false, 0,"No reference level available, can't calibrate");
 					}
 					else if (parts[0].Contains("BAD KEY"))
 					{
-						dev_.writeLogLine("Calibration failed, Bad BLE Key");
+						dev_.writeLog("Calibration failed, Bad BLE Key");
 						return (false, 0, "Calibration failed, Bad BLE Key");
 					}
 
@@ -296,9 +295,9 @@ namespace G818Sys
 			}
 			else
 			{
-				dev_.writeLogLine("Calibration header not acknowledged.");
+				dev_.writeLog("Calibration header not acknowledged.");
 			}
-			dev_.writeLogLine("Calibration failed, unknown response: " + r.String);
+			dev_.writeLog("Calibration failed, unknown response: " + r.String);
 			return (false, 0, "Calibration failed, unknown response: " + r.String);
 
 		}
@@ -313,10 +312,10 @@ namespace G818Sys
 		public async Task<string> PushCalibrationWithResponse()
 		{
 			string msg = "";
-			var h = await SetupCalibrationDownloadWithResponse();
-			if (h.done)
+			var header = await SetupCalibrationDownloadWithResponse();
+			if (header.done)
 			{
-				uint address = h.address;
+				uint address = header.address;
 				var splits = Split<VolumePoint>(cal_.CalibrationData, 32);
 				onCalibrationEvent((Message.Tick, splits.Count));
 				for (int i = 0; i < splits.Count; ++i)
@@ -338,12 +337,12 @@ namespace G818Sys
 					onCalibrationEvent((Message.Tick, splits.Count));
 					if (re.Result)
 					{
-						dev_.writeLogLine(re.String);
+						dev_.writeLog(re.String);
 					}
 					else
 					{
 						msg = "Calibration points not acknowledged";
-						dev_.writeLogLine(msg);
+						dev_.writeLog(msg);
 						break;
 					}
 					address += (uint)(splits[i].Count * 8);
@@ -351,23 +350,23 @@ namespace G818Sys
 				if (msg.Length == 0)
 				{
 					OperationResult re2 = await dev_.ReadLine("AT+CALCOMMIT\r", 1000);
-					dev_.writeLogLine((re2.String ?? "NO RESPONSE\r"));
+					dev_.writeLog((re2.String ?? "NO RESPONSE\r"));
 					if (!re2.Result) msg = "Calibration commit not acknowledged";
 				}
 			}
 			else
 			{
-				msg = h.response;
+				msg = header.response;
 			}
 			onCalibrationEvent((Message.End, 0));
 			return msg;
 		}
 		public async Task PushCalibration()
 		{
-			var h = await SetupCalibrationDownload();
-			if (h.done)
+			var header = await SetupCalibrationDownload();
+			if (header.done)
 			{
-				uint address = h.address;
+				uint address = header.address;
 				bool acknowledged = true;
 				var splits = Split<VolumePoint>(cal_.CalibrationData, 32);
 				onCalibrationEvent((Message.Tick,splits.Count));
@@ -390,11 +389,11 @@ namespace G818Sys
 					onCalibrationEvent((Message.Tick, splits.Count));
 					if (r.Result)
 					{
-						dev_.writeLogLine(r.String);
+						dev_.writeLog(r.String);
 					}
 					else
 					{
-						dev_.writeLogLine("Calibration points not acknowledged");
+						dev_.writeLog("Calibration points not acknowledged");
 						acknowledged = false;
 						break;
 					}
@@ -403,7 +402,7 @@ namespace G818Sys
 				if (acknowledged)
 				{
 					OperationResult r2 = await dev_.ReadLine("AT+CALCOMMIT\r", 1000);
-					dev_.writeLogLine((r2.String ?? "NO RESPONSE\r"));
+					dev_.writeLog((r2.String ?? "NO RESPONSE\r"));
 				}
 			}
 			onCalibrationEvent((Message.End, 0));
@@ -423,7 +422,7 @@ namespace G818Sys
 					{
 						f.Units = (byte)work.GetUInt16(4);
 						f.DecimalPoint = (byte)work.GetUInt16(6);
-						int len = (int)work.GetUInt16(8);
+						int len = work.GetUInt16(8);
 						f.Label = work.GetString(18, 32).Trim();
 						f.BarOffset = work.GetUInt16(50);
 						f.TableOffset = work.GetUInt16(52);
@@ -435,14 +434,14 @@ namespace G818Sys
 						}
 						else
 						{
-							dev_.writeLogLine("Table length was less than number of entries received");
+							dev_.writeLog("Table length was less than number of entries received");
 						}
 
 					}
 				}
 				else
 				{
-					dev_.writeLogLine("Malformed calibration responsw. Label: " + (parts.Length > 0 ? parts[0] : "No Label"));
+					dev_.writeLog("Malformed calibration responsw. Label: " + (parts.Length > 0 ? parts[0] : "No Label"));
 				}
 			}
 			onCalibrationEvent((Message.End,0));
@@ -451,21 +450,21 @@ namespace G818Sys
 		protected async Task<List<VolumePoint>> getCalibration(int len)
 		{
 			int totalEntries = len;
-			int packetidx = 0;
+			int startPoint = 0;
 			List<VolumePoint> pts = new List<VolumePoint>();
 			onCalibrationEvent((Message.Tick,totalEntries));
 			while (totalEntries > 0)
 			{
-				int packetsToSend = totalEntries > 32 ? 32 : totalEntries;
+				int pointCount = totalEntries > 32 ? 32 : totalEntries;
 				ByteBuffer cmd = new ByteBuffer("AT+CALPT?");
 				ByteBuffer work = new ByteBuffer();
-				work.AddInt32(packetidx);
-				work.AddInt32(packetsToSend);
+				work.AddInt32(startPoint);
+				work.AddInt32(pointCount);
 				work.ToBase64();
 				cmd.AddRange(work);
 				cmd.Add((byte)'\r');
-				totalEntries -= packetsToSend;
-				packetidx += packetsToSend;
+				totalEntries -= pointCount;
+				startPoint += pointCount;
 				var r = await dev_.ReadLine(cmd.ToString(),1000);
 				onCalibrationEvent((Message.Tick, totalEntries));
 				if (r.Result)
@@ -476,9 +475,9 @@ namespace G818Sys
 						work = new ByteBuffer(parts[1]);
 						if (work.FromB64())
 						{
-							if (packetsToSend * 8 == work.Count)
+							if (pointCount * 8 == work.Count)
 							{
-								for (int i = 0; i < packetsToSend; ++i)
+								for (int i = 0; i < pointCount; ++i)
 								{
 									int idx = i * 8;
 									var str_vol = work.GetString(idx, 4);

@@ -28,7 +28,7 @@ namespace G818Sys
         //
         private ISerialMP.GenericDeviceRecord? deviceRecord;
 
-        private SynchronizationContext? ssc;  // used to marshal events onto the UI thead
+        private SynchronizationContext? syncContext;  // used to marshal events onto the UI thead
         private EventHandler<String>? logEvent; // event handler for the port log event
 
         // time out and if an update is missed, prevents the timer from running when a session is ongoing
@@ -42,7 +42,7 @@ namespace G818Sys
         public EmbeddedModel(ISerialMP.GenericDeviceRecord record)
         {
             deviceRecord = record;
-            ssc = SynchronizationContext.Current ?? new SynchronizationContext(); // Marshall
+            syncContext = SynchronizationContext.Current ?? new SynchronizationContext(); // Marshall
             Port = deviceRecord.MakePort();
             VersionString = "";  //Since this is not nullable at construction, vs should be quiet now.
             ShortVersionString = ""; //Since this is not nullable at construction, vs should be quiet now.
@@ -76,15 +76,15 @@ namespace G818Sys
         public event EventHandler<ISerialMP.OperationResult>? ConnectionChanged;
         protected void onConnectionChanged(ISerialMP.OperationResult result)
         {
-            if (ssc != null)
-                ssc.Post(_ => ConnectionChanged?.Invoke(this, result), null);  // marshals thread to UI
+            if (syncContext != null)
+                syncContext.Post(_ => ConnectionChanged?.Invoke(this, result), null);  // marshals thread to UI
         }
 
         public event EventHandler<RTUpdatePacket>? NewUpdateAvailable;
         protected void onNewUpdateAvailable(RTUpdatePacket update)
         {
-            if (ssc != null)
-                ssc.Post(_ => NewUpdateAvailable?.Invoke(this, update), null);
+            if (syncContext != null)
+                syncContext.Post(_ => NewUpdateAvailable?.Invoke(this, update), null);
         }
         public void Connect()
         {
@@ -231,7 +231,7 @@ namespace G818Sys
 
         private async void Port_ConnectionChanged(object? sender, ISerialMP.OperationResult r)
         {
-            writeLogLine(r.String);
+            writeLog(r.String);
             if (!r.Result)
             {
                 // stop the RT check if it is running
@@ -287,8 +287,7 @@ namespace G818Sys
             bb.AddString(((int)utc.DayOfWeek).ToString() + ",");
             bb.AddString(utc.Month.ToString() + ",");
             bb.AddString((utc.Year - 2000).ToString() + "\r");
-            string s = bb.ToString();
-            var result = await Port?.ReadLine(s, 500);   //No base64 here because hey
+            var result = await Port?.ReadLine(bb.ToString(), 500);   //No base64 here because hey
             return result.Result ? result.String : "No Response" ;
         }
 
@@ -323,36 +322,36 @@ namespace G818Sys
                     {
                         ISerialMP.ByteBuffer bytes = new ISerialMP.ByteBuffer(Convert.FromBase64String(bits[1]));
                         Settings.TemperatureUnits = (TemperatureUnits)bytes[0];
-                        Settings.ActiveCalibrationTable = (int)bytes[1];
+                        Settings.ActiveCalibrationTable = bytes[1];
                         Settings.LevelAlarms.Clear();
-                        Settings.LevelAlarms.Add((int)bytes.GetUInt16(2));
-                        Settings.LevelAlarms.Add((int)bytes.GetUInt16(4));
-                        Settings.LevelAlarms.Add((int)bytes.GetUInt16(6));
-                        Settings.LevelAlarms.Add((int)bytes.GetUInt16(8));
+                        Settings.LevelAlarms.Add(bytes.GetUInt16(2));
+                        Settings.LevelAlarms.Add(bytes.GetUInt16(4));
+                        Settings.LevelAlarms.Add(bytes.GetUInt16(6));
+                        Settings.LevelAlarms.Add(bytes.GetUInt16(8));
                         Settings.ForceDisable = bytes[10];
                         Settings.ThisLatches = bytes[11];
                         int serial = bytes.GetInt32(12);
-                        Settings.PeriodExpiration = (int)bytes.GetInt32(16);
+                        Settings.PeriodExpiration = bytes.GetInt32(16);
                         Settings.a4to20Threshold = bytes.GetUInt16(20);
 
                         // this should not change unless we push new firmware to 818.
                         Settings.SerialNumber = "818-Plex-" + serial.ToString("D6");
-                        writeLogLine("Settings retrieved successfully");
+                        writeLog("Settings retrieved successfully");
                         return true;
                     }
                     catch (Exception e)
                     {
-                        writeLogLine(e.Message);
+                        writeLog(e.Message);
                     }
                 }
                 else
                 {
-                    writeLogLine("Malformed settings response, not enough parts");
+                    writeLog("Malformed settings response, not enough parts");
                 }
             }
             else
             {
-                writeLogLine("No response to get settings query");
+                writeLog("No response to get settings query");
             }
             return false;
         }
@@ -366,12 +365,12 @@ namespace G818Sys
             bytes.AddUInt16((UInt16)Settings.LevelAlarms[1]);
             bytes.AddUInt16((UInt16)Settings.LevelAlarms[2]);
             bytes.AddUInt16((UInt16)Settings.LevelAlarms[3]);
-            bytes.Add((byte)Settings.ForceDisable);
-            bytes.Add((byte)Settings.ThisLatches);
+            bytes.Add(Settings.ForceDisable);
+            bytes.Add(Settings.ThisLatches);
             bytes.AddInt32(Settings.PeriodExpiration);
-            bytes.AddUInt16((UInt16)Settings.a4to20Threshold);
+            bytes.AddUInt16(Settings.a4to20Threshold);
             bytes.ToBase64();
-            bytes.Add((byte)0x0D);
+            bytes.Add(0x0D);
             ByteBuffer bb = new ByteBuffer("AT+CFG=");
             bb.AddRange(bytes);
             var ret = await ReadLine(bb.ToString(), 500);
@@ -380,7 +379,7 @@ namespace G818Sys
             if (ret.Result)
             {
                 retVal = ret.String;
-                writeLogLine(ret.String);
+                writeLog(ret.String);
             }
             else 
             {
@@ -400,23 +399,23 @@ namespace G818Sys
             bytes.AddUInt16((UInt16)Settings.LevelAlarms[1]);
             bytes.AddUInt16((UInt16)Settings.LevelAlarms[2]);
             bytes.AddUInt16((UInt16)Settings.LevelAlarms[3]);
-            bytes.Add((byte)Settings.ForceDisable);
-            bytes.Add((byte)Settings.ThisLatches);
+            bytes.Add(Settings.ForceDisable);
+            bytes.Add(Settings.ThisLatches);
             bytes.AddInt32(Settings.PeriodExpiration);
-            bytes.AddUInt16((UInt16)Settings.a4to20Threshold);
+            bytes.AddUInt16(Settings.a4to20Threshold);
             bytes.ToBase64();
-            bytes.Add((byte)0x0D);
+            bytes.Add(0x0D);
             ByteBuffer bb = new ByteBuffer("AT+CFG=");
             bb.AddRange(bytes);
             var ret = await ReadLine(bb.ToString(), 500);
             //the above query happens too fast I think
             if (ret.Result)
             {
-                writeLogLine(ret.String);
+                writeLog(ret.String);
             }
             else 
             {
-                writeLogLine("Save Settings Timeout.");
+                writeLog("Save Settings Timeout.");
             }
         }
         public async Task<(UInt32 eventStartAddress, int eventCount)> GetNumberOfLogEventsAvailable()
@@ -457,7 +456,7 @@ namespace G818Sys
             }
             bytes.ToBase64();
             bb.AddRange(bytes);
-            bb.Add((byte)0x0D);
+            bb.Add(0x0D);
             try
             {
 
@@ -478,8 +477,7 @@ namespace G818Sys
                                 for (int i = 0; i < numRetrieved; i++)
                                 {
                                     byte[] raw = bytes.GetRange(i * 64, 64).ToArray<byte>();
-                                    BasicLogEvent item = new BasicLogEvent(raw);
-                                    events.Add(item);
+                                    events.Add(new BasicLogEvent(raw));
                                 }
                             }
                         }
@@ -503,7 +501,7 @@ namespace G818Sys
             bytes.AddInt16((Int16)MockLevel);
             bytes.ToBase64();
             bytes.InsertRange(0, Encoding.ASCII.GetBytes("AT+STA?"));
-            bytes.Add((byte)0x0D);
+            bytes.Add(0x0D);
             ISerialMP.OperationResult ret = await ReadLine(bytes.ToString(), 500);
             if (ret.Result)
             {
@@ -515,8 +513,7 @@ namespace G818Sys
                         // RT update
                         try
                         {
-                            RTUpdatePacket rt = new RTUpdatePacket(Convert.FromBase64String(bits[1]));
-                            return rt;
+                            return new RTUpdatePacket(Convert.FromBase64String(bits[1]));
                         }
                         catch (Exception)
                         {
@@ -581,12 +578,12 @@ namespace G818Sys
                 });
             }
         }
-        public void writeLog(string text)
+        public void writeLogLine(string text)
         {
             // So the port can use whatever logging scheme it wants
             Port.PostLogLine(text);
         }
-        public void writeLogLine(string text)
+        public void writeLog(string text)
         {
             // So the port can use whatever logging sccheme it wants
             Port.PostLog(text);

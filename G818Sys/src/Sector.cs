@@ -16,12 +16,12 @@ namespace G818Sys
         {
             get
             {
-                int t = 0;
+                int size = 0;
                 for(int i=0; i<Slices.Count; i++)
                 {
-                       t+=Slices[i].Length;
+                       size+=Slices[i].Length;
                 }
-                return t;
+                return size;
             }
         }
         private int sliceSize;
@@ -35,29 +35,29 @@ namespace G818Sys
 
         public static List<byte[]> diceAndSlice(byte[] array, int sliceSize)
         {
-            List<byte[]> otherArrays = new List<byte[]>();
+            List<byte[]> slices = new List<byte[]>();
             if (sliceSize < array.Length)
             {
-                int divisons = array.Length / sliceSize;
-                int lastDiv = array.Length % sliceSize;
-                for (int i = 0; i < divisons; i++)
+                int wholeSlices = array.Length / sliceSize;
+                int remainder = array.Length % sliceSize;
+                for (int i = 0; i < wholeSlices; i++)
                 {
-                    byte[] tmp = new byte[sliceSize];
-                    Buffer.BlockCopy(array, i * sliceSize, tmp, 0, tmp.Length);
-                    otherArrays.Add(tmp);
+                    byte[] slice = new byte[sliceSize];
+                    Buffer.BlockCopy(array, i * sliceSize, slice, 0, slice.Length);
+                    slices.Add(slice);
                 }
-                if (lastDiv > 0)
+                if (remainder > 0)
                 {
-                    byte[] tmp = new byte[lastDiv];
-                    Buffer.BlockCopy(array, otherArrays.Count * sliceSize, tmp, 0, lastDiv);
-                    otherArrays.Add(tmp);
+                    byte[] slice = new byte[remainder];
+                    Buffer.BlockCopy(array, slices.Count * sliceSize, slice, 0, remainder);
+                    slices.Add(slice);
                 }
             }
             else
             {
-                otherArrays.Add(array);
+                slices.Add(array);
             }
-            return otherArrays;
+            return slices;
         }
     }
     public class GenericFirmware
@@ -73,40 +73,40 @@ namespace G818Sys
             Address = baseAddress;
             SliceSize = sliceSize;
             Size = 0;
-            List<byte[]> bins = Sector.diceAndSlice(binaryData, sectorSize);
+            List<byte[]> sectorBytes = Sector.diceAndSlice(binaryData, sectorSize);
             Sectors = new List<Sector>();
-            for(int i=0; i < bins.Count; i++)
+            for(int i=0; i < sectorBytes.Count; i++)
             {
-                Sectors.Add(new Sector(baseAddress, bins[i], sliceSize));
-                baseAddress += (uint)bins[i].Length;
-                Size += bins[i].Length;
+                Sectors.Add(new Sector(baseAddress, sectorBytes[i], sliceSize));
+                baseAddress += (uint)sectorBytes[i].Length;
+                Size += sectorBytes[i].Length;
             }
         }
         public static List<byte[]> SplitIntoChunks(byte[] array, int sliceSize)
         {
-            List<byte[]> otherArrays = new List<byte[]>();
+            List<byte[]> slices = new List<byte[]>();
             if (sliceSize < array.Length)
             {
-                int divisons = array.Length / sliceSize;
-                int lastDiv = array.Length % sliceSize;
-                for (int i = 0; i < divisons; i++)
+                int wholeSlices = array.Length / sliceSize;
+                int remainder = array.Length % sliceSize;
+                for (int i = 0; i < wholeSlices; i++)
                 {
-                    byte[] tmp = new byte[sliceSize];
-                    Buffer.BlockCopy(array, i * sliceSize, tmp, 0, tmp.Length);
-                    otherArrays.Add(tmp);
+                    byte[] slice = new byte[sliceSize];
+                    Buffer.BlockCopy(array, i * sliceSize, slice, 0, slice.Length);
+                    slices.Add(slice);
                 }
-                if (lastDiv > 0)
+                if (remainder > 0)
                 {
-                    byte[] tmp = new byte[lastDiv];
-                    Buffer.BlockCopy(array, otherArrays.Count * sliceSize, tmp, 0, lastDiv);
-                    otherArrays.Add(tmp);
+                    byte[] slice = new byte[remainder];
+                    Buffer.BlockCopy(array, slices.Count * sliceSize, slice, 0, remainder);
+                    slices.Add(slice);
                 }
             }
             else
             {
-                otherArrays.Add(array);
+                slices.Add(array);
             }
-            return otherArrays;
+            return slices;
         }
     }
 

@@ -29,9 +29,9 @@ public class TgpCalibrationFile
         getDecimalPointLocation();
     }
 
-    public TgpCalibrationFile(string[] lines_c)
+    public TgpCalibrationFile(string[] lines)
     {
-        _lines = lines_c.ToList();
+        _lines = lines.ToList();
         (_, string label, int bank) = GetFirstLine();
         (_, LevelMode inMode, VolumeUnits units, float inOffset, float vOffset, float length) = GetSecondLine();
         Label = label;
@@ -61,17 +61,17 @@ public class TgpCalibrationFile
 
     protected int getDecimalPointLocation()
     {
-        var t = VolumePoints.LastOrDefault();
+        var lastVolume = VolumePoints.LastOrDefault();
 
-        if (t > 999f)
+        if (lastVolume > 999f)
         {
             DecimalPoint = (0);
         }
-        else if (t > 99f)
+        else if (lastVolume > 99f)
         {
             DecimalPoint = (1);
         }
-        else if (t > 9f)
+        else if (lastVolume > 9f)
         {
             DecimalPoint = (2);
         }
@@ -96,25 +96,25 @@ public class TgpCalibrationFile
     {
         get
         {
-            var t = VolumePoints.LastOrDefault();
+            var lastVolume = VolumePoints.LastOrDefault();
 
             string format = "0.000";
             DecimalPoint = 0;
 
-            if (t > 9999)
+            if (lastVolume > 9999)
             {
                 format = "0000";
             }
-            else if (t > 999)
+            else if (lastVolume > 999)
             {
                 format = "0000";
             }
-            else if (t > 99)
+            else if (lastVolume > 99)
             {
                 format = "000.0";
                 DecimalPoint = (1);
             }
-            else if (t > 9)
+            else if (lastVolume > 9)
             {
                 format = "00.00";
                 DecimalPoint = (2);
@@ -125,17 +125,17 @@ public class TgpCalibrationFile
                 DecimalPoint = (3);
             }
 
-            List<GridEntry> l = [];
+            List<GridEntry> entries = [];
 
 
             CalibrationPoints.Clear();
             List<float> points = [0f, .. VolumePoints];
             for (int i = 0; i < points.Count; i++)
             {
-                l.Add(new GridEntry(i, points[i].ToString(format, CultureInfo.InvariantCulture), CalibrationFile.LevelStep(InMode)));
-                CalibrationPoints.Add(new CalibrationPoint((l[i].Volume.Replace(".", "")), points[i]));
+                entries.Add(new GridEntry(i, points[i].ToString(format, CultureInfo.InvariantCulture), CalibrationFile.LevelStep(InMode)));
+                CalibrationPoints.Add(new CalibrationPoint((entries[i].Volume.Replace(".", "")), points[i]));
             }
-            return l;
+            return entries;
         }
     }
     public List<CalibrationPoint> CalibrationPoints { get; protected set; } = [];
@@ -164,9 +164,9 @@ public class TgpCalibrationFile
 
     public class CalibrationPoint
     {
-        public CalibrationPoint(String str, float value)
+        public CalibrationPoint(String volume, float value)
         {
-            Volume = str;
+            Volume = volume;
             Value = value;
         }
 
@@ -270,10 +270,10 @@ public class TgpCalibrationFile
 
     public class GridEntry
     {
-        public GridEntry(int n, string volume, decimal mode)
+        public GridEntry(int n, string volume, decimal levelStep)
         {
             N = n + 1;
-            Level = ((decimal)n * mode).ToString("0.00");
+            Level = (n * levelStep).ToString("0.00");
             Volume = volume;
         }
 
@@ -282,10 +282,10 @@ public class TgpCalibrationFile
         public string Volume { get; }
     }
 
-    private VolumeUnits GetVolumeUnits(string line)
+    private VolumeUnits GetVolumeUnits(string unitsName)
     {
         var itemCount = 7;
-        var test = line.ToUpper();
+        var test = unitsName.ToUpper();
         for (var i = 0; i < itemCount; i++)
         {
             if (UnitsStr[i].ToUpper().Replace(" ", "").Equals(test.Replace(" ", "")))
