@@ -32,15 +32,15 @@ namespace TransportApp
             int pageWidth = bWide ? 1200 : 450;
             int pageHeight = 800;
 
-            IOrientationService i = IPlatformApplication.Current.Services.GetService<IOrientationService>();
+            IOrientationService orientationService = IPlatformApplication.Current.Services.GetService<IOrientationService>();
 
             if (bWide)
             { 
-                i?.LockLandscape(); 
+                orientationService?.LockLandscape(); 
             } 
             else 
             { 
-                i?.LockPortrait();
+                orientationService?.LockPortrait();
             }
 
                         

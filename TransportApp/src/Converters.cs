@@ -11,9 +11,8 @@ namespace TransportApp
     {
         public object Convert ( object value, Type targetType, object parameter, System.Globalization.CultureInfo culture )
         {
-            if (value is bool)
+            if (value is bool val)
             {
-                bool val = (bool)value;
                 if (val == false)
                 {
                     return Brush.Transparent;
@@ -75,9 +74,8 @@ namespace TransportApp
             // pair, e.g. light theme selected Gray, unselected LightGray.
             var val = Brush.Gray;
 
-            if (value is bool)
+            if (value is bool selected)
             {
-                var selected = (bool)value;
 
                 Application? app = Application.Current;
                 var darkMode = app is not null && app.RequestedTheme == AppTheme.Dark;

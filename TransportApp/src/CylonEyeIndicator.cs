@@ -80,14 +80,14 @@ public class CylonEyeIndicator : GraphicsView
             // draw background strip
             canvas.FillColor = Colors.Gray;
             // Top edge that vertically centres the strip; a 20-high rect gives 10 minus 5, so 5.
-            float centerX = (float)dirtyRect.Center.Y - parent.stripHeight / 2;
-            canvas.FillRectangle(0, centerX, dirtyRect.Width, parent.stripHeight);
+            float stripTop = dirtyRect.Center.Y - parent.stripHeight / 2;
+            canvas.FillRectangle(0, stripTop, dirtyRect.Width, parent.stripHeight);
 
             // draw moving bar
             if (parent.IsRunning)
             {
                 canvas.FillColor = Colors.Red;
-                canvas.FillRectangle(parent.position, centerX, parent.barWidth, parent.stripHeight);
+                canvas.FillRectangle(parent.position, stripTop, parent.barWidth, parent.stripHeight);
             }
         }
     }

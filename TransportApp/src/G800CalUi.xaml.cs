@@ -13,10 +13,10 @@ public partial class G800CalUi : ContentView
 
     private static readonly string android_file_type = "*/*";
     private static readonly string ios_file_type = "com.pelralio.cal2";
-    private static readonly string winui_file_tye = ".cal2";
+    private static readonly string winui_file_type = ".cal2";
     private static readonly FilePickerFileType customFileType = new FilePickerFileType( new Dictionary<DevicePlatform, IEnumerable<string>>
     {
-        { DevicePlatform.WinUI, new[] { winui_file_tye} },
+        { DevicePlatform.WinUI, new[] { winui_file_type} },
         { DevicePlatform.Android, new[] { android_file_type } },
         { DevicePlatform.iOS, new[] { ios_file_type } }
     });
@@ -323,14 +323,14 @@ public partial class G800CalUi : ContentView
         var cal = calibration[tankIdx];
         if (cal != null)
         {
-            setCaibrationBusy(true);
+            setCalibrationBusy(true);
             enableControlsAfterPasting(false);
 
             progress.Progress = 0;
             cal.Header.tableOffset = (ushort)offsetSlider.Value;
             cal.Header.label = tableLabelEntry.Text;
             await gauge.WriteCalibration(tankIdx, calibration[tankIdx], progressCallback);
-            setCaibrationBusy(false);
+            setCalibrationBusy(false);
         }
     }
 
@@ -356,21 +356,21 @@ public partial class G800CalUi : ContentView
                 case "TALL TANK":
                     if (await AppX.Page.DisplayAlert("Attention", cal_msg, "Okay", "Cancel"))
                     {
-                        var calx = calibration[tankIdx];
-                        if (calx != null)
+                        var cal = calibration[tankIdx];
+                        if (cal != null)
                         {
                             var start = (int)offsetSlider.Value;
-                            if (start < calx.Points.Count)
+                            if (start < cal.Points.Count)
                             {
-                                calx.Points.RemoveRange(0, start);
+                                cal.Points.RemoveRange(0, start);
                                 offsetSlider.Value = 0;
-                                calx.Header.tableOffset = 0;
-                                calx.Header.length = (ushort)calx.Points.Count;
+                                cal.Header.tableOffset = 0;
+                                cal.Header.length = (ushort)cal.Points.Count;
 
                                 _ = MainThread.InvokeOnMainThreadAsync(async () =>
                                 {
                                     await Task.Delay(100);
-                                    calibrationToUI(calx);
+                                    calibrationToUI(cal);
                                     WriteButton_Clicked(this, EventArgs.Empty);
                                 });
                             }
@@ -389,12 +389,12 @@ public partial class G800CalUi : ContentView
     private async void ReadButton_Clicked(object? sender, EventArgs e)
     {
         enableControlsAfterPasting(false);
-        setCaibrationBusy(true);
+        setCalibrationBusy(true);
         calibration[tankIdx] = null!;
         calibrationToUI( calibration[tankIdx]);
         progress.Progress = 0;
         Calibration cal = await gauge.ReadCalibrationTable(tankIdx, progressCallback);
-        setCaibrationBusy(false);
+        setCalibrationBusy(false);
         calibration[tankIdx] = cal;
         calibrationToUI( cal );
     }
@@ -511,7 +511,7 @@ public partial class G800CalUi : ContentView
         calibrationToUI( calibration[tankIdx]);
     }
 
-    protected void setCaibrationBusy( bool val)
+    protected void setCalibrationBusy( bool val)
     {
         this.IsBusy = val;
         controlLayout.IsEnabled = !val;
@@ -569,22 +569,21 @@ public partial class G800CalUi : ContentView
                 string level = getLevel(cal.Header.levelMode, i);
                 string volume = cal.Points[i].Value.ToString("0.000");
 
-                CalPointDisplayG800 cal_display = new CalPointDisplayG800(level, volume);
-                d[i] = cal_display;
+                d[i] = new CalPointDisplayG800(level, volume);
             }
             offsetSlider.ValueChanged -= OffsetSlider_ValueChanged;
             offsetSlider.DragCompleted -= OffsetSlider_DragCompleted;
             offsetSlider.ValueChanged += OffsetSlider_ValueChanged;
             offsetSlider.DragCompleted += OffsetSlider_DragCompleted;
 
-            var value = cal.Header.tableOffset;
+            var offset = cal.Header.tableOffset;
             offsetSlider.Maximum = cal.Header.length - 1;
-            offsetSlider.Value = value;
-            offsetLabel.Text = "Offset: " + cal.Points[(int)value].Value.ToString("0.00") + " " + units[(int)cal.Header.units];
+            offsetSlider.Value = offset;
+            offsetLabel.Text = "Offset: " + cal.Points[offset].Value.ToString("0.00") + " " + units[(int)cal.Header.units];
 
             var pts = new List<CalPointDisplayG800>( d );
             table.ItemsSource = pts;
-            var p = pts[(int)value];
+            var p = pts[offset];
             highLightPointInTable(p);
         }
         else
@@ -648,7 +647,7 @@ public partial class G800CalUi : ContentView
     public void RTUpdate(G808BT3Sys.RTPacketV1 p)
     {
         var e = p.BarState_Selected;
-        if (Enum.IsDefined(typeof(G808BT3Sys.SBar.State), (int)e))
+        if (Enum.IsDefined(typeof(G808BT3Sys.SBar.State), e))
             barState = (G808BT3Sys.SBar.State)e;
         else
             barState = G808BT3Sys.SBar.State.Init;

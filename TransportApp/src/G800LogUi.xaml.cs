@@ -25,7 +25,7 @@ public partial class G800LogUi : ContentView
     G800Gauge gauge;
     static readonly string android_file_type = "text/plain";
     static readonly string ios_file_type = "com.pelralio.csv";
-    static readonly string winui_file_tye = ".csv";
+    static readonly string winui_file_type = ".csv";
     static readonly long log_entry_size = 16;
     static long number_of_log_sectors = 80;
     static long log_entries_per_buffer = 256 / log_entry_size;
@@ -54,7 +54,7 @@ public partial class G800LogUi : ContentView
     static readonly FilePickerFileType customFileType =
          new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
          {
-            { DevicePlatform.WinUI, new[] { winui_file_tye }},
+            { DevicePlatform.WinUI, new[] { winui_file_type }},
             { DevicePlatform.Android, new[] { android_file_type }},
             { DevicePlatform.iOS, new[] { ios_file_type }}
          });
@@ -197,11 +197,11 @@ public partial class G800LogUi : ContentView
     /// </summary>
     protected int getNumberOfRequestedLogs()
     {
-        int numberOfRquestedLogs;
+        int requestedLogs;
 
-        if(int.TryParse(logRequestCount.Text, out numberOfRquestedLogs))
+        if(int.TryParse(logRequestCount.Text, out requestedLogs))
         {
-            return numberOfRquestedLogs;
+            return requestedLogs;
         }
 
         return -1;

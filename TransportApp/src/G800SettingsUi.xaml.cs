@@ -12,7 +12,7 @@ public partial class G800SettingsUI : ContentView
 
     public int ShutdownPointer { get { return shutdownSlider.Value; } }
     public int WarningPointer { get { return warningSlider.Value; } }
-    public int ResetWarning { get { return resetSlider.Value; } }
+    public int ResetPointer { get { return resetSlider.Value; } }
 
     public bool RiseOverride { get; set; }
     public bool WarningOverride { get;set; }
@@ -136,18 +136,14 @@ public partial class G800SettingsUI : ContentView
             }
         }
 
-        string volString = "";
         unitsLabel.Text = ((G808Cal.VolumeUnits)p.VolumeUnits[index]).ToString();
-        volString = p.GetLevelStringWithoutBarState(resetSlider.Value, index);
-        resetSlider.LevelString = volString;
+        resetSlider.LevelString = p.GetLevelStringWithoutBarState(resetSlider.Value, index);
         resetSlider.VolumeString = p.ResetVolume.ToString("0.00");
 
-        volString = p.GetLevelStringWithoutBarState(warningSlider.Value, index);
-        warningSlider.LevelString = volString;
+        warningSlider.LevelString = p.GetLevelStringWithoutBarState(warningSlider.Value, index);
         warningSlider.VolumeString = p.WarningVolume.ToString("0.00");
 
-        volString = p.GetLevelStringWithoutBarState(shutdownSlider.Value, index);
-        shutdownSlider.LevelString = volString;
+        shutdownSlider.LevelString = p.GetLevelStringWithoutBarState(shutdownSlider.Value, index);
         shutdownSlider.VolumeString = p.OverflowVolume.ToString("0.00");
 
         riseLed.IsActive = p.RiseAlarm_SS_Selected; 

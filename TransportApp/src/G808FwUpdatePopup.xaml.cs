@@ -29,7 +29,7 @@ public partial class G808FwUpdatePopup : ContentView
     static readonly string winui_812 = ".g812";
 
 
-    static readonly FilePickerFileType customFileType808 = new(new Dictionary<DevicePlatform, IEnumerable<string>>
+    static readonly FilePickerFileType customFileType_808 = new(new Dictionary<DevicePlatform, IEnumerable<string>>
                 {
                     { DevicePlatform.WinUI, new[] { winui_808 } }, // file extension
                     { DevicePlatform.Android, new[] { android_file_type } },
@@ -98,7 +98,7 @@ public partial class G808FwUpdatePopup : ContentView
                 ft = customFileType_806;
                 break;
             case DType.G808:
-                ft = customFileType808;
+                ft = customFileType_808;
                 break;
             case DType.G812:
                 ft = customFileType_812;
@@ -216,14 +216,14 @@ public partial class G808FwUpdatePopup : ContentView
             dtype = DType.G808;
         }
 
-        PopupOptions popup = new PopupOptions
+        PopupOptions options = new PopupOptions
         {
             Shape = null,
             CanBeDismissedByTappingOutsideOfPopup = false,
             Shadow = null
         };
         deviceInfo.Text = record.Description + " : " + port.Type.ToString();
-        await owner!.ShowPopupAsync(this, popup);
+        await owner!.ShowPopupAsync(this, options);
         if (port.IsOpen)
         {
             port.Close();

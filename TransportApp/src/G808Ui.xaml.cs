@@ -11,7 +11,7 @@ public partial class G808Ui : ContentView, IGauge
     private static readonly HttpClient client = new HttpClient();
     private Stopwatch httpTimer = new Stopwatch();
     private List<TankUI> tanks = new List<TankUI>();
-    private static readonly byte[] grid_i = new byte[] { 0, 2, 0, 2, 0, 2 };
+    private static readonly byte[] tankColumns = new byte[] { 0, 2, 0, 2, 0, 2 };
     private TankUI? selectedTank;
 
     public G808BT3Sys.G800Gauge Gauge { get; protected set; }
@@ -116,7 +116,7 @@ public partial class G808Ui : ContentView, IGauge
         int p = selectedTank?.ID ?? 0;
         p -= p > 0 ? 1 : 0;
         Gauge.SelectedTankPointer = p;
-        Gauge.ResetPointer = SettingsUI.ResetWarning;
+        Gauge.ResetPointer = SettingsUI.ResetPointer;
         Gauge.WarningPointer = SettingsUI.WarningPointer;
         Gauge.OverflowPointer = SettingsUI.ShutdownPointer;
         Gauge.TemperaturePointer = 0;
@@ -192,10 +192,10 @@ public partial class G808Ui : ContentView, IGauge
             }
             Color back = Application.Current!.RequestedTheme == AppTheme.Dark ? Colors.Black : light;
             Color fore = Application.Current!.RequestedTheme == AppTheme.Dark ? Colors.White : Colors.Black;
-            Brush black = button.Background;
-            Color col = button.TextColor;
-            selectedButton.Background = black;
-            selectedButton.TextColor = col;
+            Brush unselectedBackground = button.Background;
+            Color unselectedTextColor = button.TextColor;
+            selectedButton.Background = unselectedBackground;
+            selectedButton.TextColor = unselectedTextColor;
             selectedButton = button;
             selectedButton.Background = back;
             selectedButton.TextColor = fore;
@@ -204,19 +204,19 @@ public partial class G808Ui : ContentView, IGauge
 
     private void G808Ui_Loaded(object? sender, EventArgs e)
     {
-        int row1 = 1;
+        int row = 1;
 
         for (int i = 0; i < Gauge.Channels; i++)
         {
-            int col = grid_i[i];
+            int col = tankColumns[i];
             TankUI tui = new TankUI(i + 1);
             tanks.Add(tui);
-            stateLayout.Add(tui, col, row1);
+            stateLayout.Add(tui, col, row);
             stateLayout.SetColumnSpan(tui, 2);
             tui.Tapped += Tank_Tapped;
             if (col > 0)
             {
-                row1++;
+                row++;
             }
         }
 
