@@ -51,7 +51,7 @@ public partial class G818CalUi : ContentView
 		table.SelectionChanged += Table_SelectionChanged;
 		if (OperatingSystem.IsWindows())
 		{
-			this.Loaded += G800CalUi_Loaded;
+			this.Loaded += G818CalUi_Loaded;
 		}
 
 		openButton.IsVisible = true;
@@ -135,10 +135,10 @@ public partial class G818CalUi : ContentView
 		cf.DecimalPointLocation = tgpCalibrationFile.DecimalPoint;
 		cf.BarOffset = 0;
 		cf.TableOffset = 0;
-		decimal increment = 0.25M;
+		decimal levelStep = 0.25M;
 		string format = _volumeFormats[cf.DecimalPointLocation];
 		cf.CalibrationPoints = tgpCalibrationFile.VolumePoints.Select((volume,i) => new CalibrationFile.CalibrationPoint(i + 1,
-			volume, format, increment)).ToList();
+			volume, format, levelStep)).ToList();
 		cf.CalibrationPoints.Insert(0, new CalibrationFile.CalibrationPoint(0, 0.0f, format, 0M));
 		return cf;
 	}
@@ -148,7 +148,7 @@ public partial class G818CalUi : ContentView
 		enableControlsAfterPasting(false);
 		if (cal != null)
 		{
-			setCaibrationBusy(true);
+			setCalibrationBusy(true);
 			enableControlsAfterPasting(false);
 			progress.Progress = 0;
 			cal.TableOffset = (ushort)offsetSlider.Value;
@@ -171,7 +171,7 @@ public partial class G818CalUi : ContentView
 			{
 				await AppX.Page.DisplayAlertAsync("Error", response, "OK");
 			}
-			setCaibrationBusy(false);
+			setCalibrationBusy(false);
 		}
 	}
 	protected void enableControlsAfterPasting(bool val)
@@ -298,7 +298,7 @@ public partial class G818CalUi : ContentView
 		loadCalibrationToRam(cal);
 	}
 
-	private void G800CalUi_Loaded(object? sender, EventArgs e)
+	private void G818CalUi_Loaded(object? sender, EventArgs e)
 	{
 		table.HeightRequest = table.Height;
 	}
@@ -384,8 +384,6 @@ public partial class G818CalUi : ContentView
 			return;
 		}
 		cal = c;
-		var l = cal.Label;
-		var inches = cal.InchesMode;
 
 		unitsPicker.Items = units;
 		unitsPicker.Selected = (int)cal.Units;
@@ -432,7 +430,7 @@ public partial class G818CalUi : ContentView
 		
 	}
 
-	 protected void setCaibrationBusy(bool val)
+	 protected void setCalibrationBusy(bool val)
 	{
 		controlLayout!.IsEnabled = !val;
 	}
@@ -455,7 +453,6 @@ public partial class G818CalUi : ContentView
 					string output = System.Text.Json.JsonSerializer.Serialize(cal, new System.Text.Json.JsonSerializerOptions(){WriteIndented = true});
 					using (MemoryStream stream = new(System.Text.Encoding.Default.GetBytes(output)))
 					{
-						var date = DateTime.Now.ToShortDateString();
 						try
 						{
 							await FileSaver.Default.SaveAsync(".ncal", stream);
@@ -489,9 +486,9 @@ public partial class G818CalUi : ContentView
 		handler.CalibrationEvent += Handler_CalibrationEvent;
 		enableControlsAfterPasting(false);
 		loadCalibrationToRam(null);
-		setCaibrationBusy(true);
+		setCalibrationBusy(true);
 		var f = await handler.PullCalibration();
-		setCaibrationBusy(false);
+		setCalibrationBusy(false);
 		if (f.CalibrationData.Count > 0)
 		{
 			loadCalibrationToRam(LocalCalToCal(f));
@@ -507,12 +504,12 @@ public partial class G818CalUi : ContentView
 		c.DecimalPointLocation = f.DecimalPoint;
 		c.BarOffset = f.BarOffset;
 		c.TableOffset = f.TableOffset;
-		decimal increment = 0.25m;
+		decimal levelStep = 0.25m;
 		c.CalibrationPoints = new List<CalibrationFile.CalibrationPoint>();
 		for (int i = 0; i < f.CalibrationData.Count; i++)
 		{
 			var v = f.CalibrationData[i];
-			c.CalibrationPoints.Add(new CalibrationFile.CalibrationPoint(i, v.Value, _volumeFormats[c.DecimalPointLocation], increment));
+			c.CalibrationPoints.Add(new CalibrationFile.CalibrationPoint(i, v.Value, _volumeFormats[c.DecimalPointLocation], levelStep));
 		}
 		return c;
 	}
@@ -520,22 +517,22 @@ public partial class G818CalUi : ContentView
 
 	private void Handler_CalibrationEvent(object? sender, (CalibrationHandler.Message message, int frames) data)
 	{
-		var obj = sender as CalibrationHandler;
+		var handler = sender as CalibrationHandler;
 		switch (data.message)
 		{
 			case CalibrationHandler.Message.Tick:
-				if (progressx == 0)
+				if (pullTotalFrames == 0)
 				{
-					progressx = data.frames;
+					pullTotalFrames = data.frames;
 				}
-				var working = (progressx - data.frames);
-				progress.Progress = working / (double)progressx;
+				var working = (pullTotalFrames - data.frames);
+				progress.Progress = working / (double)pullTotalFrames;
 				break;
 			case CalibrationHandler.Message.End:
-				obj!.CalibrationEvent -= Handler_CalibrationEvent;
+				handler!.CalibrationEvent -= Handler_CalibrationEvent;
 				break;
 			case CalibrationHandler.Message.Start:
-				progressx = 0;
+				pullTotalFrames = 0;
 				progress.Progress = 0;
 				break;
 			default:
@@ -545,20 +542,18 @@ public partial class G818CalUi : ContentView
 
 	private void Handler_CalibrationEvent_Push(object? sender, (CalibrationHandler.Message message, int frames) data)
 	{
-		double p = 0;
 		switch (data.message)
 		{
 			case CalibrationHandler.Message.Tick:
-				progressPush++;
-				p = (progressPush /(double)data.frames);
-				progress.Progress = p;
+				pushedFrames++;
+				progress.Progress = pushedFrames / (double)data.frames;
 				break;
 			case CalibrationHandler.Message.End:
 				progress.Progress = 1;
 				break;
 			case CalibrationHandler.Message.Start:
 				progress.Progress = 0;
-				progressPush = 0;
+				pushedFrames = 0;
 				break;
 			default:
 				break;
@@ -566,6 +561,6 @@ public partial class G818CalUi : ContentView
 	}
 	
 	// fields holding calibration transfer progress
-	private int progressx = 0;
-	private int progressPush = 0;
+	private int pullTotalFrames = 0;
+	private int pushedFrames = 0;
 }

@@ -34,7 +34,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 	static readonly string ios_818 		     = "com.pelralio.g818";
     static readonly string winui_818 	     = ".g818";
 
-    static readonly FilePickerFileType customFileType_812 =
+    static readonly FilePickerFileType customFileType_818 =
     		new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
 			{
 				{DevicePlatform.WinUI,				new[]{winui_818}	},
@@ -59,7 +59,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 		this.uRecord 		 = r;
 		this.device			 = uRecord.NativeRecord;
 
-		owner				 = (Microsoft.Maui.Controls.Page) AppX.Page;
+		owner				 = AppX.Page;
 
 		this.Loaded			+= FirmwareUpdatePopup_Loaded;
 
@@ -94,10 +94,10 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 
 				if(portOpen.Result == true)
 				{
-					bool result = await InvokeBootloader(port);
+					bool inBootloader = await InvokeBootloader(port);
 					port = updatePort;					// the bootloader's port when it came up as a new device
 
-					if(result == true)
+					if(inBootloader == true)
 					{
 						G818TPlexUpdater updater = new G818TPlexUpdater(port, firmware_818);
 
@@ -160,16 +160,16 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 	{
 		string cmd_bootloader = "AT+BOOTL\r";
 
-		var ans2 = await port.ReadLine(cmd_bootloader, 1000);
+		var answer = await port.ReadLine(cmd_bootloader, 1000);
 
 		
-		if(ans2.Result == true)
+		if(answer.Result == true)
 		{
 			// Sometimes the jump invocation also returns the correct result
-			writeLogLine(ans2.String);
+			writeLogLine(answer.String);
 
 			await Task.Delay(1000);
-			return (true, ans2.String);
+			return (true, answer.String);
 		}
 		else
 		{
@@ -182,7 +182,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 		// Only try to jump, no need to check the response
 		string cmd_bootloader = "AT+BOOTL\r";
 
-		var ans2 = await port.ReadLine(cmd_bootloader, 1000);
+		await port.ReadLine(cmd_bootloader, 1000);
 
 		if(port.Type == IType.UART)
 		{
@@ -243,16 +243,12 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 	{
         if(port.Type == IType.BluetoothLE)							// Contains all BTLE and MOLEX connections, which connect over BTLE
         {
-            var b = await tryToJumpToBootloaderOverBLE(port);
-
-			return b;
+            return await tryToJumpToBootloaderOverBLE(port);
         }
 		else
 		if(port.Type == IType.UART)							// Contains all local USB Serial connections, which connect over HID
 		{
-            var b = await tryToJumpToBootloaderOverUSB(port);
-
-			return b;
+            return await tryToJumpToBootloaderOverUSB(port);
 		}
 
 		return(false,"Couldn't identify port type");
@@ -346,22 +342,22 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 	//-----------------------------------------------------------------------------------------------
 	private async void FileName_Clicked(object sender, EventArgs e)
 	{
-		FileResult result;
+		FileResult pickedFile;
 
 		try 
 		{
 			var options = new PickOptions
 			{
-				FileTypes	= customFileType_812,
+				FileTypes	= customFileType_818,
 				PickerTitle = "Select Firmware File"
 			};
 
-			result = await FilePicker.Default.PickAsync(options);
+			pickedFile = await FilePicker.Default.PickAsync(options);
 
-			if (result != null)
+			if (pickedFile != null)
 			{
-				using var s = await result.OpenReadAsync();
-				var parts 	= result.FileName.Split('.');
+				using var s = await pickedFile.OpenReadAsync();
+				var parts 	= pickedFile.FileName.Split('.');
 
 				if(parts.Last().ToUpper().Equals("G818"))
 				{
@@ -369,7 +365,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 
 					await s.ReadExactlyAsync(buffer, 0, buffer.Length);
 
-					firmware_818     = new GenericFirmware((uint)0x08010000, buffer, 2048, 256);       // new 818
+					firmware_818     = new GenericFirmware(0x08010000, buffer, 2048, 256);       // new 818
 					CRC.CRC32_Ethernet(buffer, 0xFFFFFFFF);			
 					
 					progress.Progress = 0;
@@ -385,7 +381,7 @@ public partial class G818FwUpdatePopup : CommunityToolkit.Maui.Views.Popup
 						}
 					}
 
-					writeLogLine(result.FileName + " Loaded");
+					writeLogLine(pickedFile.FileName + " Loaded");
 					writeLogLine("Size: " + firmware_818.Size);
 					writeLogLine("Sectors: " + firmware_818.Sectors.Count);
 					writeLogLine("CRC: " + firmware_818.CRC32E.ToString("X8"));

@@ -87,10 +87,9 @@ namespace TransportApp
         void updateVolume(float volume_, string units, int level_)
         {
 
-            string volString = (float.IsNaN(volume_) == false) ? volume_.ToString("0.00") + units : "FULL";
-            volumeLabel.Text = volString;
+            volumeLabel.Text = (float.IsNaN(volume_) == false) ? volume_.ToString("0.00") + units : "FULL";
             if (level_ > -1)
-                levelLabel.Text = ((float)(level_ / 4.0f)).ToString("0.00") + "\" in";
+                levelLabel.Text = (level_ / 4.0f).ToString("0.00") + "\" in";
             else
             {
                 int i = level_ * -1;

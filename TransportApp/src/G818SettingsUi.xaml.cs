@@ -109,8 +109,7 @@ namespace TransportApp {
 
     protected void SetPressureLabel(int counts) {
       if (counts > 389) {
-        float mAvalue = (counts/100F);
-        pressureSlider.VolumeString = string.Format("{0:0.00mA}", mAvalue);        
+        pressureSlider.VolumeString = string.Format("{0:0.00mA}", counts / 100F);        
       }
       else {
         pressureSlider.VolumeString = "Disabled";

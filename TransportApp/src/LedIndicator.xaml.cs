@@ -4,7 +4,7 @@ namespace TransportApp;
 
 public partial class LedIndicator : ContentView
 {
-    public static readonly BindableProperty IsActiveProperty = BindableProperty.Create("IsActive", typeof(bool?), typeof(LedIndicator), false, BindingMode.OneWay, (BindableProperty.ValidateValueDelegate)null, OnIsActiveChanged);
+    public static readonly BindableProperty IsActiveProperty = BindableProperty.Create("IsActive", typeof(bool?), typeof(LedIndicator), false, BindingMode.OneWay, null, OnIsActiveChanged);
 
     public bool? IsActive
     {

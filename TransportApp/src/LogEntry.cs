@@ -1,8 +1,7 @@
 /*
  * Wraps one recorded log event for display in a list. It exposes the event's readings as formatted
  * strings and its inputs as TriStateLed states. Every value is recomputed from the event on each
- * read by treating it as a BLEPacket, so the event given to the constructor must be one. Only the
- * selection flag changes after construction, and it alone raises PropertyChanged.
+ * read. Only the selection flag changes after construction, and it alone raises PropertyChanged.
  */
 using System;
 using System.ComponentModel;
@@ -20,13 +19,13 @@ namespace TransportApp
         /// </summary>
         public TriStateLed.State[] Leds { get; protected set; }
         public TriStateLed.State Permit => getPermit();
-        public String Volume => ((BLEPacket)Event).Volume.ToString("0.00");
-        public String Level => ((BLEPacket)Event).LevelStr;
-        public String Temperature => ((BLEPacket)Event).GetTemperatureString();
+        public String Volume => Event.Volume.ToString("0.00");
+        public String Level => Event.LevelStr;
+        public String Temperature => Event.GetTemperatureString();
         /// <summary>
         /// The raw in4to20 value is divided by 100, so 1234 shows as "12.34".
         /// </summary>
-        public String Current => (((BLEPacket)Event).in4to20 / 100.0f).ToString("0.00");
+        public String Current => (Event.in4to20 / 100.0f).ToString("0.00");
 
         private bool isSelected;
 
@@ -56,7 +55,7 @@ namespace TransportApp
             get
             {
                 // Any input state other than Ok counts as tripped.
-                if (((BLEPacket)Event).PTO != InputState.Ok) return TriStateLed.State.Tripped;
+                if (Event.PTO != InputState.Ok) return TriStateLed.State.Tripped;
                 return TriStateLed.State.Ok;
             }
         }
@@ -64,7 +63,7 @@ namespace TransportApp
         {
             get
             {
-                if (((BLEPacket)Event).Horn) return TriStateLed.State.Tripped;
+                if (Event.Horn) return TriStateLed.State.Tripped;
                 return TriStateLed.State.Ok;
             }
         }
@@ -74,7 +73,7 @@ namespace TransportApp
             get
             {
                 // The test is inverted: a false CR232State shows as Tripped.
-                if (!((BLEPacket)Event).CR232State) return TriStateLed.State.Tripped;
+                if (!Event.CR232State) return TriStateLed.State.Tripped;
                 return TriStateLed.State.Ok;
             }
         }
@@ -111,10 +110,10 @@ namespace TransportApp
         public LogEntry(BasicLogEvent ev)
         {
             Event = ev;
-            Leds = new TriStateLed.State[((BLEPacket)Event).Inputs.Count];
+            Leds = new TriStateLed.State[Event.Inputs.Count];
             for(int i = 0; i < Leds.Length;  i++)
             {
-                Leds[i] = ledStateMap[(int)((BLEPacket)Event).Inputs[i]];
+                Leds[i] = ledStateMap[(int)Event.Inputs[i]];
             }
         }
         /// <summary>
@@ -123,9 +122,9 @@ namespace TransportApp
         /// </summary>
         protected TriStateLed.State getLedState(int idx)
         {
-            if(idx < ((BLEPacket)Event).Inputs.Count)
+            if(idx < Event.Inputs.Count)
             {
-                int v = (int)((BLEPacket)Event).Inputs[idx];
+                int v = (int)Event.Inputs[idx];
                 if (v < 3)
                 {
                     return (TriStateLed.State)v;
@@ -138,14 +137,13 @@ namespace TransportApp
         {
             // RTC is converted to local time, then formatted with a two-digit year and a 24-hour
             // clock.
-            DateTime ts = Event.RTC.ToLocalTime();
-            return ts.ToString("MM/dd/yy HH:mm:ss");
+            return Event.RTC.ToLocalTime().ToString("MM/dd/yy HH:mm:ss");
         }
 
         protected TriStateLed.State getPermit()
         {
             // The test is inverted like Shutdown: a false Permit flag shows as Tripped.
-            if (!((BLEPacket)Event).Permit) return TriStateLed.State.Tripped;
+            if (!Event.Permit) return TriStateLed.State.Tripped;
             return TriStateLed.State.Ok;
         }
 

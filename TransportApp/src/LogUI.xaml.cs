@@ -56,11 +56,11 @@ public partial class LogUI : ContentView
         // The list height is only pinned to its grid on WinUI.
         if (DeviceInfo.Platform == DevicePlatform.WinUI)
         {
-            this.Loaded += new System.EventHandler(LogUI_Loaded);       
-            collectionGrid.SizeChanged += new System.EventHandler(CollectionGrid_SizeChanged);
+            this.Loaded += LogUI_Loaded;       
+            collectionGrid.SizeChanged += CollectionGrid_SizeChanged;
         }
-        readButton.Clicked += new EventHandler(ReadButton_Clicked);
-        clearLogButton.Clicked += new EventHandler(ClearLogButton_Clicked);
+        readButton.Clicked += ReadButton_Clicked;
+        clearLogButton.Clicked += ClearLogButton_Clicked;
     }
     private void CollectionGrid_SizeChanged(object sender, EventArgs e) 
     {
@@ -89,23 +89,23 @@ public partial class LogUI : ContentView
             // Any exception ends the loop early and is shown; records already collected are still shown.
             try
             {
-                int logsToGet = parseRequestedLogs();
+                int wantedLogs = parseRequestedLogs();
                 (uint, int) info = await dev.GetNumberOfLogEventsAvailable();
                 // A negative count from the device skips reading entirely.
                 if (info.Item2 > -1)
                 {
                     // Example: 50 requested and 30 available gives 30 records and 30/4 = 7 full
                     // batches plus 1 partial batch, 8 in total.
-                    logsToGet = logsToGet <= info.Item2 ? logsToGet : info.Item2;
-                    int nPackets = (int)((logsToGet) / log_entries_per_buffer);
-                    nPackets += logsToGet % log_entries_per_buffer > 0 ? 1 : 0;
+                    wantedLogs = wantedLogs <= info.Item2 ? wantedLogs : info.Item2;
+                    int nPackets = (int)((wantedLogs) / log_entries_per_buffer);
+                    nPackets += wantedLogs % log_entries_per_buffer > 0 ? 1 : 0;
                     double total = nPackets;
                     double progress = 0;
                     long startAddress = info.Item1;
                     // Lowering the counter by one makes the post-decrement test hit zero on the
                     // last wanted address, so with 30 records the eighth batch stops after 2
                     // addresses.
-                    logsToGet--;
+                    wantedLogs--;
                     for (int j = 0; j < nPackets; j++)
                     {
                         int fill = (int)log_entries_per_buffer;
@@ -116,7 +116,7 @@ public partial class LogUI : ContentView
                             startAddress -= (uint)log_entry_size;
                             if (startAddress < log_start)
                                 startAddress = log_end - log_entry_size;     // the log wraps to the top of its last sector
-                            if (logsToGet-- == 0)
+                            if (wantedLogs-- == 0)
                                 break;
                         }
                         List<BasicLogEvent> logs = await dev.RetrieveEvents(addresses);
@@ -144,8 +144,7 @@ public partial class LogUI : ContentView
         // Items are built only here, after every batch has finished.
         foreach (BasicLogEvent ble in logEvents)
         {
-            var item = new LogEntry(ble);
-            gridEvents.Add(item);
+            gridEvents.Add(new LogEntry(ble));
         }
         readButton.IsEnabled = true;
     }
@@ -170,7 +169,7 @@ public partial class LogUI : ContentView
     }
     private async void ClearLogButton_Clicked(object? sender, EventArgs e)
     {
-        if (await AppX.Page.DisplayAlertAsync("Device Log Erase", String.Format("This will erase the log event cache in the device, do you want to procceed?"), "Accept", "Cancel"))
+        if (await AppX.Page.DisplayAlertAsync("Device Log Erase", "This will erase the log event cache in the device, do you want to procceed?", "Accept", "Cancel"))
         {
             OperationResult res = await dev.ReadLine("AT+CLEARLOG\r", 500);
             // A failed result is shown as no response; otherwise the device's reply text is shown.

@@ -74,8 +74,7 @@ public partial class MainPage : ContentPage
     }
 	protected void setDarkTheme(bool val)
 	{
-		ImageSource source = ImageSource.FromFile(val ? "seelevel_logo_w.png" : "seelevel_logo.png");
-		seeLevelLogo.Source = source;
+		seeLevelLogo.Source = ImageSource.FromFile(val ? "seelevel_logo_w.png" : "seelevel_logo.png");
     }
 	private void Window_Resumed(object? sender, EventArgs e)
 	{
@@ -101,24 +100,23 @@ public partial class MainPage : ContentPage
 	private async void HelpButton_Clicked(object? sender, EventArgs e)
 	{
 		string family = selectedFamily == DeviceFamily.TrailerPlex ? g808 : tplex;
-        bool remote = remoteModeOn;
-        string iftt = "Unspecified";
+        string themeOption = "Unspecified";
         if (Application.Current?.UserAppTheme == AppTheme.Unspecified)
         {
             if (Application.Current?.PlatformAppTheme == AppTheme.Dark)
             {
-                iftt = light;
+                themeOption = light;
             }
             else
             {
-                iftt = dark;
+                themeOption = dark;
             }
         }
         else
         {
-            iftt = system;
+            themeOption = system;
         }
-        string command = await DisplayActionSheetAsync("SeeLevel Command " + ver, null, null, family, iftt);
+        string command = await DisplayActionSheetAsync("SeeLevel Command " + ver, null, null, family, themeOption);
 		if (command == null)
 		{
 			command = "nada";
@@ -395,15 +393,15 @@ public partial class MainPage : ContentPage
     {
         if (await Permissions.CheckStatusAsync<Permissions.Bluetooth>() != PermissionStatus.Granted)
         {
-            var requestResult = await Permissions.RequestAsync<Permissions.Bluetooth>();
+            await Permissions.RequestAsync<Permissions.Bluetooth>();
         }
         if (await Permissions.CheckStatusAsync<Permissions.StorageRead>() != PermissionStatus.Granted)
         {
-            var requestResult = await Permissions.RequestAsync<Permissions.StorageRead>();
+            await Permissions.RequestAsync<Permissions.StorageRead>();
         }
         if (await Permissions.CheckStatusAsync<Permissions.StorageWrite>() != PermissionStatus.Granted)
         {
-            var requestResult = await Permissions.RequestAsync<Permissions.StorageWrite>();
+            await Permissions.RequestAsync<Permissions.StorageWrite>();
         }
     }
 
@@ -416,8 +414,8 @@ public partial class MainPage : ContentPage
     {
         if (DeviceInfo.Platform == DevicePlatform.WinUI)
         {
-            string overridensString = Preferences.Default.Get("overrideWideString", "");
-            bool overrideWide = overridensString.Equals("override");
+            string overrideString = Preferences.Default.Get("overrideWideString", "");
+            bool overrideWide = overrideString.Equals("override");
             if (await DisplayAlertAsync("Confirm UI Switch", "Do you want to switch UI to " + (overrideWide ? "Wide UI" : "Narrow UI" + Environment.NewLine + "(Restart Required)"), "OK", "Cancel"))
             {
                 Preferences.Default.Set("overrideWideString", (overrideWide ? "" : "override"));

@@ -30,14 +30,14 @@ public partial class OctaneScanner : ContentView, IScanner
     /// connect on a device.
     /// </summary>
     public event EventHandler<UniversalDeviceRecord> DeviceSelectedToConnect;
-    protected void OnDeviceSelectedToConnect(UniversalDeviceRecord tuple) =>
+    protected void OnDeviceSelectedToConnect(UniversalDeviceRecord record) =>
         MainThread.InvokeOnMainThreadAsync(()=>
-            DeviceSelectedToConnect?.Invoke(this, tuple));
+            DeviceSelectedToConnect?.Invoke(this, record));
 
 
     public event EventHandler<UniversalDeviceRecord> DeviceSelectedToUpdate;
-    protected void OnDeviceSelectedToUpdate(UniversalDeviceRecord tuple) =>
-        DeviceSelectedToUpdate?.Invoke(this, tuple);
+    protected void OnDeviceSelectedToUpdate(UniversalDeviceRecord record) =>
+        DeviceSelectedToUpdate?.Invoke(this, record);
     /// <summary>
     /// Enters a BLE or HID UniversalDeviceRecord into a collection
     /// that is the source of the Scanner view.

@@ -59,10 +59,10 @@ namespace TransportApp
         {
             if (isClickable && min > -1)
             {
-                int tmp = selected;
+                int previous = selected;
                 selected = (selected > min) ? selected - 1 : max;
                 Text = items[selected];
-                if (tmp != selected)
+                if (previous != selected)
                     SelectedChanged?.Invoke(this, selected);
             }
         }
@@ -71,10 +71,10 @@ namespace TransportApp
         {
             if (isClickable && max > -1)
             {
-                int tmp = selected;
+                int previous = selected;
                 selected = (selected < max) ? selected + 1 : min;
                 Text = items[selected];
-                if(tmp != selected)
+                if(previous != selected)
                     SelectedChanged?.Invoke(this, selected);
             }
         }

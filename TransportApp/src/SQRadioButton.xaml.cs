@@ -24,9 +24,9 @@ namespace TransportApp
 
                 if (IsChecked)
                 {
-                    foreach (SQRadioButton group in this.Group)
+                    foreach (SQRadioButton other in this.Group)
                     {
-                        group.IsChecked = false;
+                        other.IsChecked = false;
                     }
                 }
 

@@ -93,27 +93,27 @@ public partial class SetpointSlider : ContentView
     }
     protected static string GetLevelString(int level, int calMode, int barState)
     {
-        int level2 = level;
+        int hundredths = level;
         switch (SBar.GetDisplayMode(barState, calMode))
         {
             case SBar.DisplayMode.TX:
-                level2 = level * 25;
+                hundredths = level * 25;
                 break;
             case SBar.DisplayMode.XD:
-                level2 = (level * 16) + (level / 2) + (level / 6);
+                hundredths = (level * 16) + (level / 2) + (level / 6);
                 break;
             case SBar.DisplayMode.X:
-                level2 = (level * 33) + (level / 3);
+                hundredths = (level * 33) + (level / 3);
                 break;
             case SBar.DisplayMode.HX:
-                level2 = level * 10;
+                hundredths = level * 10;
                 break;
             case SBar.DisplayMode.Invalid:
-                return "* " + level2.ToString() + " *";
+                return "* " + hundredths.ToString() + " *";
             default:
                 return SBar.GetDisplayMode(barState, calMode).ToString();
         }
-        return ((float)level2 / 100.0f).ToString("0.00") + "\"";
+        return (hundredths / 100.0f).ToString("0.00") + "\"";
     }
 
     private void Slider_ValueChanged(object? sender, ValueChangedEventArgs e)

@@ -17,27 +17,27 @@ namespace TransportApp
         }
         private static void OnStateChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            var C = bindable as SimpleLed;
-            if (C != null)
+            var target = bindable as SimpleLed;
+            if (target != null)
                 if (newValue is TriStateLed.State ledState)
                 {
                     switch (ledState)
                     {
                         case TriStateLed.State.Ok:
-                            C.led.Background = Brush.Lime;
+                            target.led.Background = Brush.Lime;
 
                             break;
 
                         case TriStateLed.State.Latched:
-                            C.led.Background = Brush.Orange;
+                            target.led.Background = Brush.Orange;
                             break;
 
                         case TriStateLed.State.Tripped:
-                            C.led.Background = Brush.OrangeRed;
+                            target.led.Background = Brush.OrangeRed;
                             break;
 
                         case TriStateLed.State.Disabled:
-                            C.led.Background = Brush.Gray;
+                            target.led.Background = Brush.Gray;
                             break;
                     }
                 }

@@ -88,8 +88,7 @@ public partial class TPlexConnectionPopup : CommunityToolkit.Maui.Views.Popup
         Task.Run(async () =>
         {
             await Task.Delay(150);
-            var r = await device.ConnectAsync();
-            result = r;
+            result = await device.ConnectAsync();
             connectionDone.Invoke();
         });
     }

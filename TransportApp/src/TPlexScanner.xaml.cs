@@ -54,7 +54,7 @@ public partial class TPlexScanner : ContentView, IScanner
         hid = native.HID;
         hid.NewDeviceDiscovered += deviceEvent;
         hid.ScanFilters.Clear();
-        hid.ScanFilters.Add(new(1155, 22352));
+        hid.ScanFilters.Add(VidPidPair.STM_HID_CubeMX);
 
         ble.AdvertisementTimeout = 10000;
 
@@ -65,7 +65,7 @@ public partial class TPlexScanner : ContentView, IScanner
         devicesView.ItemsSource = devices;
 
         // hook up to the hosting grid's size changed (only after the loaded event has been processed)
-        Loaded += DevicePicker_Loaded;
+        Loaded += TPlexScanner_Loaded;
 
         if (AppX.WideScreen) {
             WidthRequest = AppX.Page.Width * 0.33f;
@@ -73,12 +73,12 @@ public partial class TPlexScanner : ContentView, IScanner
     }
 
 
-    private void DevicePicker_Loaded(object sender, EventArgs e)
+    private void TPlexScanner_Loaded(object sender, EventArgs e)
     {
         // take a guess that the parent is a grid
-        if ((Parent as Grid) is Grid border) {
+        if (Parent is Grid hostingGrid) {
             if (Microsoft.Maui.Devices.DeviceInfo.Current.Platform == Microsoft.Maui.Devices.DevicePlatform.WinUI) {
-                border.SizeChanged += B_SizeChanged;                
+                hostingGrid.SizeChanged += HostingGrid_SizeChanged;                
                 if (AppX.WideScreen) {
                     WidthRequest = 400;
                 }
@@ -86,7 +86,7 @@ public partial class TPlexScanner : ContentView, IScanner
         }
     }
 
-    private void B_SizeChanged(object sender, EventArgs e)
+    private void HostingGrid_SizeChanged(object sender, EventArgs e)
     {
         if (sender is Grid hostingGrid) {
             WidthRequest = hostingGrid.Width - 5; 
@@ -173,7 +173,7 @@ public partial class TPlexScanner : ContentView, IScanner
 
     private async void deviceTapped(object sender, TappedEventArgs e)
     {
-        if (sender as Border is Border b) {
+        if (sender is Border b) {
             if (b.BindingContext is DeviceModel model) {
                 await MainThread.InvokeOnMainThreadAsync(() => {
                     if (pastModel != null) {
@@ -189,8 +189,8 @@ public partial class TPlexScanner : ContentView, IScanner
 
     private void openDeviceButtonClick(object sender, EventArgs e)
     {
-        if (sender as Button is Button b) {
-            if (b.BindingContext as DeviceModel is DeviceModel model) {
+        if (sender is Button b) {
+            if (b.BindingContext is DeviceModel model) {
                 onDeviceSelectedToConnect(model.Record);
             }
         }
@@ -198,8 +198,8 @@ public partial class TPlexScanner : ContentView, IScanner
 
     private void updateDeviceButtonClick(object sender, EventArgs e)
     {
-        if (sender as Button is Button b) {
-            if (b.BindingContext as DeviceModel is DeviceModel model) {
+        if (sender is Button b) {
+            if (b.BindingContext is DeviceModel model) {
                 onDeviceSelectedToUpdate(model.Record);
             }
         }

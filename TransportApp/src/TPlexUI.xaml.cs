@@ -11,7 +11,7 @@ namespace TransportApp
 {
     public partial class TPlexUI : ContentView, IGauge
     {
-        Dictionary<Button, ContentView> uiArray;
+        Dictionary<Button, ContentView> tabViews;
         EmbeddedModel dev;
         Button selectedTab;
         public G818SettingsUi SettingsView { get; set; }
@@ -51,7 +51,7 @@ namespace TransportApp
             CalibrationView = new G818CalUi( m );
             LogView = logview_;
 
-            uiArray = new Dictionary<Button, ContentView>
+            tabViews = new Dictionary<Button, ContentView>
             {
                 { settingsTab, SettingsView },
                 { calibrationTab, CalibrationView },
@@ -82,7 +82,7 @@ namespace TransportApp
             SettingsView = new G818SettingsUi(dev);
             CalibrationView = new G818CalUi(dev);
             LogView = new LogUI(dev);
-            uiArray = new Dictionary<Button, ContentView>
+            tabViews = new Dictionary<Button, ContentView>
             {
                 { settingsTab, SettingsView },
                 { calibrationTab, CalibrationView },
@@ -138,7 +138,7 @@ namespace TransportApp
         {
             dev.Disconnect();
         }
-        protected void selectTab(Button b)
+        protected void selectTab(Button tab)
         {
             Color c = Colors.White;
             if (Application.Current.Resources.TryGetValue("LightFore", out var val))
@@ -146,13 +146,12 @@ namespace TransportApp
 
             if (selectedTab == logTab) rtPanel.IsVisible = true;
             Color selClr = Application.Current.RequestedTheme == AppTheme.Dark ? Colors.Black : c; // Selected tab color
-            Color normClr = Application.Current.RequestedTheme == AppTheme.Dark ? Colors.White : Colors.Black; // Normal tab color
 
             selectedTab.Background = Brush.Transparent;
-            selectedTab = b;
+            selectedTab = tab;
             selectedTab.Background = selClr;
 
-            dynamicPanel.Content = uiArray[selectedTab];
+            dynamicPanel.Content = tabViews[selectedTab];
         }
 
         private void M_NewUpdateAvailable(object sender, RTUpdatePacket e)

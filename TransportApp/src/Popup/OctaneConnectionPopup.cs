@@ -63,9 +63,8 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 	/// </summary>
 	private async void CloseButton_Clicked(object? sender, EventArgs e)
 	{
-		var page = AppX.Page;
 		closeButton.Clicked -= CloseButton_Clicked;
-		await page.ClosePopupAsync(new OperationResult(false, "Failed"));
+		await AppX.Page.ClosePopupAsync(new OperationResult(false, "Failed"));
 	}
 
 
@@ -73,7 +72,7 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 	/// An unmatched code returns a plain object, which the as IGauge cast in Open turns into null,
 	/// leading to "Error instantiating UI object".
 	/// </summary>
-	protected object createUI(string product_, G800Gauge g)
+	protected object createUI(string product_, G800Gauge gauge)
 	{
         object res = new object();
 
@@ -81,27 +80,27 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 		{
 			case "G812":
 				ProductString = "Octane";
-				res = new G808Ui(g);
+				res = new G808Ui(gauge);
 				break;
 			case "G808":
                 ProductString = "Flair";
-                res = new G808Ui(g);
+                res = new G808Ui(gauge);
                 break;
 			case "G806":
                 ProductString = "Vision";
-                res = new G808Ui(g);
+                res = new G808Ui(gauge);
                 break;
 			case "G812W":
                 ProductString = "Octane";
-                res = new G808UiWide(g);
+                res = new G808UiWide(gauge);
                 break; 
 			case "G808W":
                 ProductString = "Flair";
-                res = new G808UiWide(g);
+                res = new G808UiWide(gauge);
                 break;
 			case "G806W":
                 ProductString = "Vision";
-                res = new G808UiWide(g);
+                res = new G808UiWide(gauge);
                 break;
         }
         return res;
@@ -145,10 +144,9 @@ public partial class OctaneConnectionPopup : CommunityToolkit.Maui.Views.Popup
 					{
 						versionString = parsed[1];
 						parsed = parsed[1].Split('_');
-						string productString = "";
 						product = parsed[0];
                         product = product + (AppX.WideScreen ? "W" : "");
-                        if (productStrings.TryGetValue(product, out productString))
+                        if (productStrings.TryGetValue(product, out _))
 						{
 							if (product != null)
 							{
