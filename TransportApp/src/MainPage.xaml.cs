@@ -14,7 +14,6 @@ namespace TransportApp;
 
 public partial class MainPage : ContentPage
 {
-	private bool remoteModeOn = false;
 
     private DeviceFamily selectedFamily = DeviceFamily.Octane;
 	private IGauge? Gauge = null;
