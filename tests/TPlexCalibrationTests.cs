@@ -194,6 +194,7 @@ namespace TransportApp.Tests
             Assert.Empty(s.App.Host.Alerts);
 
             Assert.Equal(("Exception", "Invalid calibration file"), await refused(file("sixth.tgp", "Trailer 9,1", "6,a,b,c,US Gal,0,0,48", "12.5,FALSE,FALSE,FALSE,FALSE")));
+            Assert.Equal(("Exception", "Invalid calibration file"), await refused(file("noflags.tgp", "TGP TANK,1", "0,0,0,0,US Gal,0,0,24", "1.5,0,0,0,0", "3,0,0,0,0")));
             Assert.Equal(("Error", "Calibration de-serialization failed"), await refused(file("empty.ncal", JsonSerializer.Serialize(new CalibrationFile()))));
             Assert.Equal(("Error", "Not a calibration file"), await refused(file("tank.csv", "0", "1")));
             Assert.Equal(3, (await table(s)).Rows.Count);

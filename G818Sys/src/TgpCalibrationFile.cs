@@ -157,6 +157,11 @@ public class TgpCalibrationFile
             info += "Invalid Table mode: " + InMode.ToString();
             isValid = false;
         }
+        if (VolumePoints.Count == 0)
+        {
+            info += "No calibration points ";
+            isValid = false;
+        }
         return (isValid, info);
     }
 
